@@ -1,0 +1,7 @@
+namespace Elratix.Lync.Common.Interfaces
+{
+	public interface IPowerShellRunspace
+	{
+		void ExecuteScript(IScript script);
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Elratix.Lync.Common.Interfaces
+{
+	public interface ITimeRange
+	{
+		TimeSpan Start
+		{
+			get;
+		}
+
+		TimeSpan End
+		{
+			get;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Elratix.Lync.Common.Interfaces.ResponseGroups
+{
+	public interface IRgMessage
+	{
+		RgMessageType MessageType { get; }
+
+		string Message { get; }
+	}
+}

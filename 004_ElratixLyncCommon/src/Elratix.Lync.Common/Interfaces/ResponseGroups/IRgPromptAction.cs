@@ -1,0 +1,7 @@
+namespace Elratix.Lync.Common.Interfaces.ResponseGroups
+{
+	public interface IRgPromptAction : IRgBaseAction
+	{
+		IRgMessage Message { get; }
+	}
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+using Elratix.Lync.Common.Interfaces;
+using Elratix.Lync.Common.PowerShell;
+using Elratix.Lync.Common.Resources;
+
+namespace Elratix.Lync.Common.Actions
+{
+    /// <summary>
+    /// Retrieves the available voice policies in the system.
+    /// </summary>
+    public class ListVoicePoliciesAction : IAction
+    {
+        public IList<string> Result
+        {
+            get; private set;
+        }
+
+        public void Execute(IPowerShellRunspace runspace, IOpenApiTools openApiTools)
+        {
+            if (runspace == null)
+            {
+                throw new ArgumentNullException("runspace");
+            }
+
+            Script script = new Script(PSScriptNames.ListVoicePolicies);
+
+            runspace.ExecuteScript(script);
+
+            if (script.Result == null || script.Result.Count < 1)
+            {
+                throw new ApplicationException(LocalizableMessages.VoicePolicyCannotList);
+            }
+
+            Result = script.Result[0] as IList<string> ?? new List<string>();
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using Elratix.Lync.Common.Interfaces;
+using Elratix.Lync.Common.PowerShell;
+using Elratix.Lync.Common.Resources;
+
+namespace Elratix.Lync.Common.Actions
+{
+    public class RemoveOrganizationAction : IAction
+    {
+        private IOrganization _organization;
+
+        public RemoveOrganizationAction(IOrganization org)
+        {
+            _organization = org;
+        }
+
+        #region IAction Members
+
+        public void Execute(IPowerShellRunspace runspace, IOpenApiTools openApiTools)
+        {
+            var dic = new Dictionary<string, object>()
+            {
+                {PSParamNames.Identity, _organization.Id},
+            };
+
+            Script script = new Script(PSScriptNames.RemoveOrganization, dic);
+            script.ImportModules.Add(PSModuleNames.LyncUtils);
+
+            runspace.ExecuteScript(script);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,8 @@
+namespace Elratix.Lync.Common.Interfaces.ResponseGroups
+{
+    public enum RgOverflowCandidate
+    {
+        NewestCall = 0,
+        OldestCall = 1,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Elratix.Lync.Common.Interfaces.ResponseGroups
+{
+    public enum RgWorkflowType
+    {
+        HuntGroup = 0,
+        Ivr = 1,
+    }
+}

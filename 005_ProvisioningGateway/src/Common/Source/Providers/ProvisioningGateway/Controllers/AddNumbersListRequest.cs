@@ -1,0 +1,8 @@
+namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
+{
+      public class AddNumbersListRequest
+      {
+            public string blockId;
+            public string[] numbers;
+      }
+}
