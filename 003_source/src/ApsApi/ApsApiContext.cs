@@ -43,6 +43,13 @@ namespace Elratix.APSCommon.WebApi.ApsApi
         {
         }
 
+        public ApsApiContext(CertificatesStore certificatesStore, HttpRequestMessage request, bool useHttpContextRequestHost)
+            : this(certificatesStore, () => GetApsControllerUriFromRequest(certificatesStore, request, useHttpContextRequestHost, true),
+                GetHeaderValue(request.Headers, APS_INSTANCE_ID_HEADER_NAME), GetHeaderValue(request.Headers, APS_RESOURCE_ID_HEADER_NAME, false),
+                GetHeaderValue(request.Headers, APS_TRANSACTION_ID_HEADER_NAME, false))
+        {
+        }
+
         private ApsApiContext(CertificatesStore certificatesStore, Func<Uri> getApsControllerUriFromRequest,
             string instanceId, string resourceId, string transactionId)
         {

@@ -71,7 +71,13 @@ namespace Elratix.APSCommon.WebApi
         /// <summary>
         /// Synchronous request.
         /// </summary>
-        Sync
+        Sync,
+
+        /// <summary>
+        /// Names of the phases above as the controllers read them: no phase is a custom action; the sync phase is the
+        /// first call, to be answered asynchronously (202); the async phase is the follow-up call that does the work.
+        /// </summary>
+        Action = NotSpecified, Asynchronous = Sync, ApsProviderInitial = Sync, Synchronous = Async, ApsProvider = Async
     }
 
     /// <summary>

@@ -10,6 +10,8 @@ namespace Elratix.APSCommon.WebApi.Models
     {
         public static readonly string ApsType = "http://aps-standard.org/types/core/service-user/1.0";
 
+        public const string AttributeSubscriptionId = "subscriptionId";
+
         /// <summary>
         /// Initializes a new instance of the <see cref="APSServiceUser"/> class.
         /// </summary>
