@@ -13,6 +13,9 @@ namespace Elratix.Lync.Common
 		/// </summary>
 		public string Domain { get; set; }
 
+		/// <summary>
+		/// User proxy resource path
+		/// </summary>
 		public string UserDistinguishedName { get; set; }
 
 		/// <summary>

@@ -1,19 +1,5 @@
 namespace Elratix.Lync.Common.Interfaces
 {
-  public class UserAdEntry
-  {
-    public bool UserExists { get; set; }
-    /// <summary>
-    /// User proxy resource path
-    /// </summary>
-    public string UserDistinguishedName { get; set; }
-    public string UserPrincipalName { get; set; }
-    /// <summary>
-    /// Windows domain part
-    /// </summary>
-    public string Domain { get; set; }
-  }
-
   /// <summary>
   /// Defines a set of methods for OpenAPI Tools calls.
   /// XML-RPC connection tester is supplied as a part of OpenAPI because PowerShell provider checks POA availability using it.

@@ -1,4 +1,3 @@
-using Elratix.APS;
 using Elratix.Lync.Common.Interfaces;
 using Elratix.Lync.Common.PowerShell;
 using Elratix.Lync.Common.Resources;

@@ -1,0 +1,4 @@
+// Imported by the response-group actions; it declares no types.
+namespace Elratix.Lync.Common.Services.ResponseGroups
+{
+}
