@@ -63,4 +63,7 @@ function Get-ADDomainController([string]$Server, [pscredential]$Credential) {
 
 #endregion
 
+# The other cmdlets, one file an area (tenants, users, response groups...) beside this one.
+foreach ($part in Get-ChildItem "$PSScriptRoot/*.ps1") { . $part.FullName }
+
 Export-ModuleMember -Function New-PSSession, Import-PSSession, Remove-PSSession, *-AD*
