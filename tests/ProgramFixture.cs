@@ -2,20 +2,35 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Http;
+using System.Text;
 using Xunit;
 
 /// <summary>
 /// Starts the program and its stand-ins with the start script, once per test run, and stops them at the end.
+/// Requests go to the program as the APS controller sends them.
 /// </summary>
 public class ProgramFixture : IDisposable
 {
-    public const string Aps = "http://127.0.0.1:18081", Poa = "http://127.0.0.1:18082", Yyy = "http://127.0.0.1:18083";
+    public static readonly int Base = int.Parse(Environment.GetEnvironmentVariable("PORT_BASE") ?? "18080");
+
+    public static readonly string App = Url(0), Aps = Url(1), Poa = Url(2), Yyy = Url(3);
 
     public static readonly string Root = FindRoot();
+
+    public static readonly string LyncState = Path.Combine(Root, ".run", "lync.json");
+
+    private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
 
     public ProgramFixture()
     {
         Run("start.sh");
+
+        // the environment that the start script gives the program's PowerShell, for the actions run in tests
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, ".tools") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(Root, "stubs"));
+        Environment.SetEnvironmentVariable("PS_PRELOAD_MODULES", "Lync");
+        Environment.SetEnvironmentVariable("LYNC_STATE_FILE", LyncState);
     }
 
     public void Dispose()
@@ -23,13 +38,41 @@ public class ProgramFixture : IDisposable
         Run("start.sh", "stop");
     }
 
+    private static string Url(int offset)
+    {
+        return "http://127.0.0.1:" + (Base + offset);
+    }
+
     public static string Post(string url, string json)
     {
-        using (var client = new WebClient())
+        return Send("POST", url, json).Body;
+    }
+
+    /// <summary>
+    /// Sends a request; paths starting with "/aps/" go to the program with the APS controller's headers.
+    /// </summary>
+    public static Response Send(string method, string url, string json = null, string instanceId = "instance-1")
+    {
+        var request = new HttpRequestMessage(new HttpMethod(method), url.StartsWith("/") ? App + url : url);
+        if (url.StartsWith("/aps/") && instanceId != null)
         {
-            client.Headers[HttpRequestHeader.ContentType] = "application/json";
-            return client.UploadString(url, json);
+            request.Headers.Add("APS-Instance-ID", instanceId);
+            request.Headers.Add("APS-Controller-URI", Aps + "/");
         }
+        if (json != null)
+        {
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        }
+        using (var response = Client.SendAsync(request).Result)
+        {
+            return new Response { Status = response.StatusCode, Body = response.Content.ReadAsStringAsync().Result };
+        }
+    }
+
+    public class Response
+    {
+        public HttpStatusCode Status;
+        public string Body;
     }
 
     private static void Run(string script, string arguments = "")

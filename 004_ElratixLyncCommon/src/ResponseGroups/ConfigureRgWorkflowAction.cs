@@ -207,7 +207,7 @@ namespace Elratix.Lync.Common.Actions.ResponseGroups
 
             switch (this._workflow.WorkflowType)
             {
-                case RgWorkflowType.HuntGroup:
+                case RgWorkflowType.QueueCall:
                     script.RunspaceInput.Add(PSParamNames.RgsQueueId, this._workflow.QueueId);
                     break;
                 case RgWorkflowType.Ivr:

@@ -126,7 +126,7 @@ namespace Elratix.Lync.Common.Actions.ResponseGroups
             if (script.Result == null || script.Result.Count < 1)
             {
                 if (this._nonBusinessHoursAction != null && this._nonBusinessHoursAction.Message != null
-                    && (this._nonBusinessHoursAction.Message.MessageType == RgMessageType.AudioFile))
+                    && (this._nonBusinessHoursAction.Message.MessageType == RgMessageType.File))
                 {
                     throw new ApplicationException(LocalizableMessages.CallGroupBhUknownAudioFile);
                 }

@@ -49,7 +49,7 @@ namespace Elratix.Lync.Common.Actions
         /// <param name="userDomains">
         /// The domains.
         /// </param>
-        public RemoveUserProfileAction(IGlobalSettings global, IUser user, IOrganization organization, string[] userDomains)
+        public RemoveUserProfileAction(IGlobalSettings global, IUser user, IOrganization organization, string[] userDomains = null)
             : base(global, user, null, organization, userDomains)
         {
             this._global = global;

@@ -8,7 +8,6 @@ using Elratix.APSCommon.WebApi.ApsApi;
 using Elratix.APSCommon.WebApi.Models;
 using Elratix.SolvaFen.ProvisioningGateway.BusinessLogic.Exceptions;
 using System.Security;
-using Elratix.SolvaFen.Common.PowerShell;
 using Newtonsoft.Json;
 
 namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic

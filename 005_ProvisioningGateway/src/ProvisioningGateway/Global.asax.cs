@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Elratix.APSCommon.WebApi;
 using Elratix.APSCommon.WebApi.ApsApi;
-using Elratix.SolvaFen.Common;
 using Elratix.SolvaFen.ProvisioningGateway.Controllers;
 using Elratix.SolvaFen.ProvisioningGateway.BusinessLogic;
 

@@ -11,7 +11,7 @@ namespace Elratix.Lync.Common.Actions
         IEnumerable<string> _users;
         bool _create;
 
-        public ConfigureOrganizationAction(IGlobalSettings globals, IOrganization org, bool create, IEnumerable<string> users)
+        public ConfigureOrganizationAction(IGlobalSettings globals, IOrganization org, bool create, IEnumerable<string> users = null)
         {
             _create = create;
             _globals = globals;

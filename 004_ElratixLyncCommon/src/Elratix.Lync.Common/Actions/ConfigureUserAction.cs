@@ -163,7 +163,7 @@ namespace Elratix.Lync.Common.Actions
     readonly IUser _user;
     readonly IOrganization _organization;
 
-    public AssignUserProfileAction(IGlobalSettings global, IUser user, IOrganization organization, string[] userDomains)
+    public AssignUserProfileAction(IGlobalSettings global, IUser user, IOrganization organization, string[] userDomains = null)
       : base(global, user, true, organization, userDomains)
     {
       _global = global;

@@ -4,7 +4,7 @@ namespace Elratix.Lync.Common.Interfaces
 {
 	public enum FederatedDomainList
 	{
-		All, AllowedDomains, BlockedDomains
+		Unknown, AllowDomains, BlockDomains
 	}
 
 	public interface IFederatedDomains

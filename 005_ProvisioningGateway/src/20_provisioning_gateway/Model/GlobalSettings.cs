@@ -113,7 +113,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
             return GetInstance(lyncIntegration, organizationProfile);
         }
 
-        public static GlobalSettings GetInstance(LyncIntegration lyncIntegration, OrganizationProfile profile)
+        public static GlobalSettings GetInstance(LyncIntegration lyncIntegration, OrganizationProfile profile = null)
         {
             return new GlobalSettings(lyncIntegration, profile);
         }

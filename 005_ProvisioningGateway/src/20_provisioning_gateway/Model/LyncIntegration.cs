@@ -131,5 +131,10 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
 
         [JsonProperty("voiceGreetingService")]
         public APSRelation VoiceGreetingService { get; set; }
+
+        public Lync.Common.Interfaces.IBaseGlobalSettings Get()
+        {
+            return GlobalSettings.Get(this);
+        }
     }
 }

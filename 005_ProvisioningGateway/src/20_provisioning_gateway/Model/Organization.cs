@@ -63,4 +63,11 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
             get { return this.FederatedDomains; }
         }
     }
+
+    public static class OrganizationRelationNames
+    {
+        public const string LyncIntegration = "lyncIntegration";
+        public const string OrganizationProfile = "organizationProfile";
+        public const string UserLicenses = "userLicenses";
+    }
 }

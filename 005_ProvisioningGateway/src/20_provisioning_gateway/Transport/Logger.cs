@@ -1,4 +1,3 @@
-using Elratix.SolvaFen.Common;
 using ILoggerAbstract = Elratix.APSCommon.WebApi.ILogger;
 
 namespace Elratix.SolvaFen.ProvisioningGateway

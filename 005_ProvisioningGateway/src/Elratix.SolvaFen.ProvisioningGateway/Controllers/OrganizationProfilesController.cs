@@ -9,7 +9,6 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
     using Elratix.APSCommon.WebApi;
     using Elratix.APSCommon.WebApi.ApsApi;
     using Elratix.Lync.Common;
-    using Elratix.Lync.Common.Managers;
     using Elratix.SolvaFen.ProvisioningGateway.Models;
     using Elratix.Lync.Common.Actions;
 

@@ -275,7 +275,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         actionProcessor.Execute();
 
                         if (schedule.OutOfBusinessHoursMessage != null &&
-                            schedule.OutOfBusinessHoursMessage.MessageType == RgMessageType.AudioFile)
+                            schedule.OutOfBusinessHoursMessage.MessageType == RgMessageType.File)
                         {
                             if (string.IsNullOrEmpty(wfAction.Result))
                             {
@@ -499,7 +499,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 if (!IsDemoMode)
                 {
                     voiceGreeting.RemoveEmptyProperties();
-                    if (voiceGreeting.WorkflowType == RgWorkflowType.Queue)
+                    if (voiceGreeting.WorkflowType == RgWorkflowType.QueueCall)
                     {
                         voiceGreeting.QueueId = assignedUserGroups.First().Value.QueueId;
                     }

@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using Elratix.APSCommon.WebApi;
 using Elratix.APSCommon.WebApi.ApsApi;
 using Elratix.APSCommon.WebApi.Models;
-using Elratix.SolvaFen.Common;
 using Elratix.SolvaFen.ProvisioningGateway.BusinessLogic;
 using Elratix.SolvaFen.ProvisioningGateway.Models;
 using Elratix.SolvaFen.ProvisioningGateway.Resources;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Elratix.APSCommon.WebApi;
 using Elratix.APSCommon.WebApi.ApsApi;
 using Elratix.APSCommon.WebApi.Models;
-using Elratix.ApsCommon.OpenAPI.Models;
 using Elratix.SolvaFen.ProvisioningGateway.BusinessLogic;
 using Elratix.SolvaFen.ProvisioningGateway.Models;
 using Elratix.SolvaFen.ProvisioningGateway.Models.ResponseGroups;

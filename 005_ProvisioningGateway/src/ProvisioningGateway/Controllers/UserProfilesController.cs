@@ -1,7 +1,6 @@
 using Elratix.APSCommon.WebApi;
 using Elratix.APSCommon.WebApi.ApsApi;
 using Elratix.Lync.Common.Interfaces;
-using Elratix.SolvaFen.Common;
 using Elratix.SolvaFen.ProvisioningGateway.Models;
 using Elratix.SolvaFen.ProvisioningGateway.Tools;
 using Elratix.Lync.Common.Actions;

@@ -14,8 +14,8 @@ namespace Elratix.Lync.Common.Actions
         private readonly IUser _user;
         private readonly IOrganization _organization;
 
-        public ConfigureUserProfileAction(IGlobalSettings global, IUser user, bool? enabled,
-        	IOrganization organization, string[] userDomains): base(global, user, enabled, organization, userDomains)
+        public ConfigureUserProfileAction(IGlobalSettings global, IUser user, bool? enabled = null,
+        	IOrganization organization = null, string[] userDomains = null): base(global, user, enabled, organization, userDomains)
         {
             _user = user;
             _organization = organization;

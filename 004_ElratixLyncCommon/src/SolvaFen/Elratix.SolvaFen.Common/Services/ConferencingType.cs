@@ -9,5 +9,7 @@ namespace Elratix.Lync.Common.Services
         Disabled = 1,
         Audio = 2,
         AudioVideo = 3,
+
+        IntegratedAudio = Audio, Basic = Disabled, Premium = AudioVideo
     }
 }

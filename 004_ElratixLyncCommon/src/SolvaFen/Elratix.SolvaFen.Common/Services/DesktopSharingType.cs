@@ -9,5 +9,7 @@ namespace Elratix.Lync.Common.Services
         NeverAllow = 1,
         AllowControlSharedPrograms = 2,
         AllowControlSharedProgramsAndDesctop = 3,
+
+        Web = AllowControlSharedPrograms, FullDesktop = AllowControlSharedProgramsAndDesctop
     }
 }

@@ -5,6 +5,7 @@ using Elratix.APSCommon.WebApi.Models;
 using Elratix.SolvaFen.ProvisioningGateway.Models;
 using System;
 using System.Linq;
+using Elratix.SolvaFen.ProvisioningGateway.Controllers;
 using System.Net;
 
 namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
@@ -20,6 +21,51 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
       public YYYCallbacksFacade(FileCertificatesStore certificatesStore)
       {
          _certificatesStore = certificatesStore;
+      }
+
+      /// <summary>
+      /// Adds the numbers from fromNumber to toNumber (same length) to the block
+      /// </summary>
+      public void AddRangeOfNumbers(ApsApiContext apsContext, string blockGuid, string fromNumber, string toNumber)
+      {
+         ValidateString(fromNumber, "From number");
+         ValidateString(toNumber, "To number");
+
+         var prefix = fromNumber.StartsWith("+") ? "+" : "";
+         var format = new string('0', fromNumber.Length - prefix.Length);
+         var first = Decimal.Parse(fromNumber.Substring(prefix.Length));
+         var last = Decimal.Parse(toNumber.TrimStart('+'));
+
+         AddListOfNumbers(apsContext, blockGuid, Enumerable.Range(0, (int)Math.Max(last - first + 1, 0))
+            .Select(i => prefix + (first + i).ToString(format)).ToArray());
+      }
+
+      /// <summary>
+      /// Validates the numbers (formats, duplicates, block size) and creates them in the block
+      /// </summary>
+      public void AddListOfNumbers(ApsApiContext apsContext, string blockGuid, string[] numbers)
+      {
+         ValidateString(blockGuid, "Block ID");
+         ValidateString(numbers == null ? null : String.Join("", numbers), "Numbers list");
+         foreach (var number in numbers)
+         {
+            ValidateString(number, "Phone number");
+         }
+
+         var context = apsContext ?? _certificatesStore.CreateApsContext(blockGuid, null);
+         var block = GetPhoneNumberBlock(context, blockGuid);
+         var provider = GetPhoneNumberProvider(context, block.BlockTypeId ?? block.BlockType.APS.Id);
+         YYYPhoneNumberFormat.ValidateNumbers(provider, numbers);
+
+         var phoneNumbers = numbers.Select(number => ToApsPhoneNumber(provider, blockGuid, number)).ToArray();
+         PhoneNumbersController.ValidatePhoneNumbersUnique(context, phoneNumbers);
+         PhoneNumberBlocksController.ValidateBlockSizeExceed(context, block, phoneNumbers);
+
+         var container = GetPhoneNumbersContainer(context, blockGuid);
+         foreach (var phoneNumber in phoneNumbers)
+         {
+            container.Create(phoneNumber);
+         }
       }
 
       /// <summary>

@@ -14,7 +14,9 @@ namespace Elratix.Lync.Common.Actions.ResponseGroups
         {
             AddAgents = 0,
 
-            RemoveAgents = 1
+            RemoveAgents = 1,
+
+            Add = AddAgents, Remove = RemoveAgents
         }
 
         private readonly string _agentGroupId;

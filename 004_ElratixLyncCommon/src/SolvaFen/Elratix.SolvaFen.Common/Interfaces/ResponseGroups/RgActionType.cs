@@ -10,22 +10,22 @@ namespace Elratix.Lync.Common.Interfaces.ResponseGroups
         /// After the max wait time farewell message is played and 
         /// a caller is transferred to an overflow threshold extention 
         /// </summary>
-        None = 0,
+        Unknown = 0,
 
         /// <summary>
         /// Farewell message is played and a caller is disconnected
         /// </summary>
-        Terminate = 1,
+        Disconnect = 1,
 
         /// <summary>
         /// A caller is transferred to an overflow threshold sip-address (another response group)
         /// </summary>
-        TransferToUri = 2,
+        TargetSip = 2,
 
         /// <summary>
         /// A caller is transferred to a voice mail extention or a voice mail sip-address
         /// </summary>
-        TransferToVoiceMailUri = 3,
+        Voicemail = 3,
 
         /// <summary>
         /// A caller is transferred to a phone number
@@ -34,6 +34,11 @@ namespace Elratix.Lync.Common.Interfaces.ResponseGroups
         /// <summary>
         /// A caller is transferred to an overflow threshold extention or sip-address (audio announcement)
         /// </summary>
-        TransferToQueue = 5,
+        TargetQueue = 5,
+
+        /// <summary>
+        /// A caller is transferred to a user's sip-address
+        /// </summary>
+        User = 6,
     }
 }

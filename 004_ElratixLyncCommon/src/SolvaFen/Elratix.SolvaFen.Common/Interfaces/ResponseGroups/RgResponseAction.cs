@@ -2,7 +2,7 @@ namespace Elratix.Lync.Common.Interfaces.ResponseGroups
 {
     public enum RgResponseAction
     {
-        TransferToQueue = 0,
+        Queue = 0,
 
         TransferToQuestion = 1,
     }

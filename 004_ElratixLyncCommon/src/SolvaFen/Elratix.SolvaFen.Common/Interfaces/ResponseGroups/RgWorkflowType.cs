@@ -2,7 +2,7 @@ namespace Elratix.Lync.Common.Interfaces.ResponseGroups
 {
     public enum RgWorkflowType
     {
-        HuntGroup = 0,
+        QueueCall = 0,
         Ivr = 1,
     }
 }

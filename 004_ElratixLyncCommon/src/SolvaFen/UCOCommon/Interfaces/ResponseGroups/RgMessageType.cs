@@ -3,7 +3,7 @@ namespace Elratix.Lync.Common.Interfaces.ResponseGroups
     public enum RgMessageType
     {
         None = 0,
-        TextToSpeech = 1,
-        AudioFile = 2,
+        Tts = 1,
+        File = 2,
     }
 }

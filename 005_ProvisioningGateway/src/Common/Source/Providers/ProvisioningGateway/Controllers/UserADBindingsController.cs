@@ -75,7 +75,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                                     var action = new BindUserAction(
                                                                           global,
                                                                     serviceUser.Login,
-                                                                    User.LyncServiceBindingName,
+                                                                    Models.User.LyncServiceBindingName,
                                                                           apsSubscription.SubscriptionId);
 
                                     processor.Add(action);
@@ -150,7 +150,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                               var action = new UnbindUserAction(
                                                                           globalSettings,
                                                                           serviceUserLogin,
-                                    User.LyncServiceBindingName);
+                                    Models.User.LyncServiceBindingName);
 
                               processor.Add(action);
                               processor.Execute();

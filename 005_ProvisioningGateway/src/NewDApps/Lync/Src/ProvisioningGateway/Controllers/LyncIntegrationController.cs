@@ -7,8 +7,6 @@ using System.Web.Http;
 using Elratix.APSCommon.WebApi;
 using Elratix.APSCommon.WebApi.Models;
 using Elratix.APSCommon.WebApi.ApsApi;
-using Elratix.APSCommon.WebApi.OpenApiMarkup;
-using Elratix.SolvaFen.Common;
 using Newtonsoft.Json;
 using Elratix.SolvaFen.ProvisioningGateway.Models;
 using Elratix.SolvaFen.ProvisioningGateway.Tools;

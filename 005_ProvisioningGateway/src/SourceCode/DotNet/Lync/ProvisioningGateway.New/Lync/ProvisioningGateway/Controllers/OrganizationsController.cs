@@ -607,7 +607,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 		[ActionName("newUserLicense")]
 		public HttpResponseMessage PostNewUserLicense(string id, UserLicense userLicense)
 		{
-			return ExecuteControllerAction("OrganizationsController.PostNewUserLicense", () => { throw new NotSupportedException("Use POST to /userLicenses/"); }, id, userLicense);
+			return ExecuteControllerAction("OrganizationsController.PostNewUserLicense", (Func<HttpStatusCode>)(() => { throw new NotSupportedException("Use POST to /userLicenses/"); }), id, userLicense);
 		}
 
 		//---------------------------------------------------------------------
