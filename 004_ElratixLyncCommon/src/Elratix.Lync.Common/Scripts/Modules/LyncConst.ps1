@@ -3,4 +3,3 @@
 $DisabledConferencingPolicyName = "POA Disabled Conferencing Policy"
 $VoiceGreetingDefaultPolicyName = "POA Voice Greeting Default Policy"
 $ArchivingPolicyName = "POA Archiving Policy"
-$FederationPolicyName = "POA Federation Policy"

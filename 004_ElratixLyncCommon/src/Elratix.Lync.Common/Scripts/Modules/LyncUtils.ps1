@@ -14,4 +14,16 @@ function Connect-LyncSession {
 	[void]$session._importedModules.Add((Import-PSSession $session._session).Name)
 }
 
+# Switches federation on or off for the tenant $tenant; $domains (IFederatedDomains) gives the allowed or blocked domains.
+function Set-LyncTenantFederation([string]$tenant, [bool]$enable, $domains) {
+	$p = @{ Tenant = $tenant; AllowFederatedUsers = $enable }
+	if ($domains) {
+		$p.AllowedDomains = if ($domains.ActiveDomainList -match '^Allow') {
+			New-CsEdgeAllowList -AllowedDomain @($domains.AllowedDomains | ForEach-Object { New-CsEdgeDomainPattern -Domain $_ })
+		} else { New-CsEdgeAllowAllKnownDomains }
+		$p.BlockedDomains = @(if ($domains.ActiveDomainList -match '^Block') { $domains.BlockedDomains | ForEach-Object { New-CsEdgeDomainPattern -Domain $_ } })
+	}
+	Set-CsTenantFederationConfiguration @p
+}
+
 if ($session) { Connect-LyncSession }
