@@ -171,7 +171,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                                 apsController.Resources[expectedOrganization.APS.Id].GetRelation("serviceUsers")
                                              .Create(new
                                                      {
-                                                         serviceUserId = new {id = userLicense.ServiceUser.APS.Id}
+                                                         aps = new {id = userLicense.ServiceUser.APS.Id}
                                                      });
 
                                 var poaVersion56OrLatest = (poaVersion != "5.5");
