@@ -281,6 +281,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
                 Organization = new APSRelation(organizationId),
                 Extension = null
             };
+            license.APS.Status = null;
 
             if (assignPhoneNumber)
             {
@@ -407,7 +408,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
                 if (block.PASubscriptionId != subscription.SubscriptionId)
                     throw new YYYRequestValidationException(
                         $"Can't find requested phone number '{phoneNumber}' in subscription '{subscription.SubscriptionId}'");
-                if (number.UserLicense != null)
+                if (number.OwnerSip != null)
                 {
                     throw new YYYRequestValidationException(
                         $"Phone number '{phoneNumber}' is already used by {number.OwnerType} '{number.AssignedTo}' ({number.OwnerSip})");
@@ -500,7 +501,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
             var license = apsService.Resources[organizationId].GetRelation<UserLicense>("userLicenses")
                 .Filter(new ApsResourceFilter(new[]{
                         ApsResourceFilter.ByNegativeCondition(ApsResourceFilter.ByIsNullValue("extension")),
-                        ApsResourceFilter.OrderByValue("extension", withDescOrder: false),
+                        ApsResourceFilter.OrderByValue("extension", withDescOrder: true),
                     }))
                 .List().FirstOrDefault();
 

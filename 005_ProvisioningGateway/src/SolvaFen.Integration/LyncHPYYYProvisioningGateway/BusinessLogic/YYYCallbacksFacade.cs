@@ -50,6 +50,10 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
          foreach (var number in numbers)
          {
             ValidateString(number, "Phone number");
+            if (Array.IndexOf(numbers, number) != Array.LastIndexOf(numbers, number))
+            {
+               throw new YYYRequestValidationException(String.Format("Phone number {0} is listed twice", number));
+            }
          }
 
          var context = apsContext ?? _certificatesStore.CreateApsContext(blockGuid, null);
