@@ -98,7 +98,7 @@ public class UserJobTests
         {
             Pools = new[] { new { Fqdn = "pool01.hosting.local" } },
             DomainControllers = new[] { new { HostName = "dc01.hosting.local", Domain = "hosting.local" } },
-            Users = new[] { new { SamAccountName = "lyncadmin", UserPrincipalName = "lyncadmin@hosting.local", Password = "secret", DistinguishedName = "" } }
+            Users = new[] { new { SamAccountName = "lyncadmin", UserPrincipalName = "lyncadmin@hosting.local", Password = "secret", DistinguishedName = "CN=lyncadmin,CN=Users,DC=hosting,DC=local" } }
                 .Concat(Users.Select(u => u.Split(':')[0]).Select(u => new { SamAccountName = u, UserPrincipalName = Login(u), Password = "", DistinguishedName = Dn(u) })),
             VoicePolicies = new[] { new { Identity = "Tag:VP1" } }
         });

@@ -1,16 +1,16 @@
 # Stand-in for Lync Server 2013 users and their Active Directory accounts (dot-sourced by Lync.psm1).
 # State: "Users" holds the AD accounts (seeded as Lync.psm1 shows); a Lync-enabled account also has SipAddress,
 # RegistrarPool, Enabled, EnterpriseVoiceEnabled, LineURI, HostedVoiceMail (seed it: the user has a voice mail) and
-# one key per granted policy (ConferencingPolicy, VoicePolicy, DialPlan, ExternalAccessPolicy, ArchivingPolicy);
+# one key per granted policy (ConferencingPolicy, VoicePolicy, DialPlan, ArchivingPolicy);
 # other AD attributes (msRTCSIP-TenantId) are kept under their names. A policy is granted only if its list
-# (ConferencingPolicies, VoicePolicies, DialPlans, ExternalAccessPolicies, ArchivingPolicies) has "Tag:<name>" or
+# (ConferencingPolicies, VoicePolicies, DialPlans, ArchivingPolicies) has "Tag:<name>" or
 # "<name>" as Identity. "VoiceNormalizationRules": [ { "Identity": "<dial plan>/<name>", "Pattern", "Translation" } ].
 
-$LyncUserKeys = 'SipAddress', 'RegistrarPool', 'Enabled', 'EnterpriseVoiceEnabled', 'LineURI', 'ConferencingPolicy', 'VoicePolicy', 'DialPlan', 'ExternalAccessPolicy', 'ArchivingPolicy'
+$LyncUserKeys = 'SipAddress', 'RegistrarPool', 'Enabled', 'EnterpriseVoiceEnabled', 'LineURI', 'ConferencingPolicy', 'VoicePolicy', 'DialPlan', 'ArchivingPolicy'
 
-# The account that $identity names (DN, UPN, SAM account name or SIP address), or $null.
+# The account that $identity names (DN, user principal name or SIP address), or $null.
 function Find-LyncUser($state, [string]$identity) {
-	$state.Users | Where-Object { $_.DistinguishedName -eq $identity -or $_.UserPrincipalName -eq $identity -or $_.SamAccountName -eq $identity -or ($_.SipAddress -and $_.SipAddress -in $identity, "sip:$identity") } | Select-Object -First 1
+	if ($identity) { $state.Users | Where-Object { $identity -in $_.DistinguishedName, $_.UserPrincipalName, $_.SipAddress } | Select-Object -First 1 }
 }
 
 function Get-LyncUserOrThrow($state, [string]$identity) {
@@ -29,7 +29,7 @@ function ConvertTo-LyncUser($u) {
 function Get-CsUser {
 	[CmdletBinding()] param([string]$Identity, [string]$DomainController)
 	$users = (Read-LyncState).Users | Where-Object SipAddress
-	if ($Identity) {
+	if ($PSBoundParameters.ContainsKey('Identity')) {
 		$users = Find-LyncUser @{ Users = $users } $Identity
 		if (-not $users) { Write-Error "Management object not found for identity `"$Identity`"."; return }
 	}
@@ -74,7 +74,6 @@ function Grant-LyncPolicy([string]$kind, [string]$identity, [string]$policyName)
 function Grant-CsConferencingPolicy([string]$Identity, [string]$PolicyName, [string]$DomainController) { Grant-LyncPolicy ConferencingPolicy $Identity $PolicyName }
 function Grant-CsVoicePolicy([string]$Identity, [string]$PolicyName, [string]$DomainController) { Grant-LyncPolicy VoicePolicy $Identity $PolicyName }
 function Grant-CsDialPlan([string]$Identity, [string]$PolicyName, [string]$DomainController) { Grant-LyncPolicy DialPlan $Identity $PolicyName }
-function Grant-CsExternalAccessPolicy([string]$Identity, [string]$PolicyName, [string]$DomainController) { Grant-LyncPolicy ExternalAccessPolicy $Identity $PolicyName }
 function Grant-CsArchivingPolicy([string]$Identity, [string]$PolicyName, [string]$DomainController) { Grant-LyncPolicy ArchivingPolicy $Identity $PolicyName }
 
 function Get-CsVoiceNormalizationRule {
@@ -113,24 +112,16 @@ function Remove-CsVoiceNormalizationRule([string]$Identity) {
 #region Active Directory cmdlets
 
 # -Filter takes one "<attribute> -eq '<value>'" condition.
-function Get-ADUser([string]$Identity, [string]$Filter, [string]$Server, [string[]]$Properties) {
-	$users = (Read-LyncState).Users
-	if ($Filter) {
-		if ($Filter -notmatch "^\s*(\S+)\s+-eq\s+'(.*)'\s*$") { throw "Unsupported filter: $Filter" }
-		$name, $value = $Matches[1], $Matches[2]
-		$users = $users | Where-Object { $_[$name] -eq $value }
-	}
-	else {
-		$users = $users | Where-Object { $_.DistinguishedName -eq $Identity -or $_.SamAccountName -eq $Identity }
-		if (-not $users) { throw "Cannot find an object with identity: '$Identity' under: '$Server'." }
-	}
-	foreach ($u in $users) { [pscustomobject]$u }
+function Get-ADUser([string]$Filter, [string]$Server) {
+	if ($Filter -notmatch "^\s*(\S+)\s+-eq\s+'(.*)'\s*$") { throw "Unsupported filter: $Filter" }
+	$name, $value = $Matches[1], $Matches[2]
+	foreach ($u in (Read-LyncState).Users) { if ($u[$name] -eq $value) { [pscustomobject]$u } }
 }
 
 function Set-ADUser([string]$Identity, [string]$Server, [hashtable]$Replace, [string[]]$Clear) {
 	$state = Read-LyncState
-	$u = $state.Users | Where-Object { $_.DistinguishedName -eq $Identity -or $_.SamAccountName -eq $Identity }
-	if (-not $u) { throw "Cannot find an object with identity: '$Identity' under: '$Server'." }
+	$u = $state.Users | Where-Object DistinguishedName -eq $Identity
+	if (-not $Identity -or -not $u) { throw "Cannot find an object with identity: '$Identity' under: '$Server'." }
 	foreach ($k in $Clear) { $u.Remove($k) }
 	foreach ($k in $Replace.Keys) { $u[$k] = $Replace[$k] }
 	Save-LyncState $state
