@@ -232,7 +232,7 @@ ConvertTo-Json -InputObject $__r -Depth 100 -Compress | Set-Content -LiteralPath
             var map = v as IDictionary;
             if (map != null)
                 return "(__m " + (v is IDictionary<string, string> ? "([System.Collections.Generic.Dictionary[string,string]]::new())" : "@{}")
-                    + string.Concat(map.Cast<DictionaryEntry>().Select(e => Arg(e.Key) + Arg(e.Value))) + ")";
+                    + string.Concat(map.Keys.Cast<object>().Select(k => Arg(k) + Arg(map[k]))) + ")";
             var list = v as IEnumerable;
             if (list != null)
             {

@@ -11,7 +11,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Tools
         private static readonly string LyncUtilsModuleDirectory =
             Path.Combine(
                 System.Web.HttpRuntime.AppDomainAppPath,
-                @"App_Data\scripts\");
+                "App_Data/scripts/");
 
         public LyncActionProcessor(IBaseGlobalSettings global)
             : base(global, LyncUtilsModuleDirectory) { }

@@ -17,7 +17,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
 
       public FileCertificatesStore()
       {
-         _baseDir = IO.Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data\\certs\\");
+         _baseDir = IO.Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data/certs/");
          if (!IO.Directory.Exists(_baseDir))
          {
             IO.Directory.CreateDirectory(_baseDir);

@@ -296,8 +296,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 		public HttpResponseMessage SetServiceUserPhoto(
 			string id,
 			string userId,
-			string x, string y,
-			string width, string height)
+			string x = null, string y = null,
+			string width = null, string height = null)
 		{
 			return ExecuteControllerAction("OrganizationsController.SetServiceUserPhoto", () =>
 			{
