@@ -1,0 +1,2 @@
+# Removes the response-group hours of business Identity.
+Remove-CsRgsHoursOfBusiness -Identity $ExecData.Identity

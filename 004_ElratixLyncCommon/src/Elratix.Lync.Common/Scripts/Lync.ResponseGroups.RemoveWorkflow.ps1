@@ -1,0 +1,2 @@
+# Removes the response-group workflow Identity.
+Remove-CsRgsWorkflow -Identity $ExecData.Identity
