@@ -23,7 +23,9 @@ function New-RgsAudioName([string]$fileName) { "$([guid]::NewGuid())$([IO.Path]:
 
 # The items of $list named $identity, or all those of the service $identity (all items without it).
 function Get-RgsItem([string]$list, [string]$identity) {
-	(Read-LyncState)[$list] | Where-Object { $_ -and (-not $identity -or $_.Identity -eq $identity -or $_.Identity -like "$identity/*") }
+	$items = (Read-LyncState)[$list] | Where-Object { $_ -and (-not $identity -or $_.Identity -eq $identity -or $_.Identity -like "$identity/*") }
+	if ($identity -like '*/*' -and -not $items) { Write-Error "Management object not found for identity `"$identity`"." }
+	$items
 }
 
 function New-RgsItem([string]$list, $params) {
@@ -83,15 +85,21 @@ function Remove-RgsItem([string]$list, [string]$identity) {
 
 #region Lync cmdlets (through the session)
 
+function Get-CsRgsConfiguration {
+	[CmdletBinding()] param([string]$Identity)
+	if ((Read-LyncState).Pools | Where-Object { "service:ApplicationServer:$($_.Fqdn)" -eq $Identity }) { [pscustomobject]@{ Identity = $Identity } }
+	else { Write-Error "Response group service `"$Identity`" not found." }
+}
+
 function New-CsRgsAgentGroup([string]$Parent, [string]$Name, [string]$Description, [int]$AgentAlertTime, [ValidateSet('Informal', 'Formal')][string]$ParticipationPolicy,
 	[ValidateSet('Attendant', 'Parallel', 'RoundRobin', 'Serial', 'LongestIdle')][string]$RoutingMethod) { New-RgsItem RgsAgentGroups $PSBoundParameters }
-function Get-CsRgsAgentGroup([string]$Identity) { Get-RgsItem RgsAgentGroups $Identity }
+function Get-CsRgsAgentGroup { [CmdletBinding()] param([string]$Identity) Get-RgsItem RgsAgentGroups $Identity }
 function Set-CsRgsAgentGroup($Instance) { [void](Save-RgsItem RgsAgentGroups $Instance) }
 function Remove-CsRgsAgentGroup([string]$Identity) { Remove-RgsItem RgsAgentGroups $Identity }
 
 function New-CsRgsQueue([string]$Parent, [string]$Name, [string]$Description, [string[]]$AgentGroupIDList, $OverflowThreshold, $OverflowCandidate, $OverflowAction,
 	$TimeoutThreshold, $TimeoutAction) { New-RgsItem RgsQueues $PSBoundParameters }
-function Get-CsRgsQueue([string]$Identity) { Get-RgsItem RgsQueues $Identity }
+function Get-CsRgsQueue { [CmdletBinding()] param([string]$Identity) Get-RgsItem RgsQueues $Identity }
 function Set-CsRgsQueue($Instance) { [void](Save-RgsItem RgsQueues $Instance) }
 function Remove-CsRgsQueue([string]$Identity) { Remove-RgsItem RgsQueues $Identity }
 
@@ -99,13 +107,13 @@ function New-CsRgsHoursOfBusiness([string]$Parent, [string]$Name, [string]$Descr
 	$WednesdayHours2, $ThursdayHours1, $ThursdayHours2, $FridayHours1, $FridayHours2, $SaturdayHours1, $SaturdayHours2, $SundayHours1, $SundayHours2) {
 	New-RgsItem RgsHoursOfBusiness $PSBoundParameters
 }
-function Get-CsRgsHoursOfBusiness([string]$Identity) { Get-RgsItem RgsHoursOfBusiness $Identity }
+function Get-CsRgsHoursOfBusiness { [CmdletBinding()] param([string]$Identity) Get-RgsItem RgsHoursOfBusiness $Identity }
 function Set-CsRgsHoursOfBusiness($Instance) { [void](Save-RgsItem RgsHoursOfBusiness $Instance) }
 function Remove-CsRgsHoursOfBusiness([string]$Identity) { Remove-RgsItem RgsHoursOfBusiness $Identity }
 
 function New-CsRgsWorkflow([string]$Parent, [string]$Name, [string]$Description, [string]$PrimaryUri, [string]$LineUri, [bool]$Active, [bool]$Anonymous, [string]$Language,
 	[string]$TimeZone, $DefaultAction, [string]$BusinessHoursID, $NonBusinessHoursAction, $CustomMusicOnHoldFile) { New-RgsItem RgsWorkflows $PSBoundParameters }
-function Get-CsRgsWorkflow([string]$Identity) { Get-RgsItem RgsWorkflows $Identity }
+function Get-CsRgsWorkflow { [CmdletBinding()] param([string]$Identity) Get-RgsItem RgsWorkflows $Identity }
 function Set-CsRgsWorkflow($Instance) { [void](Save-RgsItem RgsWorkflows $Instance) }
 function Remove-CsRgsWorkflow([string]$Identity) { Remove-RgsItem RgsWorkflows $Identity }
 

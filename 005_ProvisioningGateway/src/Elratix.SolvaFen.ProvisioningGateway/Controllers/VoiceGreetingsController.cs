@@ -414,8 +414,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 LogHelper.Debug("Global settings are received.");
 
                 LogHelper.Debug("retrieving phone number assigned to voice greeting.");
-                var phoneNumbers = controllerService.GetResourceByHref<PhoneNumber>(voiceGreeting.PhoneNumber.APS.Href);
-                var voiceGreetingPhoneNumber = phoneNumbers.Get();
+                var phoneNumbers = voiceGreeting.PhoneNumber == null ? null : controllerService.GetResourceByHref<PhoneNumber>(voiceGreeting.PhoneNumber.APS.Href);
+                var voiceGreetingPhoneNumber = phoneNumbers == null ? null : phoneNumbers.Get();
                 if (voiceGreetingPhoneNumber == null)
                 {
                     throw new ApplicationException(LocalizableMessages.CallGroupAbsentPhone);

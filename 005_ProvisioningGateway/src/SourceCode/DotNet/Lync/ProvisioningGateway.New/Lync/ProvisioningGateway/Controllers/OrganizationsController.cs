@@ -558,7 +558,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				var body = Request.Content.ReadAsStringAsync().Result;
 				var bodyBytes = Convert.FromBase64String(body);
 
-				var fileName = System.Web.HttpContext.Current.Server.MapPath("~/App_Data/Files/" + Guid.NewGuid() + Path.GetExtension(name));
+				var fileName = Path.Combine(System.Web.HttpRuntime.AppDomainAppPath, "App_Data/Files/" + Guid.NewGuid() + Path.GetExtension(name));
 				try
 				{
 					using (FileStream fs = File.Open(fileName, FileMode.Create))
