@@ -6,14 +6,6 @@ function New-LyncCredential([string]$login, [string]$password, [string]$domain) 
 	New-Object PSCredential($login, (ConvertTo-SecureString $password -AsPlainText -Force))
 }
 
-# Connects once: a session whose imported module is still loaded is kept; $session.Disconnect() closes it.
-function Connect-LyncSession {
-	if ($session._session -and (Get-Module | Where-Object { $session._importedModules -contains $_.Name })) { return }
-	$session.Disconnect()
-	$session._session = New-PSSession -ConnectionUri "https://$($session._server)/OcsPowershell" -Credential (New-LyncCredential $session._login $session._password)
-	[void]$session._importedModules.Add((Import-PSSession $session._session).Name)
-}
-
 # Response-group call action of an RgActionType name (Unknown and Disconnect end the call), to $target, after $prompt.
 function New-RgCallAction([string]$action, [string]$target, $prompt) {
 	$a = @{ TargetSip = 'TransferToUri'; User = 'TransferToUri'; Voicemail = 'TransferToVoicemailUri'; TransferToPSTN = 'TransferToPSTN'; TargetQueue = 'TransferToQueue' }[$action]
@@ -44,6 +36,14 @@ function Set-RgQueueOverflow($queue, $overflow) {
 function Set-RgQueueTimeout($queue, $timeout) {
 	$queue.TimeoutThreshold = $queue.TimeoutAction = $null
 	if ($timeout) { $queue.TimeoutThreshold = $timeout.Timeout; $queue.TimeoutAction = New-RgCallAction $timeout.Action $timeout.Target }
+}
+
+# Connects once: a session whose imported module is still loaded is kept; $session.Disconnect() closes it.
+function Connect-LyncSession {
+	if ($session._session -and (Get-Module | Where-Object { $session._importedModules -contains $_.Name })) { return }
+	$session.Disconnect()
+	$session._session = New-PSSession -ConnectionUri "https://$($session._server)/OcsPowershell" -Credential (New-LyncCredential $session._login $session._password)
+	[void]$session._importedModules.Add((Import-PSSession $session._session).Name)
 }
 
 if ($session) { Connect-LyncSession }
