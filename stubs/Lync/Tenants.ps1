@@ -1,7 +1,7 @@
 # Stand-in for Lync Server 2013 tenants (organizations), their policies, federation and simple URLs, with the AD OUs
 # that carry the tenants (dot-sourced by Lync.psm1). State:
 #   "OrganizationalUnits": [ { "Name", "DistinguishedName", "msRTCSIP-TenantId" } ]  (a tenant is an OU with a tenant id)
-#   "ConferencingPolicies", "VoicePolicies", "DialPlans", "ClientPolicies": [ { "Identity": "Global" | "Tag:<name>", <settings> } ]
+#   "ConferencingPolicies", "VoicePolicies", "ArchivingPolicies", "DialPlans", "ClientPolicies": [ { "Identity": "Global" | "Tag:<name>", <settings> } ]
 #   "TenantFederationConfigurations": [ { "Identity": "Tenant:<tenant id>", "AllowFederatedUsers", "AllowedDomains", "BlockedDomains" } ]
 #   "SimpleUrlConfigurations" (see Lync.psm1) may hold "Tenant:<tenant id>" items.
 # "Global" and "Tenant:<id>" items exist before they are first written; a "Tag:" item must be created (New-*) first.
@@ -51,6 +51,9 @@ function Get-CsVoicePolicy([string]$Identity, [string]$Filter) { Get-LyncItem Vo
 function Set-CsVoicePolicy([string]$Identity, [string]$Description, [string[]]$PstnUsages) {
 	Write-LyncItem VoicePolicies $PSBoundParameters ($MyInvocation.MyCommand.Name -like 'New-*')
 }
+
+function Get-CsArchivingPolicy([string]$Identity) { Get-LyncItem ArchivingPolicies $Identity }
+function New-CsArchivingPolicy([string]$Identity, [bool]$ArchiveInternal, [bool]$ArchiveExternal) { Write-LyncItem ArchivingPolicies $PSBoundParameters $true }
 
 function Get-CsDialPlan([string]$Identity) { Get-LyncItem DialPlans $Identity }
 function New-CsDialPlan([string]$Identity) { Write-LyncItem DialPlans $PSBoundParameters $true }
