@@ -63,6 +63,7 @@ http {
       fastcgi_param PATH_INFO "";
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
       fastcgi_pass 127.0.0.1:$((base + 4));
+      fastcgi_read_timeout 300s;
     }
   }
 }

@@ -362,9 +362,9 @@ public class UserJobTests
     public void DeleteRemovesTheUserAndTheLastBindingUnbinds()
     {
         Provision("d1", Ev, 130);
-        // a deleted service user: the first call is aborted (APS retries), the retry removes the license
+        // a deleted service user: the first call is answered 202 (APS calls again), the next one removes the license
         Aps("PUT", "resources/ul-su-d1", new { aps = new { status = "aps:deleted" } });
-        App("DELETE", "/aps/userLicenses/ul-lic-d1");
+        Assert.Equal(HttpStatusCode.Accepted, App("DELETE", "/aps/userLicenses/ul-lic-d1").Status);
         Assert.Equal("sip:d1@epsilon.com", (string)Lync("d1")["SipAddress"]);
         Assert.Equal(HttpStatusCode.OK, App("DELETE", "/aps/userLicenses/ul-lic-d1").Status);
         Assert.Null(Rule("d1"));

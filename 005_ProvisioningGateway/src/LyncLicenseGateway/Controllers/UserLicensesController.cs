@@ -316,8 +316,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     if (notProvisioned)
                     {
                         //triger a retry as this resource should have Unprovisioning state
-                        HttpContext.Current.Response.End();
-                        throw new Exception("This code should be unreachable");
+                        return HttpStatusCode.Accepted;
                     }
 
                     if (!IsDemoMode)
