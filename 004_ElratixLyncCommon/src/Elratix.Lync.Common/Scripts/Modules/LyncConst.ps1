@@ -2,3 +2,4 @@
 
 $DisabledConferencingPolicyName = "POA Disabled Conferencing Policy"
 $VoiceGreetingDefaultPolicyName = "POA Voice Greeting Default Policy"
+$ArchivingPolicyName = "POA Archiving Policy"
