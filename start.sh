@@ -64,7 +64,6 @@ http {
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
       fastcgi_read_timeout 600s;
       fastcgi_pass 127.0.0.1:$((base + 4));
-      fastcgi_read_timeout 300s;
     }
   }
 }
