@@ -7,6 +7,7 @@ using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static ProgramFixture;
 
 /// <summary>
 /// The jobs of the application instance, organizations and organization profiles as the APS controller calls them,
@@ -24,25 +25,17 @@ public class InstanceJobTests
         Assert.True(Installed.Value);
     }
 
-    private static JToken Aps(string method, string path, object body = null)
-    {
-        var text = ProgramFixture.Send(method, ProgramFixture.Aps + "/aps/2/" + path, body == null ? null : JsonConvert.SerializeObject(body)).Body;
-        return text == "" ? null : JToken.Parse(text);
-    }
-
     private static ProgramFixture.Response App(string method, string path, object body = null, string instance = Instance) =>
         ProgramFixture.Send(method, path, body == null ? null : body as string ?? JsonConvert.SerializeObject(body), instance);
-
-    private static object Link(string id) => new { aps = new { id } };
 
     private static JObject Create(string id, string type, object fields, string status = "aps:ready")
     {
         var o = JObject.FromObject(fields);
         o["aps"] = JObject.FromObject(new { id, type = type.StartsWith("http") ? type : T + type, status });
-        return (JObject)Aps("POST", "resources/", o);
+        return (JObject)ApsRequest("POST", "resources/", o);
     }
 
-    private static JObject Res(string id) => (JObject)Aps("GET", "resources/" + id);
+    private static JObject Res(string id) => (JObject)ApsRequest("GET", "resources/" + id);
 
     // the Lync state: a pool, a DC with the Lync administrator and the global dial plan
     private static void Lync() => File.WriteAllText(ProgramFixture.LyncState, JsonConvert.SerializeObject(new
@@ -91,10 +84,10 @@ public class InstanceJobTests
     // installs the instance as APS does: the resource is there first, then the endpoint is called
     private static ProgramFixture.Response Install(string instance, object changes = null)
     {
-        Aps("PUT", "packages/inst-pkg", new { name = "LyncHPv2", version = "4.7", release = "250" });
+        ApsRequest("PUT", "packages/inst-pkg", new { name = "LyncHPv2", version = "4.7", release = "250" });
         if (Res("inst-li")["aps"] == null)
         {
-            Aps("POST", "resources/", Li());
+            ApsRequest("POST", "resources/", Li());
         }
         return App("POST", "/aps/lyncIntegration", Li(changes), instance);
     }
@@ -106,13 +99,13 @@ public class InstanceJobTests
             "organization/1.8:lyncIntegration:lyncIntegration/1.10,organizationProfile:organizationProfile/2.6,userLicenses*:userLicense/1.5,voiceGreetings*:voiceGreeting/1.2,userADBindings*:userADBinding/2.0" })
         {
             var p = t.Split(new[] { ':' }, 2);
-            Aps("POST", "types/", new
+            ApsRequest("POST", "types/", new
             {
                 id = T + p[0],
                 relations = p[1].Split(',').Select(r => r.Split(':')).ToDictionary(r => r[0].TrimEnd('*'), r => new { type = T + r[1], collection = r[0].EndsWith("*") })
             });
         }
-        Aps("POST", "types/", new { id = "http://elratix.com/aps/types/pa/service-user/1.0", implements = new[] { "http://aps-standard.org/types/core/service-user/1.0" } });
+        ApsRequest("POST", "types/", new { id = "http://elratix.com/aps/types/pa/service-user/1.0", implements = new[] { "http://aps-standard.org/types/core/service-user/1.0" } });
     }
 
     private static int _counter;
@@ -228,10 +221,10 @@ public class InstanceJobTests
     public void UpgradeRunsTheStepsOfTheVersionsAfterTheOldOne()
     {
         var org = Organization("aps:ready", true);
-        Aps("PUT", "resources/inst-op", new { enableFederation = (bool?)null });
+        ApsRequest("PUT", "resources/inst-op", new { enableFederation = (bool?)null });
         // every license without a SAM account name (of any test) has its AD account
         var state = LyncState();
-        foreach (var l in Aps("GET", "resources/?implementing(" + T + "userLicense/1.5),eq(samAccountName,null())").Where(l => l["login"] != null))
+        foreach (var l in ApsRequest("GET", "resources/?implementing(" + T + "userLicense/1.5),eq(samAccountName,null())").Where(l => l["login"] != null))
         {
             ((JArray)state["Users"]).Add(JObject.FromObject(new { SamAccountName = "sam-" + (string)l["aps"]["id"], UserPrincipalName = (string)l["login"] }));
         }
@@ -246,7 +239,7 @@ public class InstanceJobTests
         Assert.Equal(JTokenType.Null, Res("inst-op")["enableFederation"]?.Type ?? JTokenType.Null);
 
         // 4.6.240: dial plans of the organizations before 243, extensions, SAM account names, policies
-        Aps("PUT", "resources/" + org, new { organizationVersion = 240 });
+        ApsRequest("PUT", "resources/" + org, new { organizationVersion = 240 });
         Assert.Equal(HttpStatusCode.OK, upgrade("4.6", "240").Status);
         Assert.Equal(100, (int)Res(org)["initialExtension"]);
         Assert.Equal(248, (int)Res(org)["organizationVersion"]);
@@ -259,9 +252,9 @@ public class InstanceJobTests
         Assert.True((bool)Res("inst-op")["enableFederation"]);
 
         // a license whose login AD does not know stops the upgrade
-        Aps("PUT", "resources/lic-std" + org, new { samAccountName = (string)null, login = "ghost@nowhere.com" });
+        ApsRequest("PUT", "resources/lic-std" + org, new { samAccountName = (string)null, login = "ghost@nowhere.com" });
         AssertFails(upgrade("4.7", "244"), "Can't find SAM Account Name for ghost@nowhere.com");
-        Aps("PUT", "resources/lic-std" + org, new { samAccountName = "ghost" });
+        ApsRequest("PUT", "resources/lic-std" + org, new { samAccountName = "ghost" });
     }
 
     [Fact]
@@ -363,7 +356,7 @@ public class InstanceJobTests
         Assert.Equal(HttpStatusCode.OK, App("PUT", o + "/enable").Status);
         Assert.True(all(true));
         // enabling creates the AD bindings of the licenses
-        Assert.Equal(new[] { "su-ev" + org, "su-std" + org }, Aps("GET", "resources/" + org + "/userADBindings/").Select(b => (string)b["serviceUserId"]).OrderBy(s => s));
+        Assert.Equal(new[] { "su-ev" + org, "su-std" + org }, ApsRequest("GET", "resources/" + org + "/userADBindings/").Select(b => (string)b["serviceUserId"]).OrderBy(s => s));
     }
 
     [Fact]
@@ -381,7 +374,7 @@ public class InstanceJobTests
         Assert.Equal(Pool, (string)settings["poolFqdn"]);
 
         // a license's extension goes to its service user
-        Aps("PUT", "resources/lic-ev" + org, new { extension = 101 });
+        ApsRequest("PUT", "resources/lic-ev" + org, new { extension = 101 });
         Assert.Equal(HttpStatusCode.OK, App("POST", o + "/onUserLicenseChanged", new { source = new { id = "lic-ev" + org }, @event = "http://aps-standard.org/core/events/changed" }).Status);
         Assert.Equal("101", (string)Res("su-ev" + org)["telVoice"]);
 

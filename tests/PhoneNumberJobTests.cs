@@ -4,6 +4,7 @@ using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static ProgramFixture;
 
 /// <summary>
 /// The phone-number jobs as the APS controller and the YYY provider call them: numbers, blocks, block types,
@@ -22,19 +23,11 @@ public class PhoneNumberJobTests
         Assert.True(Seeded.Value);
     }
 
-    private static JToken Aps(string method, string path, object body = null)
-    {
-        var text = ProgramFixture.Send(method, ProgramFixture.Aps + "/aps/2/" + path, body == null ? null : JsonConvert.SerializeObject(body)).Body;
-        return text == "" ? null : JToken.Parse(text);
-    }
-
     private static ProgramFixture.Response App(string method, string path, object body = null) => ProgramFixture.Send(method, path, body == null ? null : JsonConvert.SerializeObject(body), Instance);
 
     private static ProgramFixture.Response Yyy(string path, object body) => ProgramFixture.Send("POST", path, JsonConvert.SerializeObject(body));
 
     private static JObject YyyState() => JObject.Parse(ProgramFixture.Send("GET", ProgramFixture.Yyy + "/state").Body);
-
-    private static object Link(string id) => new { aps = new { id } };
 
     private static object Formats(params string[] f) => Enumerable.Range(0, f.Length / 2).Select(i => new { name = "f" + i, regex = f[2 * i], pattern = f[2 * i + 1] });
 
@@ -42,12 +35,12 @@ public class PhoneNumberJobTests
     {
         var o = JObject.FromObject(fields);
         o["aps"] = JObject.FromObject(new { id, type = type.StartsWith("http") ? type : T + type });
-        return Aps("POST", "resources/", o);
+        return ApsRequest("POST", "resources/", o);
     }
 
     private static bool Seed()
     {
-        Aps("PUT", "packages/pn-pkg", new { name = "LyncHPv2", version = "4.7", release = "250" });
+        ApsRequest("PUT", "packages/pn-pkg", new { name = "LyncHPv2", version = "4.7", release = "250" });
         var pem = System.IO.File.ReadAllText(System.IO.Path.Combine(ProgramFixture.Root, "tests", "instance.pem"));
         var li = Create("pn-li", "lyncIntegration/1.10", new
         {
@@ -69,13 +62,13 @@ public class PhoneNumberJobTests
             new { id = T + "userLicense/1.5", r = "phoneNumber:phoneNumber/1.0" },
         })
         {
-            Aps("POST", "types/", new
+            ApsRequest("POST", "types/", new
             {
                 t.id,
                 relations = t.r.Split(',').Select(p => p.Split(':')).ToDictionary(p => p[0].TrimEnd('*'), p => new { type = T + p[1], collection = p[0].EndsWith("*") })
             });
         }
-        Aps("POST", "types/", new { id = "http://elratix.com/aps/types/pa/subscription/1.0", implements = new[] { "http://aps-standard.org/types/core/subscription/1.0" } });
+        ApsRequest("POST", "types/", new { id = "http://elratix.com/aps/types/pa/subscription/1.0", implements = new[] { "http://aps-standard.org/types/core/subscription/1.0" } });
 
         // provider A: the default formats (AU, London, others); provider B: E.164 numbers shown as they are
         Create("pn-prov-a", "phoneNumberProvider/1.3", new
@@ -110,21 +103,21 @@ public class PhoneNumberJobTests
     // provisions a block as APS does: the resource is created in the organization, then the endpoint is called
     private static string ProvisionBlock(string blockType, string id = null)
     {
-        id = id ?? (string)Aps("POST", "resources/pn-org/blocks", new
+        id = id ?? (string)ApsRequest("POST", "resources/pn-org/blocks", new
         {
             aps = new { type = T + "phoneNumberBlock/1.1", status = "aps:provisioning" },
             name = "Block " + Guid.NewGuid(), subscriptionId = "pn-sub", accountId = "pn-acc",
             blockType = Link(blockType), organization = Link("pn-org")
         })["aps"]["id"];
-        var response = App("POST", "/aps/phoneNumberBlocks", Aps("GET", "resources/" + id));
+        var response = App("POST", "/aps/phoneNumberBlocks", ApsRequest("GET", "resources/" + id));
         Assert.Equal(HttpStatusCode.OK, response.Status);
         var block = JObject.Parse(response.Body);
         block["aps"] = JObject.FromObject(new { status = "aps:ready" });
-        Aps("PUT", "resources/" + id, block);
+        ApsRequest("PUT", "resources/" + id, block);
         return id;
     }
 
-    private static JToken[] Numbers(string block) => Aps("GET", "resources/" + block + "/phoneNumbers/?sort(+number)").ToArray();
+    private static JToken[] Numbers(string block) => ApsRequest("GET", "resources/" + block + "/phoneNumbers/?sort(+number)").ToArray();
 
     private static string AddNumbers(string block, params string[] numbers)
     {
@@ -145,16 +138,16 @@ public class PhoneNumberJobTests
         var numbers = Fresh("4420", 2);
         AddNumbers(block, numbers);
         var ids = Numbers(block).Select(n => (string)n["aps"]["id"]).ToArray();
-        Func<string, string> owner = id => string.Join("|", new[] { "assignedTo", "ownerSip", "ownerType" }.Select(f => (string)Aps("GET", "resources/" + id)[f]));
+        Func<string, string> owner = id => string.Join("|", new[] { "assignedTo", "ownerSip", "ownerType" }.Select(f => (string)ApsRequest("GET", "resources/" + id)[f]));
 
         AssertFails(App("POST", "/aps/phoneNumbers", new { number = Fresh("4420", 1)[0] }), HttpStatusCode.Forbidden, "Only application can create phone numbers");
-        Assert.Equal(HttpStatusCode.OK, App("PUT", "/aps/phoneNumbers/" + ids[0], Aps("GET", "resources/" + ids[0])).Status);
+        Assert.Equal(HttpStatusCode.OK, App("PUT", "/aps/phoneNumbers/" + ids[0], ApsRequest("GET", "resources/" + ids[0])).Status);
         Assert.Equal(HttpStatusCode.OK, App("DELETE", "/aps/phoneNumbers/" + ids[1]).Status);
 
         var license = Create("pn-lic-" + ids[0], "userLicense/1.5", new { login = "one@pn.com", displayName = "User One", lyncUserProfileId = "pn-profile", organization = Link("pn-org") });
-        foreach (var (id, relation, linked) in new[] { (ids[0], "userLicense", license), (ids[1], "voiceGreeting", Aps("GET", "resources/pn-vg")) })
+        foreach (var (id, relation, linked) in new[] { (ids[0], "userLicense", license), (ids[1], "voiceGreeting", ApsRequest("GET", "resources/pn-vg")) })
         {
-            Aps("POST", "resources/" + id + "/" + relation, Link((string)linked["aps"]["id"]));
+            ApsRequest("POST", "resources/" + id + "/" + relation, Link((string)linked["aps"]["id"]));
             Assert.Equal(HttpStatusCode.OK, App("POST", "/aps/phoneNumbers/" + id + "/" + relation, linked).Status);
         }
         Assert.Equal("User One|sip:one@pn.com|license", owner(ids[0]));
@@ -164,7 +157,7 @@ public class PhoneNumberJobTests
         Assert.Equal(PaSubscription, (int)assigned[numbers[0]]["subscriptionId"]);
         Assert.Null(assigned[numbers[1]]);
 
-        Aps("DELETE", "resources/" + ids[0] + "/userLicense/" + license["aps"]["id"]);
+        ApsRequest("DELETE", "resources/" + ids[0] + "/userLicense/" + license["aps"]["id"]);
         Assert.Equal(HttpStatusCode.OK, App("DELETE", "/aps/phoneNumbers/" + ids[0] + "/userLicense/" + license["aps"]["id"]).Status);
         Assert.Equal(HttpStatusCode.OK, App("DELETE", "/aps/phoneNumbers/" + ids[1] + "/voiceGreeting/pn-vg").Status);
         Assert.All(ids, id => Assert.Equal("||", owner(id)));
@@ -176,14 +169,14 @@ public class PhoneNumberJobTests
     {
         var small = ProvisionBlock("pn-bt-small");
         var big = ProvisionBlock("pn-bt-big");
-        Assert.Equal(2, (int)Aps("GET", "resources/" + small)["size"]);
-        Assert.Equal(10, (int)Aps("GET", "resources/" + big)["size"]);
+        Assert.Equal(2, (int)ApsRequest("GET", "resources/" + small)["size"]);
+        Assert.Equal(10, (int)ApsRequest("GET", "resources/" + big)["size"]);
         var requested = YyyState()["blocks"];
         Assert.Equal("PN-SMALL", (string)requested[small]["blockType"]);
         Assert.Equal(PaSubscription, (int)requested[big]["subscriptionId"]);
 
-        var renamed = (JObject)Aps("GET", "resources/" + big);
-        renamed["name"] = Aps("GET", "resources/" + small)["name"];
+        var renamed = (JObject)ApsRequest("GET", "resources/" + big);
+        renamed["name"] = ApsRequest("GET", "resources/" + small)["name"];
         AssertFails(App("PUT", "/aps/phoneNumberBlocks/" + big, renamed), HttpStatusCode.InternalServerError, "duplicated names");
         renamed["name"] = "Block " + Guid.NewGuid();
         Assert.Equal(HttpStatusCode.OK, App("PUT", "/aps/phoneNumberBlocks/" + big, renamed).Status);
@@ -201,7 +194,7 @@ public class PhoneNumberJobTests
     public void BlockTypeOperationsAnswerAsWritten()
     {
         Assert.Equal(HttpStatusCode.NotImplemented, App("GET", "/aps/phoneNumberBlockTypes/pn-bt-big").Status);
-        var blockType = Aps("GET", "resources/pn-bt-big");
+        var blockType = ApsRequest("GET", "resources/pn-bt-big");
         Assert.All(new[] { App("POST", "/aps/phoneNumberBlockTypes", blockType), App("PUT", "/aps/phoneNumberBlockTypes/pn-bt-big", blockType),
             App("POST", "/aps/phoneNumberBlockTypes/pn-bt-big/blocks", Link("b")), App("DELETE", "/aps/phoneNumberBlockTypes/pn-bt-big/blocks/b"),
             App("DELETE", "/aps/phoneNumberBlockTypes/pn-bt-big") }, r => Assert.Equal(HttpStatusCode.OK, r.Status));
@@ -210,7 +203,7 @@ public class PhoneNumberJobTests
     [Fact]
     public void ProvidersListBlocksAndNumbersAndOwnTheirNumbers()
     {
-        var provider = Aps("GET", "resources/pn-prov-b");
+        var provider = ApsRequest("GET", "resources/pn-prov-b");
         Assert.All(new[] { App("POST", "/aps/phoneNumberProviders", provider), App("PUT", "/aps/phoneNumberProviders/pn-prov-b", provider),
             App("POST", "/aps/phoneNumberProviders/pn-prov-b/blockTypes", Link("t")), App("DELETE", "/aps/phoneNumberProviders/pn-prov-b/blockTypes/t"),
             App("DELETE", "/aps/phoneNumberProviders/pn-prov-b") }, r => Assert.Equal(HttpStatusCode.OK, r.Status));
@@ -251,8 +244,8 @@ public class PhoneNumberJobTests
     {
         var created = Yyy("/provisioning/block", new { blockName = "Block " + Guid.NewGuid(), blockType = "PN-BIG", subscriptionId = PaSubscription });
         var block = (string)JObject.Parse(created.Body)["blockId"];
-        Assert.Equal("pn-bt-big", (string)Aps("GET", "resources/" + block)["blockType"]["aps"]["id"]);
-        Assert.Contains(Aps("GET", "resources/pn-org/blocks/?"), b => (string)b["aps"]["id"] == block);
+        Assert.Equal("pn-bt-big", (string)ApsRequest("GET", "resources/" + block)["blockType"]["aps"]["id"]);
+        Assert.Contains(ApsRequest("GET", "resources/pn-org/blocks/?"), b => (string)b["aps"]["id"] == block);
         ProvisionBlock("pn-bt-big", block);
         Assert.Equal(PaSubscription, (int)YyyState()["blocks"][block]["subscriptionId"]);
         var numbers = Fresh("4420", 3);
@@ -262,16 +255,16 @@ public class PhoneNumberJobTests
         {
             var login = Guid.NewGuid() + "@pn.com";
             var user = (string)JObject.Parse(Yyy("/provisioning/user", new { login, password = "p", displayName = login, subscriptionId = PaSubscription }).Body)["userId"];
-            Assert.Equal(login, (string)Aps("GET", "resources/" + user)["login"]);
+            Assert.Equal(login, (string)ApsRequest("GET", "resources/" + user)["login"]);
             var response = Yyy("/provisioning/license", new { userId = user, profileName = "PN EV", subscriptionId = PaSubscription, assignPhoneNumber = withNumber, blockId = block });
-            return Aps("GET", "resources/" + JObject.Parse(response.Body)["licenseId"]);
+            return ApsRequest("GET", "resources/" + JObject.Parse(response.Body)["licenseId"]);
         };
         // APS links the number to the license, and tells the endpoint
         Func<JToken, string> own = l =>
         {
             var phone = (string)l["phoneNumber"]["aps"]["id"];
             Assert.Equal(HttpStatusCode.OK, App("POST", "/aps/phoneNumbers/" + phone + "/userLicense", l).Status);
-            return (string)Aps("GET", "resources/" + phone)["number"];
+            return (string)ApsRequest("GET", "resources/" + phone)["number"];
         };
         var first = license(true);
         Assert.Equal("aps:ready", (string)first["aps"]["status"]);
@@ -280,7 +273,7 @@ public class PhoneNumberJobTests
         var second = license(false);
         Assert.Null(second["extension"]);
         Assert.Equal(HttpStatusCode.OK, Yyy("/provisioning/assign-number", new { licenseId = second["aps"]["id"], blockId = block, subscriptionId = PaSubscription }).Status);
-        second = Aps("GET", "resources/" + second["aps"]["id"]);
+        second = ApsRequest("GET", "resources/" + second["aps"]["id"]);
         Assert.Equal(numbers[1], own(second));
 
         var third = license(true);
@@ -348,8 +341,8 @@ public class PhoneNumberJobTests
         // a number that a call group owns is not given to a license
         var number = AddNumbers(block, Fresh("4420", 1));
         var id = (string)Numbers(block).Single(n => (string)n["number"] == number)["aps"]["id"];
-        Aps("POST", "resources/" + id + "/voiceGreeting", Link("pn-vg"));
-        App("POST", "/aps/phoneNumbers/" + id + "/voiceGreeting", Aps("GET", "resources/pn-vg"));
+        ApsRequest("POST", "resources/" + id + "/voiceGreeting", Link("pn-vg"));
+        App("POST", "/aps/phoneNumbers/" + id + "/voiceGreeting", ApsRequest("GET", "resources/pn-vg"));
         var user = JObject.Parse(Yyy("/provisioning/user", new { login = "vg@pn.com", password = "p", displayName = "d", subscriptionId = PaSubscription }).Body)["userId"];
         AssertFails(Yyy("/provisioning/license", new { userId = user, profileName = "PN EV", subscriptionId = PaSubscription, assignPhoneNumber = true, phoneNumber = number }),
             HttpStatusCode.BadRequest, "is already used by greeting 'Sales'");

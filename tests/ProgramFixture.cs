@@ -69,6 +69,17 @@ public class ProgramFixture : IDisposable
         }
     }
 
+    /// <summary>
+    /// A call to the APS controller stand-in's REST API (/aps/2/...), as the APS controller holds its resources.
+    /// </summary>
+    public static Newtonsoft.Json.Linq.JToken ApsRequest(string method, string path, object body = null)
+    {
+        var text = Send(method, Aps + "/aps/2/" + path, body == null ? null : Newtonsoft.Json.JsonConvert.SerializeObject(body)).Body;
+        return text == "" ? null : Newtonsoft.Json.Linq.JToken.Parse(text);
+    }
+
+    public static object Link(string id) => new { aps = new { id } };
+
     public class Response
     {
         public HttpStatusCode Status;

@@ -7,6 +7,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static ProgramFixture;
 
 /// <summary>
 /// The user jobs (userProfiles, userLicenses, userADBindings) as the APS controller calls them, on users of two
@@ -54,19 +55,11 @@ public class UserJobTests
             };
     }
 
-    private static JToken Aps(string method, string path, object body = null)
-    {
-        var text = ProgramFixture.Send(method, ProgramFixture.Aps + "/aps/2/" + path, body == null ? null : JsonConvert.SerializeObject(body)).Body;
-        return text == "" ? null : JToken.Parse(text);
-    }
-
-    private static object Link(string id) => new { aps = new { id } };
-
     private static JObject Create(string id, string type, object fields)
     {
         var o = JObject.FromObject(fields);
         o["aps"] = JObject.FromObject(new { id, type = type.StartsWith("http") ? type : T + type, status = "aps:provisioning" });
-        return (JObject)Aps("POST", "resources/", o);
+        return (JObject)ApsRequest("POST", "resources/", o);
     }
 
     private static string Org(string user) => Users.First(u => u.StartsWith(user + ":")).Split(':')[1] == "A" ? OrgA : OrgB;
@@ -82,7 +75,7 @@ public class UserJobTests
         JObject.Parse(File.ReadAllText(ProgramFixture.LyncState))["VoiceNormalizationRules"]?.FirstOrDefault(r => ((string)r["Identity"]).EndsWith("ul-lic-" + user));
 
     private static string[] Records(string domain) =>
-        Aps("GET", $"resources/{Aps("GET", $"resources/?implementing({Zone}),eq(name,{domain})")[0]["aps"]["id"]}/records").Select(r => (string)r["source"]).ToArray();
+        ApsRequest("GET", $"resources/{ApsRequest("GET", $"resources/?implementing({Zone}),eq(name,{domain})")[0]["aps"]["id"]}/records").Select(r => (string)r["source"]).ToArray();
 
     private static JArray Bindings(string user) => (JArray)JArray.Parse(ProgramFixture.Send("GET", ProgramFixture.Poa + "/users").Body).First(u => (string)u["user_id"] == "90" + Users.First(x => x.StartsWith(user + ":")).Split(':')[2])["bindings"];
 
@@ -113,13 +106,13 @@ public class UserJobTests
             new { id = Zone, r = "records*:http://aps-standard.org/types/dns/record/1.0" },
         })
         {
-            Aps("POST", "types/", new
+            ApsRequest("POST", "types/", new
             {
                 t.id,
                 relations = t.r.Split(',').Select(p => p.Split(new[] { ':' }, 2)).ToDictionary(p => p[0].TrimEnd('*'), p => new { type = p[1].StartsWith("http") ? p[1] : T + p[1], collection = p[0].EndsWith("*") })
             });
         }
-        Aps("PUT", "packages/ul-pkg", new { name = "LyncHPv2", version = "4.7", release = "248" });
+        ApsRequest("PUT", "packages/ul-pkg", new { name = "LyncHPv2", version = "4.7", release = "248" });
         var pem = File.ReadAllText(Path.Combine(ProgramFixture.Root, "tests", "instance.pem"));
         var li = Create("ul-li", "lyncIntegration/1.10", new
         {
@@ -172,10 +165,10 @@ public class UserJobTests
     // what APS does when the program creates a userADBinding: it provisions it through the endpoint
     private static void BindAll(string user)
     {
-        foreach (var binding in Aps("GET", $"resources/?implementing({T}userADBinding/2.0),eq(serviceUserId,ul-su-{user})"))
+        foreach (var binding in ApsRequest("GET", $"resources/?implementing({T}userADBinding/2.0),eq(serviceUserId,ul-su-{user})"))
         {
             Assert.Equal(HttpStatusCode.OK, App("POST", "/aps/userADBindings", binding).Status);
-            Aps("PUT", "resources/" + binding["aps"]["id"], new { aps = new { status = "aps:ready" } });
+            ApsRequest("PUT", "resources/" + binding["aps"]["id"], new { aps = new { status = "aps:ready" } });
         }
     }
 
@@ -203,7 +196,7 @@ public class UserJobTests
         Assert.Equal(HttpStatusCode.OK, answer.Status);
         var result = answer.Json;
         result["aps"]["status"] = "aps:ready";
-        Aps("PUT", "resources/ul-lic-" + user, result);
+        ApsRequest("PUT", "resources/ul-lic-" + user, result);
         return result;
     }
 
@@ -248,11 +241,11 @@ public class UserJobTests
 
         // the POA binding carries the organization's subscription; APS holds the service user's number and the links
         Assert.Equal(9001, (int)Bindings("p1").Single()["subscription_id"]);
-        var serviceUser = Aps("GET", "resources/ul-su-p1");
+        var serviceUser = ApsRequest("GET", "resources/ul-su-p1");
         Assert.Equal(new[] { "15550100001", "101", "9001" }, new[] { "accountName", "extension", "subscriptionId" }.Select(k => (string)serviceUser[k]));
-        Assert.Contains("ul-su-p1", Aps("GET", $"resources/{OrgA}/serviceUsers").Select(u => (string)u["aps"]["id"]));
+        Assert.Contains("ul-su-p1", ApsRequest("GET", $"resources/{OrgA}/serviceUsers").Select(u => (string)u["aps"]["id"]));
         Assert.Equal(new[] { "onPhoneNumberChanged", "onServiceUserChanged", "onUserProfileChanged" },
-            Aps("GET", "resources/ul-lic-p1/aps/subscriptions").Select(x => (string)x["handler"]).OrderBy(x => x));
+            ApsRequest("GET", "resources/ul-lic-p1/aps/subscriptions").Select(x => (string)x["handler"]).OrderBy(x => x));
         Assert.Equal(new[] { "_sip._tls", "_sipfederationtls._tcp", "lyncdiscover" }, Records("alpha.com").OrderBy(x => x));
     }
 
@@ -297,31 +290,31 @@ public class UserJobTests
         l1["extension"] = 120;
         Assert.Equal(HttpStatusCode.OK, App("PUT", "/aps/userLicenses/ul-lic-l1", l1).Status);
         Assert.Equal("^120$", (string)Rule("l1")["Pattern"]);
-        Aps("PUT", "resources/ul-lic-l1", new { extension = 120 });
+        ApsRequest("PUT", "resources/ul-lic-l1", new { extension = 120 });
 
-        Aps("DELETE", "resources/ul-lic-l1/phoneNumber/ul-ph-l1");
+        ApsRequest("DELETE", "resources/ul-lic-l1/phoneNumber/ul-ph-l1");
         Assert.Equal(HttpStatusCode.OK, App("DELETE", "/aps/userLicenses/ul-lic-l1/phoneNumber/ul-ph-l1").Status);
         Assert.Equal("", (string)Lync("l1")["LineURI"]);
         Assert.Null(Rule("l1"));
-        var license = Aps("GET", "resources/ul-lic-l1");
+        var license = ApsRequest("GET", "resources/ul-lic-l1");
         Assert.Equal("", (string)license["phone"]);
         Assert.Null((int?)license["extension"]);
-        Assert.DoesNotContain("onPhoneNumberChanged", Aps("GET", "resources/ul-lic-l1/aps/subscriptions").Select(x => (string)x["handler"]));
+        Assert.DoesNotContain("onPhoneNumberChanged", ApsRequest("GET", "resources/ul-lic-l1/aps/subscriptions").Select(x => (string)x["handler"]));
 
-        Aps("POST", "resources/ul-lic-l1/phoneNumber", Link("ul-ph-l1"));
-        Aps("PUT", "resources/ul-lic-l1", new { extension = 111 });
-        Assert.Equal(HttpStatusCode.OK, App("POST", "/aps/userLicenses/ul-lic-l1/phoneNumber", Aps("GET", "resources/ul-ph-l1")).Status);
+        ApsRequest("POST", "resources/ul-lic-l1/phoneNumber", Link("ul-ph-l1"));
+        ApsRequest("PUT", "resources/ul-lic-l1", new { extension = 111 });
+        Assert.Equal(HttpStatusCode.OK, App("POST", "/aps/userLicenses/ul-lic-l1/phoneNumber", ApsRequest("GET", "resources/ul-ph-l1")).Status);
         Assert.Equal("tel:+1555010004", (string)Lync("l1")["LineURI"]);
         Assert.Equal("^111$", (string)Rule("l1")["Pattern"]);
-        Assert.Equal("+1 (555) 010-004", (string)Aps("GET", "resources/ul-lic-l1")["phone"]);
+        Assert.Equal("+1 (555) 010-004", (string)ApsRequest("GET", "resources/ul-lic-l1")["phone"]);
 
-        AssertFails(App("POST", "/aps/userLicenses/ul-lic-l2/phoneNumber", Aps("GET", "resources/ul-ph-l1")), "Non-EV service user cannot be assigned a phone");
+        AssertFails(App("POST", "/aps/userLicenses/ul-lic-l2/phoneNumber", ApsRequest("GET", "resources/ul-ph-l1")), "Non-EV service user cannot be assigned a phone");
         Assert.Equal("POA Disabled Conferencing Policy", (string)Lync("l2")["ConferencingPolicy"]);
-        Aps("POST", "resources/ul-lic-l2/userProfile", Link(Ev));
-        Assert.Equal(HttpStatusCode.OK, App("POST", "/aps/userLicenses/ul-lic-l2/userProfile", Aps("GET", "resources/" + Ev)).Status);
+        ApsRequest("POST", "resources/ul-lic-l2/userProfile", Link(Ev));
+        Assert.Equal(HttpStatusCode.OK, App("POST", "/aps/userLicenses/ul-lic-l2/userProfile", ApsRequest("GET", "resources/" + Ev)).Status);
         Assert.Equal("Gold", (string)Lync("l2")["ConferencingPolicy"]);
         Assert.True((bool)Lync("l2")["EnterpriseVoiceEnabled"]);
-        Assert.Equal(Ev, (string)Aps("GET", "resources/ul-lic-l2")["lyncUserProfileId"]);
+        Assert.Equal(Ev, (string)ApsRequest("GET", "resources/ul-lic-l2")["lyncUserProfileId"]);
         Assert.Equal(HttpStatusCode.OK, App("DELETE", "/aps/userLicenses/ul-lic-l2/userProfile/" + Ev).Status);
     }
 
@@ -335,25 +328,25 @@ public class UserJobTests
         Func<string, string, Answer> notify = (handler, source) =>
             App("POST", "/aps/userLicenses/ul-lic-v1/" + handler, new { source = new { id = source }, @event = "http://aps-standard.org/core/events/changed" });
 
-        Aps("PUT", "resources/" + Ev2, new { conferencingPolicyName = "Platinum" });
+        ApsRequest("PUT", "resources/" + Ev2, new { conferencingPolicyName = "Platinum" });
         Assert.Equal(HttpStatusCode.OK, notify("onUserProfileChanged", Ev2).Status);
         Assert.Equal("Platinum", (string)Lync("v1")["ConferencingPolicy"]);
 
-        Aps("PUT", "resources/ul-ph-v1", new { number = "+1 555 010 0099", displayNumber = "+1 (555) 010-0099" });
+        ApsRequest("PUT", "resources/ul-ph-v1", new { number = "+1 555 010 0099", displayNumber = "+1 (555) 010-0099" });
         Assert.Equal(HttpStatusCode.OK, notify("onPhoneNumberChanged", "ul-ph-v1").Status);
         Assert.Equal("tel:+15550100099", (string)Lync("v1")["LineURI"]);
-        Assert.Equal("+1 (555) 010-0099", (string)Aps("GET", "resources/ul-lic-v1")["phone"]);
+        Assert.Equal("+1 (555) 010-0099", (string)ApsRequest("GET", "resources/ul-lic-v1")["phone"]);
 
         // the service user's login moves to another domain: in AD, in POA and in APS
         var state = JObject.Parse(File.ReadAllText(ProgramFixture.LyncState));
         state["Users"].First(u => (string)u["SamAccountName"] == "v1")["UserPrincipalName"] = "v1@gamma.com";
         File.WriteAllText(ProgramFixture.LyncState, state.ToString());
         ProgramFixture.Post(ProgramFixture.Poa + "/users", JsonConvert.SerializeObject(new { login = "v1@gamma.com", user_id = 906, subscription_id = 9002, dn = Dn("v1"), bindings = Bindings("v1") }));
-        Aps("PUT", "resources/ul-su-v1", new { login = "v1@gamma.com", displayName = "Vee" });
+        ApsRequest("PUT", "resources/ul-su-v1", new { login = "v1@gamma.com", displayName = "Vee" });
         Assert.Equal(HttpStatusCode.OK, notify("onServiceUserChanged", "ul-su-v1").Status);
         Assert.Equal("sip:v1@gamma.com", (string)Lync("v1")["SipAddress"]);
-        Assert.Equal("v1@gamma.com", (string)Aps("GET", "resources/ul-lic-v1")["login"]);
-        Assert.Equal("sip:v1@gamma.com", (string)Aps("GET", "resources/ul-ph-v1")["ownerSip"]);
+        Assert.Equal("v1@gamma.com", (string)ApsRequest("GET", "resources/ul-lic-v1")["login"]);
+        Assert.Equal("sip:v1@gamma.com", (string)ApsRequest("GET", "resources/ul-ph-v1")["ownerSip"]);
         Assert.Empty(Records("delta.com"));
         Assert.Equal(3, Records("gamma.com").Length);
     }
@@ -363,7 +356,7 @@ public class UserJobTests
     {
         Provision("d1", Ev, 130);
         // a deleted service user: the first call is answered 202 (APS calls again), the next one removes the license
-        Aps("PUT", "resources/ul-su-d1", new { aps = new { status = "aps:deleted" } });
+        ApsRequest("PUT", "resources/ul-su-d1", new { aps = new { status = "aps:deleted" } });
         Assert.Equal(HttpStatusCode.Accepted, App("DELETE", "/aps/userLicenses/ul-lic-d1").Status);
         Assert.Equal("sip:d1@epsilon.com", (string)Lync("d1")["SipAddress"]);
         Assert.Equal(HttpStatusCode.OK, App("DELETE", "/aps/userLicenses/ul-lic-d1").Status);
@@ -371,19 +364,19 @@ public class UserJobTests
         Assert.Null(Lync("d1")["SipAddress"]);
         Assert.Null(Lync("d1")["msRTCSIP-TenantId"]);
         Assert.Empty(Records("epsilon.com"));
-        Assert.DoesNotContain("ul-su-d1", Aps("GET", $"resources/{OrgA}/serviceUsers").Select(u => (string)u["aps"]["id"]));
+        Assert.DoesNotContain("ul-su-d1", ApsRequest("GET", $"resources/{OrgA}/serviceUsers").Select(u => (string)u["aps"]["id"]));
 
         // APS unprovisions the user's bindings: the POA binding goes with the last one; the license's removal deletes each
-        var bindings = Aps("GET", $"resources/?implementing({T}userADBinding/2.0),eq(serviceUserId,ul-su-d1)").Select(b => (string)b["aps"]["id"]).ToArray();
+        var bindings = ApsRequest("GET", $"resources/?implementing({T}userADBinding/2.0),eq(serviceUserId,ul-su-d1)").Select(b => (string)b["aps"]["id"]).ToArray();
         Assert.Equal(2, bindings.Length);
         foreach (var id in bindings)
         {
             Assert.Single(Bindings("d1"));
-            Aps("PUT", "resources/" + id, new { aps = new { status = "aps:unprovisioning" } });
+            ApsRequest("PUT", "resources/" + id, new { aps = new { status = "aps:unprovisioning" } });
             Assert.Equal(HttpStatusCode.OK, App("DELETE", "/aps/userADBindings/" + id).Status);
             Assert.Equal(HttpStatusCode.OK, App("POST", $"/aps/userADBindings/{id}/onUserLicenseRemoved", new { source = new { id = "ul-lic-d1" } }).Status);
         }
         Assert.Empty(Bindings("d1"));
-        Assert.Empty(Aps("GET", $"resources/?implementing({T}userADBinding/2.0),eq(serviceUserId,ul-su-d1)"));
+        Assert.Empty(ApsRequest("GET", $"resources/?implementing({T}userADBinding/2.0),eq(serviceUserId,ul-su-d1)"));
     }
 }
