@@ -19,8 +19,8 @@ stop() {
 
 wait_port() {
   for _ in $(seq 1 240); do
-    curl -s -o /dev/null "http://127.0.0.1:$1/" && return 0
-    sleep 0.5
+    # nginx answers 502 until the program behind it listens
+    case $(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$1/") in 000|502) sleep 0.5 ;; *) return 0 ;; esac
   done
   echo "nothing answers on port $1" >&2
   return 1

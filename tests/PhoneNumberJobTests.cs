@@ -210,9 +210,17 @@ public class PhoneNumberJobTests
 
         var small = ProvisionBlock("pn-bt-small");
         var big = ProvisionBlock("pn-bt-big");
-        var listed = JArray.Parse(App("GET", "/aps/phoneNumberProviders/pn-prov-a/providerBlocks").Body).Single(b => (string)b["aps"]["id"] == small);
+        // a block as the YYY provider creates it (no accountId), of a subscription with no other block, being deleted
+        var leaving = (string)ApsRequest("POST", "resources/pn-org/blocks", new
+        {
+            aps = new { type = T + "phoneNumberBlock/1.1", status = "aps:unprovisioning" },
+            name = "Block " + Guid.NewGuid(), subscriptionId = "pn-sub-" + Guid.NewGuid(), paSubscriptionId = PaSubscription, blockType = Link("pn-bt-small")
+        })["aps"]["id"];
+        var blocks = JArray.Parse(App("GET", "/aps/phoneNumberProviders/pn-prov-a/providerBlocks").Body);
+        var listed = blocks.Single(b => (string)b["aps"]["id"] == small);
         Assert.Equal(PaSubscription, (int)listed["subscription"]["subscriptionId"]);
         Assert.Equal("Customer", (string)listed["subscription"]["accountInfo"]["companyName"]);
+        Assert.Null((string)blocks.Single(b => (string)b["aps"]["id"] == leaving)["subscription"]["accountInfo"]["companyName"]);
         Assert.DoesNotContain(big, App("GET", "/aps/phoneNumberProviders/pn-prov-a/providerBlocks").Body);
 
         var range = Fresh("4420", 3);

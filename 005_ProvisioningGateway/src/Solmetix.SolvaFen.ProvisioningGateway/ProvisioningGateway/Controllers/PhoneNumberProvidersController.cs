@@ -126,7 +126,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 							blockSubscription.Key.Subscription = blockSubscription.Value.Result;
 							APSAccount account;
 
-							blockSubscription.Key.Subscription.AccountInfo = accountsTask.Result.TryGetValue(blockSubscription.Key.Subscription.Account.APS.Id, out account)
+							blockSubscription.Key.Subscription.AccountInfo = blockSubscription.Key.Subscription.Account.APS.Id != null && accountsTask.Result.TryGetValue(blockSubscription.Key.Subscription.Account.APS.Id, out account)
 								? account
 								: new APSAccount();
 						}
