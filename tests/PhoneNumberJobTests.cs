@@ -221,7 +221,7 @@ public class PhoneNumberJobTests
         Assert.Equal(PaSubscription, (int)listed["subscription"]["subscriptionId"]);
         Assert.Equal("Customer", (string)listed["subscription"]["accountInfo"]["companyName"]);
         Assert.Null((string)blocks.Single(b => (string)b["aps"]["id"] == leaving)["subscription"]["accountInfo"]["companyName"]);
-        Assert.DoesNotContain(big, App("GET", "/aps/phoneNumberProviders/pn-prov-a/providerBlocks").Body);
+        Assert.DoesNotContain(big, blocks.ToString());
 
         var range = Fresh("4420", 3);
         Assert.Equal(HttpStatusCode.OK, App("POST", "/aps/phoneNumberProviders/pn-prov-b/addNumbersRangeToBlock", new { blockId = big, fromNumber = range[0], toNumber = range[2] }).Status);
