@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using Elratix.APSCommon.WebApi.ApsApi;
 using Elratix.APSCommon.WebApi.Models;
@@ -23,7 +25,7 @@ public class ApsClientTests
         public override void Set(ApsApiContext context, string pem) { }
         public override string Get(string instanceId) { return File.ReadAllText(Path.Combine(ProgramFixture.Root, "tests", "instance.pem")); }
         public override void Remove(string instanceId) { }
-        public override Uri GetControllerUri(string instanceId) { return new Uri(ProgramFixture.Aps); }
+        public override Uri GetControllerUri(string instanceId) { return instanceId == "instance" ? new Uri(ProgramFixture.Aps) : null; }
     }
 
     private readonly ApsControllerService _aps = new ApsControllerService(new ApsApiContext(new TestStore(), "instance", null, null));
@@ -41,6 +43,42 @@ public class ApsClientTests
 
         var e = Assert.Throws<ApsException>(() => _aps.Resources["missing"].Get<Item>());
         Assert.Equal(HttpStatusCode.NotFound, e.Code);
+    }
+
+    // a request thread's context: what is posted to it runs once the thread is free, so never while the thread waits
+    private class RequestContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) { }
+    }
+
+    [Fact]
+    public void StatusAndOperationsCompleteOnTheRequestThread()
+    {
+        var resource = _aps.Resources[Create("http://test/owner/1.0", "status").APS.Id];
+        var updated = Task.Run(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new RequestContext());
+            resource.UpdateStatus("aps:ready");
+        });
+        Assert.True(updated.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal("aps:ready", resource.Get<Item>().APS.Status);
+
+        // an operation that answers with the resource it made
+        var item = Create("http://test/item/1.0", "operand");
+        resource.ExecuteOperation("items", new { aps = new { id = item.APS.Id } });
+        Assert.Equal("operand", resource.GetRelation("items").Get<Item>().Name);
+    }
+
+    [Fact]
+    public void NonTransactionalContextFindsTheControllerOfTheRequest()
+    {
+        var request = new HttpRequestMessage();
+        request.Headers.Add("APS-Instance-ID", "not-stored");
+        request.Headers.Add("APS-Controller-URI", ProgramFixture.Aps);
+        request.Headers.Add("APS-Transaction-ID", "t-1");
+        var context = new ApsApiContext(new TestStore(), request, false);
+        Assert.Equal(new Uri(ProgramFixture.Aps + "/"), context.NonTransactionalContext.ApsControllerUri);
+        Assert.Null(context.NonTransactionalContext.TransactionId);
     }
 
     [Fact]

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using System.Web.Http;
 using Elratix.APSCommon.WebApi;
 using Elratix.APSCommon.WebApi.ApsApi;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -82,5 +84,26 @@ public class ApsWebApiTests
         Assert.Equal("Block B1 is full", (string)body["message"]);
         Assert.Equal("Block __name__ is full", (string)body["parametrizedMessage"]);
         Assert.Equal("B1", (string)body["msgParams"]["name"]);
+    }
+
+    [Fact]
+    public void PasswordsAreCutFromLoggedObjects()
+    {
+        var logged = LogHelper.SerializeObject(new { login = "admin", lyncSystemAdministratorPassword = "se\"cret, tail" }, new JsonSerializerSettings());
+        Assert.Equal("{\"login\":\"admin\",\"lyncSystemAdministratorPassword\":\"******\"}", logged);
+    }
+
+    [Fact]
+    public void OperationScheduledWhilePendingIsStartedOnce()
+    {
+        var pending = new TaskCompletionSource<int>();
+        var started = 0;
+        Func<Task<int>> operation = () => { started++; return pending.Task; };
+        LongTimeOperationHelper<int>.ScheduleOperation("resource-1", "provision", operation);
+        LongTimeOperationHelper<int>.ScheduleOperation("resource-1", "provision", operation);
+        Assert.Equal(1, started);
+
+        pending.SetResult(5);
+        Assert.Equal(5, LongTimeOperationHelper<int>.WaitOperationResult("resource-1", "provision", operation, TimeSpan.FromSeconds(10), () => -1));
     }
 }

@@ -154,7 +154,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
             {
                 LogHelper.Error(string.Format("Outgoing request: response error {0}: {1}", webEx.GetType().FullName, webEx.Message));
                 var body = GetResponseBody(webEx.Response);
-                if (string.IsNullOrEmpty(body))
+                if (string.IsNullOrEmpty(body) || !body.TrimStart().StartsWith("{"))
                 {
                     throw;
                 }
@@ -185,7 +185,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
                                 if (webEx != null)
                                 {
                                     var body = GetResponseBody(webEx.Response);
-                                    if (string.IsNullOrEmpty(body))
+                                    if (string.IsNullOrEmpty(body) || !body.TrimStart().StartsWith("{"))
                                     {
                                         exceptions.Add(webEx);
                                     }

@@ -107,7 +107,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
             {
                 return LazyInitializer.EnsureInitialized(ref _nonTransactionalContext,
                     () => (_transactionId == null) ? this : new ApsApiContext(
-                        _certificatesStore, InstanceId, ResourceId, null));
+                        _certificatesStore, _getApsControllerUriFromRequest, InstanceId, ResourceId, null));
             }
         }
 

@@ -39,7 +39,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
 		public async Task UpdateStatusAsync(string status)
 		{
 			HttpWebRequest request = Context.CreateRequest(Href, "PUT", "{\"aps\":{\"status\":\"" + status + "\"}}");
-			await WaitResponseAsync(request);
+			await WaitResponseAsync(request).ConfigureAwait(false);
 		}
 
 		public ApsResourceRelationContainer GetRelation(string relation)
@@ -59,7 +59,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
 
 		public void ExecuteOperation<In>(string name, In arg, bool post = true)
 		{
-			GetResponse<string>(CreateExecuteOperationRequest(name, arg, post));
+			WaitResponse(CreateExecuteOperationRequest(name, arg, post));
 		}
 
 		public Out ExecuteOperation<In, Out>(string name, In arg, bool post = true)

@@ -54,7 +54,7 @@ namespace Elratix.APSCommon.WebApi
         {
             var regex =
                 new Regex(
-                    "(\"[^\"]*password[^\"]*\"\\s*:\\s*\")([^\"]*)\"", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
+                    "(\"[^\"]*password[^\"]*\"\\s*:\\s*\")((?:[^\"\\\\]|\\\\.)*)\"", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
             return regex.Replace(stringToClean, "$1******\"");
         }
 

@@ -31,7 +31,13 @@ namespace Elratix.APSCommon.WebApi
 
             lock (Operations)
             {
-                var operationTask = operation();
+                Task<TResult> operationTask;
+                if (Operations.TryGetValue(operationKey, out operationTask))
+                {
+                    return operationTask;
+                }
+
+                operationTask = operation();
 
                 operationTask = operationTask.ContinueWith(
                     t =>
