@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Elratix.APSCommon.PowerShellUtils;
 using Elratix.Lync.Common;
 using Elratix.Lync.Common.Actions;
 using Elratix.SolvaFen.ProvisioningGateway.Models;
@@ -54,6 +55,15 @@ public class LyncActionTests
         finally
         {
             File.WriteAllText(ProgramFixture.LyncState, State);
+        }
+    }
+
+    [Fact]
+    public void ScriptOverItsTimeLimitIsStopped()
+    {
+        using (var runspace = new PowerShellRunspace())
+        {
+            Assert.Throws<TimeoutException>(() => runspace.ExecuteScript("Start-Sleep -Seconds 60", 3000));
         }
     }
 }

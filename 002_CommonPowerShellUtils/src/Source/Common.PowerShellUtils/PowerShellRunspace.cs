@@ -128,6 +128,7 @@ namespace Elratix.APSCommon.PowerShellUtils
                 {
                     case PSInvocationState.Running:
                     case PSInvocationState.Stopping:
+                    case PSInvocationState.Stopped:
 
                         throw new TimeoutException("Limit of execution time was exceeded. Process permanently hangs up.");
 
@@ -185,6 +186,7 @@ namespace Elratix.APSCommon.PowerShellUtils
                 }
 
             // create runspace instance
+            _runspace.Dispose();
             _runspace = RunspaceFactory.CreateRunspace(issp);
             _runspace.Open();
             _runspace.SessionStateProxy.SetVariable("ErrorActionPreference", "Stop");
