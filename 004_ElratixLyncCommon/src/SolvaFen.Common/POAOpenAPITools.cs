@@ -56,7 +56,7 @@ namespace Elratix.Lync.Common
           foreach (var adEntry in adUserInfo.result.Value.ad_entries)
           {
             Logger.Instance.Info("adEntry: {0}", adEntry);
-            Logger.Instance.Info("Windows domain: {0}; adEntry.ToLower().Contains(windowsDomain): {1}", windowsDomain, adEntry.ToLower().Contains(windowsDomain));
+            Logger.Instance.Info("Windows domain: {0}; adEntry.ToLower().Contains(windowsDomain): {1}", windowsDomain, !string.IsNullOrEmpty(adEntry) && adEntry.ToLower().Contains(windowsDomain));
             if (!string.IsNullOrEmpty(adEntry) && adEntry.ToLower().Contains(windowsDomain))
             {
               result.UserDistinguishedName = adEntry;

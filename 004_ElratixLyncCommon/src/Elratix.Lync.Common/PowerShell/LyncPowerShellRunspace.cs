@@ -261,8 +261,14 @@ namespace Elratix.Lync.Common.PowerShell
             {
                 if (disposing)
                 {
-                    this.CloseSession();
-                    psRunspace.Dispose();
+                    try
+                    {
+                        this.CloseSession();
+                    }
+                    finally
+                    {
+                        psRunspace.Dispose();
+                    }
                 }
 
                 disposed = true;
