@@ -256,7 +256,7 @@ public class PhoneNumberJobTests
         Assert.Contains(ApsRequest("GET", "resources/pn-org/blocks/?"), b => (string)b["aps"]["id"] == block);
         ProvisionBlock("pn-bt-big", block);
         Assert.Equal(PaSubscription, (int)YyyState()["blocks"][block]["subscriptionId"]);
-        var numbers = Fresh("4420", 3);
+        var numbers = Fresh("4420", 4);
         AddNumbers(block, numbers);
 
         Func<bool, JToken> license = withNumber =>
@@ -286,8 +286,47 @@ public class PhoneNumberJobTests
 
         var third = license(true);
         Assert.Equal(numbers[2], own(third));
-        Assert.All(numbers, n => Assert.Equal("PN EV", (string)YyyState()["assignments"][n]["profileName"]));
+        Assert.All(numbers.Take(3), n => Assert.Equal("PN EV", (string)YyyState()["assignments"][n]["profileName"]));
         Assert.Equal(new[] { 1, 2 }, new[] { second, third }.Select(l => (int)l["extension"] - (int)first["extension"]));
+
+        // an organization without an initial extension goes on after its largest extension
+        ApsRequest("PUT", "resources/pn-org", new { initialExtension = (int?)null });
+        try
+        {
+            var fourth = license(true);
+            Assert.Equal(numbers[3], own(fourth));
+            Assert.Equal(3, (int)fourth["extension"] - (int)first["extension"]);
+        }
+        finally
+        {
+            ApsRequest("PUT", "resources/pn-org", new { initialExtension = 100 });
+        }
+    }
+
+    [Fact]
+    public void YyyCallsFindTheirInstanceAmongSeveral()
+    {
+        // an instance whose controller does not answer: its install stops once its certificates are stored
+        var unreachable = Guid.NewGuid().ToString();
+        var pem = System.IO.File.ReadAllText(System.IO.Path.Combine(ProgramFixture.Root, "tests", "instance.pem"));
+        ProgramFixture.Send("POST", "/aps/lyncIntegration", JsonConvert.SerializeObject(new
+        {
+            aps = new { id = unreachable, type = T + "lyncIntegration/1.10", x509 = new { self = pem, controller = pem }, package = new { id = "pn-pkg" } },
+            validExtensionRanges = new object[0]
+        }), unreachable, "http://127.0.0.1:" + (ProgramFixture.Base + 9) + "/");
+        try
+        {
+            var block = ProvisionBlock("pn-bt-big");
+            AddNumbers(block, Fresh("4420", 1));
+            Assert.Single(Numbers(block));
+            AssertFails(Yyy("/numbers/list", new { blockId = Guid.NewGuid().ToString(), numbers = Fresh("4420", 1) }), HttpStatusCode.InternalServerError, "Cannot find application instance");
+            AssertFails(Yyy("/provisioning/user", new { login = "none@pn.com", password = "p", displayName = "d", subscriptionId = PaSubscription + 1 }),
+                HttpStatusCode.InternalServerError, "Cannot find application instance");
+        }
+        finally
+        {
+            ProgramFixture.Send("DELETE", "/aps/lyncIntegration/" + unreachable, null, unreachable);
+        }
     }
 
     [Fact]

@@ -51,13 +51,13 @@ public class ProgramFixture : IDisposable
     /// <summary>
     /// Sends a request; paths starting with "/aps/" go to the program with the APS controller's headers.
     /// </summary>
-    public static Response Send(string method, string url, string json = null, string instanceId = "instance-1")
+    public static Response Send(string method, string url, string json = null, string instanceId = "instance-1", string controllerUri = null)
     {
         var request = new HttpRequestMessage(new HttpMethod(method), url.StartsWith("/") ? App + url : url);
         if (url.StartsWith("/aps/") && instanceId != null)
         {
             request.Headers.Add("APS-Instance-ID", instanceId);
-            request.Headers.Add("APS-Controller-URI", Aps + "/");
+            request.Headers.Add("APS-Controller-URI", controllerUri ?? Aps + "/");
         }
         if (json != null)
         {

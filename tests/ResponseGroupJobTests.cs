@@ -228,16 +228,17 @@ public class ResponseGroupJobTests
         Assert.Equal(audio, (string)Workflow("A")["CustomMusicOnHoldFile"]["UniqueName"]);
         Assert.Equal(audio, (string)Get(_p + "a")["workflow"]["musicOnHold"]["identity"]);
 
-        // an IVR call group whose welcome is the file that A holds gets its own copy
+        // an IVR call group whose welcome is the file that A holds gets its own copy; an answer whose submenu has no answers stays
         var ivr = Stored("b", CallGroup("b", "'name':'B','workflowType':'Ivr','phoneNumber':{'aps':{'id':'~ph2'}},'agentQueues':[{'aps':{'id':'~sales'}},{'aps':{'id':'~support'}}],"
             + "'workflow':{'welcomeMessage':{'messageType':'File','audioFile':{'name':'music.wav','identity':'" + audio + "'}}},"
             + "'menu':{'question':{'messageType':'Tts','textToSpeech':'Press 1 or 2'},'responses':[{'keypadResponse':'1','action':'Queue','agentQueueId':'~sales'},"
-            + "{'keypadResponse':'2','action':'Queue','agentQueueId':'~support'}]}"));
+            + "{'keypadResponse':'2','action':'Queue','agentQueueId':'~support'},"
+            + "{'keypadResponse':'3','action':'TransferToQuestion','question':{'question':{'messageType':'Tts','textToSpeech':'Soon'},'responses':[]}}]}"));
         var copy = (string)ivr["workflow"]["welcomeMessage"]["audioFile"]["identity"];
         Assert.NotEqual(audio, copy);
         Assert.Equal((string)Workflow("B")["Identity"], (string)Lync()["RgsAudioFiles"].Single(f => (string)f["UniqueName"] == copy)["Workflow"]);
-        Assert.Equal(new[] { Rgs + "/q-sales", Rgs + "/q-support" },
-            Workflow("B")["DefaultAction"]["Question"]["AnswerList"].Select(a => (string)a["Action"]["QueueID"]));
+        Assert.Equal(new[] { "TransferToQueue " + Rgs + "/q-sales", "TransferToQueue " + Rgs + "/q-support", "TransferToQuestion " },
+            Workflow("B")["DefaultAction"]["Question"]["AnswerList"].Select(a => a["Action"]["Action"] + " " + a["Action"]["QueueID"]));
 
         Assert.Equal(HttpStatusCode.OK, App("PUT", "voiceGreetings/" + _p + "a/configureMusicOnHold", J("{'name':null,'identity':null}")).StatusCode);
         Assert.Equal(JTokenType.Null, Workflow("A")["CustomMusicOnHoldFile"].Type);

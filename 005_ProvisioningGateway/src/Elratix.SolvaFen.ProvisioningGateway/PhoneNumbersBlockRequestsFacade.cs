@@ -505,7 +505,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
                     }))
                 .List().FirstOrDefault();
 
-            return (license!=null && license.Extension > initialExtension)
+            return (license!=null && (initialExtension == null || license.Extension > initialExtension))
                 ? license.Extension
                 : initialExtension;
         }

@@ -251,7 +251,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway
                         return true;
                     }
 
-                    if (request.RequestUri.Scheme.Equals(Uri.UriSchemeHttp, StringComparison.InvariantCultureIgnoreCase))
+                    if (request.RequestUri.Scheme.Equals(Uri.UriSchemeHttp, StringComparison.InvariantCultureIgnoreCase) && request.IsLocal())
                     {
                         return true;
                     }

@@ -154,7 +154,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     }
 
                     var targetUri = "sip:" + userLicense.Login;
-                    if (targetUri == voiceGreeting.Schedule.OutOfBusinessHoursAction.TargetUri)
+                    if (voiceGreeting.Schedule == null || voiceGreeting.Schedule.OutOfBusinessHoursAction == null
+                        || targetUri == voiceGreeting.Schedule.OutOfBusinessHoursAction.TargetUri)
                     {
                         return HttpStatusCode.OK;
                     }

@@ -47,7 +47,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
             }
             set
             {
-                _target = (value == null ? null : value.TrimEnd('.')) + ".";
+                _target = value == null ? null : value.TrimEnd('.') + ".";
             }
         }
 

@@ -280,10 +280,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     UserADBindingsController.RemoveADBinding(ApsController, IsDemoMode, manager.GlobalSettings, manager.UserLicense.Login, manager.UserLicense.ServiceUserId);
 
                     bool notProvisioned = false;
-                    if (manager.Organization.APS.Status == APSResourceStatuses.Unprovisioning && !OrganizationDeleteRequests.Contains(manager.Organization.APS.Id))
+                    lock (OrganizationDeleteRequests)
                     {
-                        OrganizationDeleteRequests.Add(manager.Organization.APS.Id);
-                        notProvisioned = true;
+                        if (manager.Organization.APS.Status == APSResourceStatuses.Unprovisioning && !OrganizationDeleteRequests.Contains(manager.Organization.APS.Id))
+                        {
+                            OrganizationDeleteRequests.Add(manager.Organization.APS.Id);
+                            notProvisioned = true;
+                        }
                     }
 
                     if (!notProvisioned)
@@ -292,17 +295,21 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         try
                         {
                             var serviceUser = poaUser.Get<APSServiceUser>();
-                            if (serviceUser.APS.Status == "aps:deleted" && !UserLicenseDeleteRequests.Contains(id)
-                                && !OrganizationDeleteRequests.Contains(manager.Organization.APS.Id))
+                            lock (UserLicenseDeleteRequests)
+                            lock (OrganizationDeleteRequests)
                             {
-                                UserLicenseDeleteRequests.Add(id);
-                                notProvisioned = true;
-                            }
-                            else if (serviceUser.APS.Status != APSResourceStatuses.Unprovisioning && serviceUser.APS.Status != "aps:deleted")
-                            {
-                                if (!String.IsNullOrEmpty(serviceUser.TelWork) || !String.IsNullOrEmpty(serviceUser.TelVoice))
-                                    //"Undo" the numbers assigning by UserLicense creation during unlink/remove operation.
-                                    poaUser.Put(new {telWork = "", telVoice = ""});
+                                if (serviceUser.APS.Status == "aps:deleted" && !UserLicenseDeleteRequests.Contains(id)
+                                    && !OrganizationDeleteRequests.Contains(manager.Organization.APS.Id))
+                                {
+                                    UserLicenseDeleteRequests.Add(id);
+                                    notProvisioned = true;
+                                }
+                                else if (serviceUser.APS.Status != APSResourceStatuses.Unprovisioning && serviceUser.APS.Status != "aps:deleted")
+                                {
+                                    if (!String.IsNullOrEmpty(serviceUser.TelWork) || !String.IsNullOrEmpty(serviceUser.TelVoice))
+                                        //"Undo" the numbers assigning by UserLicense creation during unlink/remove operation.
+                                        poaUser.Put(new {telWork = "", telVoice = ""});
+                                }
                             }
                         }
                         catch (ApsException e)
@@ -349,7 +356,10 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         var relation = organization.GetRelation("serviceUsers");
                         relation.Unlink(manager.UserLicense.ServiceUserId);
                     }
-                    UserLicenseDeleteRequests.Remove(id);
+                    lock (UserLicenseDeleteRequests)
+                    {
+                        UserLicenseDeleteRequests.Remove(id);
+                    }
 
                     return HttpStatusCode.OK;
                 }, id);

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Web;
 using System.Web.Caching;
 using Elratix.APSCommon.WebApi;
@@ -157,8 +158,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
             })
             .Where(item =>
             {
-               item.Value.Wait();
-               return item.Value.IsCompleted;
+               item.Value.ContinueWith(task => { }).Wait();
+               return item.Value.Status == TaskStatus.RanToCompletion;
             })
             .Select(item => item.Key)
             .FirstOrDefault();
@@ -198,7 +199,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
                   .GetResources<ApsModels.APSSubscription>("http://elratix.com/aps/types/pa/subscription/1.0")
                   .Filter(new ApsResourceFilter(ApsResourceFilter.ByValue("subscriptionId", subscriptionId.ToString(System.Globalization.CultureInfo.InvariantCulture))))
                   .ListAsync()
-                  .ContinueWith(task => task.IsCompleted? task.Result.ToArray() : emptyResourcesArray);
+                  .ContinueWith(task => task.Status == TaskStatus.RanToCompletion ? task.Result.ToArray() : emptyResourcesArray);
             })
             .Where(item => item.Value.Result.Length > 0)
             .Select(item => new ApplicationInstanceBySubscriptionSearchResult(new ApsApiContext(this, item.Key, null, null), item.Value.Result[0]))

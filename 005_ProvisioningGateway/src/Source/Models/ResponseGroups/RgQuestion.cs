@@ -93,7 +93,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models.ResponseGroups
             {
                 if (response.Action == RgResponseAction.Queue)
                     response.QueueId = queues[response.AgentQueueId].QueueId;
-                else
+                else if (response.Question != null)
                     response.Question.UpdateQueueId(queues);
             }
         }

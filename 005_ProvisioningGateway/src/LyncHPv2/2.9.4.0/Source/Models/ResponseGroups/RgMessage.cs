@@ -16,7 +16,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models.ResponseGroups
 		public RgAudioFile AudioFile { get; set; }
 
 		[JsonIgnore]
-		public string Message { get { return (MessageType == RgMessageType.File) ? AudioFile.XmlElement : TextToSpeech; } }
+		public string Message { get { return (MessageType == RgMessageType.File) ? (AudioFile == null ? null : AudioFile.XmlElement) : TextToSpeech; } }
 
 		RgMessageType IRgMessage.MessageType { get { return MessageType ?? RgMessageType.Tts; } }
 

@@ -580,7 +580,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
             var count = organizations.Select((org) =>
             {
-                var processedLicensesCount = CreateOrganizationADBindings(org, ApsContext.NonTransactionalContext, ApsController);
+                var processedLicensesCount = CreateOrganizationADBindings(org, ApsContext.NonTransactionalContext, ApsController, false);
                 NonTransactionalApsController.GetApplicationResources("organizations")[org.APS.Id].Put(new
                 {
                     organizationVersion = orgVersion
@@ -590,7 +590,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             LogHelper.Info(String.Format("Created AD bindings for {0} user licenses.", count));
         }
 
-        internal static int CreateOrganizationADBindings(Organization organization, ApsApiContext bindContext, ApsControllerService transactionalApsController)
+        internal static int CreateOrganizationADBindings(Organization organization, ApsApiContext bindContext, ApsControllerService transactionalApsController, bool stopWhenLocked = true)
         {
             LogHelper.Debug("Processing organization:" + organization.APS.Id);
             var bindings = transactionalApsController.Resources[organization.APS.Id].GetRelation("userADBindings").List<UserADBinding>();
@@ -609,7 +609,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 }
                 catch (ApsException ex)
                 {
-                    if (ex.Message.StartsWith("Subscription #") && ex.Message.EndsWith(" is locked."))
+                    if (stopWhenLocked && ex.Message.StartsWith("Subscription #") && ex.Message.EndsWith(" is locked."))
                     {
                         break;
                     }

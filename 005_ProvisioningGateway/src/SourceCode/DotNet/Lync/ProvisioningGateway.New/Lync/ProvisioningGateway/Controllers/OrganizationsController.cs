@@ -210,7 +210,10 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 					actionProcessor.Execute();
 				}
 
-				UserLicensesController.OrganizationDeleteRequests.Remove(id);
+				lock (UserLicensesController.OrganizationDeleteRequests)
+				{
+					UserLicensesController.OrganizationDeleteRequests.Remove(id);
+				}
 
                 return new ControllerActionResult
                 {
@@ -321,7 +324,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				var paSubscription = paApsController.Resources[organization.Subscription.APS.Id].Get<APSSubscription>();
 
 				// Trigger synchronization before selecting service user to sure it is synchronized:
-				NonTransactionalApsController.Resources[userId].GetAsync<APSServiceUser>();
+				NonTransactionalApsController.Resources[userId].GetAsync<APSServiceUser>().Wait();
 
 				// Searching the subscription-filtered Service Users for the one with the specified APS ID
 				var serviceUserTask = paApsController
@@ -360,18 +363,19 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 						if (cropX >= 0 && cropY >= 0 && cropWidth > 0 && cropHeight > 0)
 						{
 							var origImage = Convert.FromBase64String(photo);
-							var origBitmap = new Bitmap(new MemoryStream(origImage));
-
-							if (origBitmap.Width > cropWidth || origBitmap.Height > cropHeight)
+							using (var origBitmap = new Bitmap(new MemoryStream(origImage)))
 							{
-								var newBitmap = origBitmap.Clone(
-									new Rectangle(cropX, cropY, cropWidth, cropHeight),
-									origBitmap.PixelFormat);
-								using (var stream = new MemoryStream())
+								if (origBitmap.Width > cropWidth || origBitmap.Height > cropHeight)
 								{
-									newBitmap.Save(stream, ImageFormat.Jpeg);
-									stream.Close();
-									photo = Convert.ToBase64String(stream.ToArray());
+									using (var newBitmap = origBitmap.Clone(
+										new Rectangle(cropX, cropY, cropWidth, cropHeight),
+										origBitmap.PixelFormat))
+									using (var stream = new MemoryStream())
+									{
+										newBitmap.Save(stream, ImageFormat.Jpeg);
+										stream.Close();
+										photo = Convert.ToBase64String(stream.ToArray());
+									}
 								}
 							}
 						}
