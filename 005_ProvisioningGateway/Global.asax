@@ -1,1 +1,1 @@
-<%@ Application Codebehind="src/ProvisioningGateway/Global.asax.cs" Inherits="Elratix.SolvaFen.ProvisioningGateway.WebApiApplication" Language="C#" %>
+<%@ Application Codebehind="src/Elratix.SolvaFen.ProvisioningGateway/Global.asax.cs" Inherits="Elratix.SolvaFen.ProvisioningGateway.WebApiApplication" Language="C#" %>
