@@ -58,7 +58,7 @@ public class ApsWebApiTests
         var response = new TestController().Run(() => new ControllerActionResult
         {
             Code = HttpStatusCode.Accepted,
-            ReponseContent = new { name = "x" },
+            ResponseContent = new { name = "x" },
             ResponseHeaders = new Dictionary<string, string> { { "APS-Retry-Timeout", "15" } }
         });
 

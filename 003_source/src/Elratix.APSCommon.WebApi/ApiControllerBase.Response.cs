@@ -7,9 +7,9 @@ namespace Elratix.APSCommon.WebApi
     {
         protected virtual HttpResponseMessage PrepareResponse(ControllerActionResult actionResult)
         {
-            var response = actionResult.ReponseContent == null
+            var response = actionResult.ResponseContent == null
                 ? Request.CreateResponse(actionResult.Code)
-                : Request.CreateResponse(actionResult.Code, actionResult.ReponseContent, new JsonMediaTypeFormatter(), "application/json");
+                : Request.CreateResponse(actionResult.Code, actionResult.ResponseContent, new JsonMediaTypeFormatter(), "application/json");
 
             if (actionResult.ResponseHeaders != null)
             {

@@ -10,7 +10,7 @@ namespace Elratix.APSCommon.WebApi
     {
         public HttpStatusCode Code { get; set; }
 
-        public object ReponseContent { get; set; }
+        public object ResponseContent { get; set; }
 
         public IDictionary<string, string> ResponseHeaders { get; set; }
     }

@@ -138,7 +138,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 // return created resource
                 return new ControllerActionResult
                 {
-                    Code = HttpStatusCode.OK, ReponseContent = agentQueue
+                    Code = HttpStatusCode.OK, ResponseContent = agentQueue
                 };
             }
             return new ControllerActionResult

@@ -106,7 +106,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             return new ControllerActionResult()
             {
                 Code = HttpStatusCode.OK,
-                ReponseContent = lyncIntegration,
+                ResponseContent = lyncIntegration,
             };
         }
 
@@ -147,7 +147,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult()
                     {
                         Code = HttpStatusCode.OK,
-                        ReponseContent = (validateRgsIdentityAction.IsValid ?? false),
+                        ResponseContent = (validateRgsIdentityAction.IsValid ?? false),
                     };
                 }), rgsIdentity);
             }
@@ -158,7 +158,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult
                     {
                         Code = HttpStatusCode.OK,
-                        ReponseContent = true,
+                        ResponseContent = true,
                     };
                 }), rgsIdentity);
             }
@@ -175,7 +175,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 return new ControllerActionResult()
                 {
                     Code = HttpStatusCode.OK,
-                    ReponseContent = lyncIntegration
+                    ResponseContent = lyncIntegration
                 };
             }));
         }
@@ -190,7 +190,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult
                     {
                         Code = HttpStatusCode.OK,
-                        ReponseContent = new string[] { "Copper", "Silver1", "Gold", "Mercury" },
+                        ResponseContent = new string[] { "Copper", "Silver1", "Gold", "Mercury" },
                     };
                 }
                 else
@@ -203,7 +203,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult
                     {
                         Code = HttpStatusCode.OK,
-                        ReponseContent = listConferencingPoliciesAction.Result.Where(
+                        ResponseContent = listConferencingPoliciesAction.Result.Where(
                             policy => policy != "POA Disabled Conferencing Policy"),
                     };
                 }
@@ -220,7 +220,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult
                     {
                         Code = HttpStatusCode.OK,
-                        ReponseContent = new string[] { "", "VP1", "VP2", "VP3" },
+                        ResponseContent = new string[] { "", "VP1", "VP2", "VP3" },
                     };
                 }
                 else
@@ -233,7 +233,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult
                     {
                         Code = HttpStatusCode.OK,
-                        ReponseContent = listVoicePoliciesAction.Result.Where(
+                        ResponseContent = listVoicePoliciesAction.Result.Where(
                             policy => policy != "POA Voice Greeting Default Policy"),
                     };
                 }
@@ -361,7 +361,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 return new ControllerActionResult()
                 {
                     Code = HttpStatusCode.OK,
-                    ReponseContent = lyncIntegration,
+                    ResponseContent = lyncIntegration,
                 };
             }), id, lyncIntegration);
         }

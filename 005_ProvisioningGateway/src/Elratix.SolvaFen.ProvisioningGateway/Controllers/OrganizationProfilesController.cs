@@ -112,7 +112,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult
                     {
                         Code = HttpStatusCode.OK,
-                        ReponseContent = controller.Resources[id]
+                        ResponseContent = controller.Resources[id]
                             .GetRelation("organizations")
                             .List<Organization>()
                             .Count()

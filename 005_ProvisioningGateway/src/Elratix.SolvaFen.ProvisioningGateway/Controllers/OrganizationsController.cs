@@ -78,7 +78,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				return new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = organization
+					ResponseContent = organization
 				};
 			}, organization);
         }
@@ -92,7 +92,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				{
 					return new ControllerActionResult
 					{
-						ReponseContent = organization,
+						ResponseContent = organization,
 						Code = HttpStatusCode.OK
 					};
 				}
@@ -178,7 +178,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
 		            return new ControllerActionResult
 		            {
-							ReponseContent = organization,
+							ResponseContent = organization,
 							Code = HttpStatusCode.OK
 		            };
 	            }
@@ -190,7 +190,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
 	            return new ControllerActionResult
 	            {
-		            ReponseContent = organization,
+		            ResponseContent = organization,
 		            Code = HttpStatusCode.OK
 	            };
             }, organization);
@@ -289,7 +289,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				return new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = photo
+					ResponseContent = photo
 				};
 			}, id, userId);
 		}
@@ -425,7 +425,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				return new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = users
+					ResponseContent = users
 				};
 			}, id);
 		}
@@ -443,7 +443,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				return new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = users.Where(user => user.Value == null)
+					ResponseContent = users.Where(user => user.Value == null)
 				};
 			}, id);
 		}
@@ -458,7 +458,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = GetAvailableOrganizationReferenceResources<UserProfile>(id, UserProfile.ApsType, minAvailableLimit).OrderBy(
+					ResponseContent = GetAvailableOrganizationReferenceResources<UserProfile>(id, UserProfile.ApsType, minAvailableLimit).OrderBy(
 						data => data.Service.Sku)
 				}, id, minAvailableLimit);
 		}
@@ -497,7 +497,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				return new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = phoneNumberBlockLimits
+					ResponseContent = phoneNumberBlockLimits
 				};
 			}, id, minAvailableLimit);
 		}
@@ -512,7 +512,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = GetAvailableOrganizationReferenceResources<PhoneNumberBlockType>(id, PhoneNumberBlockType.ApsType, minAvailableLimit).OrderBy(
+					ResponseContent = GetAvailableOrganizationReferenceResources<PhoneNumberBlockType>(id, PhoneNumberBlockType.ApsType, minAvailableLimit).OrderBy(
 						data => data.Service,
 						Comparer<PhoneNumberBlockType>.Create((a, b) =>
 						{
@@ -534,7 +534,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = GetActualLyncIntegrationSettings(ApsContext, id)
+					ResponseContent = GetActualLyncIntegrationSettings(ApsContext, id)
 				}, id);
 		}
 
@@ -590,7 +590,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 					return new ControllerActionResult
 					{
 						Code = HttpStatusCode.OK,
-						ReponseContent = importAudioFileAction.Result
+						ResponseContent = importAudioFileAction.Result
 					};
 				}
 				catch

@@ -54,7 +54,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 					var facade = new LyncPhonesManagementFacade();
 					block.Size = facade.RequestNumbersBlock(ApsContext, block);
 				}
-				return new ControllerActionResult { Code = HttpStatusCode.OK, ReponseContent = block };
+				return new ControllerActionResult { Code = HttpStatusCode.OK, ResponseContent = block };
 			}, block);
 		}
 
@@ -137,7 +137,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				return new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = controllerContainer.Resources[id].GetRelation("phoneNumbers").List<PhoneNumber>().Count(),
+					ResponseContent = controllerContainer.Resources[id].GetRelation("phoneNumbers").List<PhoneNumber>().Count(),
 				};
 			}, id);
 		}

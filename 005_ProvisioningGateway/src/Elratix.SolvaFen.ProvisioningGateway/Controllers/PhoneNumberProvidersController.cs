@@ -136,7 +136,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
 
 				PhoneNumberBlockEx[] all = blocks.Select(blockTypeBlocksListTask => blockTypeBlocksListTask.Result).SelectMany(blocksPerBlockType => blocksPerBlockType).ToArray();
-				return new ControllerActionResult { Code = HttpStatusCode.OK, ReponseContent = all };
+				return new ControllerActionResult { Code = HttpStatusCode.OK, ResponseContent = all };
 			}, id);
 		}
 
@@ -154,7 +154,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				return new ControllerActionResult
 				{
 					Code = HttpStatusCode.OK,
-					ReponseContent = ApsController.Resources[blockId].GetRelation<PhoneNumber>("phoneNumbers").List()
+					ResponseContent = ApsController.Resources[blockId].GetRelation<PhoneNumber>("phoneNumbers").List()
 				};
 			}, blockId);
 		}

@@ -74,7 +74,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
 		public HttpResponseMessage Post(PhoneNumber number)
 		{
-			return ExecuteControllerAction("PhoneNumbersController.Post", () => new ControllerActionResult { Code = HttpStatusCode.Forbidden, ReponseContent = "Only application can create phone numbers" }, number);
+			return ExecuteControllerAction("PhoneNumbersController.Post", () => new ControllerActionResult { Code = HttpStatusCode.Forbidden, ResponseContent = "Only application can create phone numbers" }, number);
 		}
 
 		public HttpResponseMessage Put(string id, PhoneNumber number)

@@ -193,7 +193,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                                 return new ControllerActionResult
                                        {
                                            Code = HttpStatusCode.OK,
-                                           ReponseContent = userLicense
+                                           ResponseContent = userLicense
                                        };
                             }
                             case ApsRequestType.Asynchronous:
@@ -201,7 +201,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                                 return new ControllerActionResult
                                        {
                                            Code = HttpStatusCode.Accepted,
-                                           ReponseContent = userLicense,
+                                           ResponseContent = userLicense,
                                            ResponseHeaders = new Dictionary<string, string>
                                                              {
                                                                  {"APS-Info", String.Format("Assigning Lync license for user {0}", userLicense.Login)},
@@ -220,7 +220,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                             return new ControllerActionResult
                                    {
                                        Code = HttpStatusCode.Accepted,
-                                       ReponseContent = userLicense,
+                                       ResponseContent = userLicense,
                                        ResponseHeaders = new Dictionary<string, string>
                                                          {
                                                              {"APS-Retry-Timeout", "15"},
@@ -266,7 +266,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult
                            {
                                Code = HttpStatusCode.OK,
-                               ReponseContent = userLicense
+                               ResponseContent = userLicense
                            };
                 }, id, userLicense);
         }
@@ -719,13 +719,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         return new ControllerActionResult
                                {
                                    Code = HttpStatusCode.BadRequest,
-                                   ReponseContent = "Incorrect organizationId value"
+                                   ResponseContent = "Incorrect organizationId value"
                                };
 
                     return new ControllerActionResult
                            {
                                Code = HttpStatusCode.OK,
-                               ReponseContent = responceContentTask.Result
+                               ResponseContent = responceContentTask.Result
                            };
                 }, id);
         }
@@ -738,7 +738,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                                            new ControllerActionResult
                                            {
                                                Code = HttpStatusCode.OK,
-                                               ReponseContent = ApsController.Resources[id].GetRelation("userProfile").List<UserProfile>().First().Sku
+                                               ResponseContent = ApsController.Resources[id].GetRelation("userProfile").List<UserProfile>().First().Sku
                                            }, id);
         }
 

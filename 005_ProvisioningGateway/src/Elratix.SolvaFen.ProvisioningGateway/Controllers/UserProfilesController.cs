@@ -62,7 +62,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             {
                 ApsControllerService apsControllerService = new ApsControllerService(ApsContext.ApplicationContext);
 
-                return new ControllerActionResult { Code = HttpStatusCode.OK, ReponseContent = apsControllerService.Resources[id].GetRelation("userLicenses").List<UserLicense>().Count() };
+                return new ControllerActionResult { Code = HttpStatusCode.OK, ResponseContent = apsControllerService.Resources[id].GetRelation("userLicenses").List<UserLicense>().Count() };
             }, id);
         }
 
@@ -94,7 +94,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 actionProcessor.Execute();
             }
 
-            return new ControllerActionResult { Code = HttpStatusCode.OK, ReponseContent = profile };
+            return new ControllerActionResult { Code = HttpStatusCode.OK, ResponseContent = profile };
         }
     }
 }

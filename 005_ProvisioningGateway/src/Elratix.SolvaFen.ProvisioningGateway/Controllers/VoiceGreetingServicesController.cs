@@ -43,7 +43,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     this.ValidateRgsIdentity(voiceGreetingService, actionProcessor);
                     this.CreateDefaultVoicePolicy(voiceGreetingService, actionProcessor);
 
-                    return new ControllerActionResult() { Code = HttpStatusCode.OK, ReponseContent = voiceGreetingService };
+                    return new ControllerActionResult() { Code = HttpStatusCode.OK, ResponseContent = voiceGreetingService };
                 },
                 voiceGreetingService);
         }

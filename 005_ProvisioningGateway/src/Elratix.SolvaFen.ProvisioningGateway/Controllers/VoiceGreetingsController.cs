@@ -395,7 +395,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 return new ControllerActionResult()
                 {
                     Code = HttpStatusCode.Accepted,
-                    ReponseContent = voiceGreeting,
+                    ResponseContent = voiceGreeting,
                     ResponseHeaders = new Dictionary<string, string>()
                     {
                         { "APS-Info", string.Format("{0} Lync call group '{1}'", createNew ? "Creating" : "Updating", voiceGreeting.Name) },
@@ -556,7 +556,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 return new ControllerActionResult()
                 {
                     Code = HttpStatusCode.OK, 
-                    ReponseContent = voiceGreeting 
+                    ResponseContent = voiceGreeting 
                 };
             }
             catch (Exception exception)
@@ -568,7 +568,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         return new ControllerActionResult()
                                {
                                    Code = HttpStatusCode.Accepted,
-                                   ReponseContent = voiceGreeting,
+                                   ResponseContent = voiceGreeting,
                                    ResponseHeaders = new Dictionary<string, string>()
                                    {
                                        { "APS-Retry-Timeout", "15" }, 

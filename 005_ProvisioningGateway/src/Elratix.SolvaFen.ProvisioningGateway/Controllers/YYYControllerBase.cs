@@ -16,7 +16,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                   return new ControllerActionResult
                   {
                         Code = code,
-                        ReponseContent = content
+                        ResponseContent = content
                   };
             }
 
