@@ -31,9 +31,9 @@ namespace Elratix.APSCommon.OpenAPI
             return CallApiMethod(() => _api.getUserPhotoByLogin(login));
 		}
 
-        public TStatusResult SetUserPhoto(string login, string photo_contents)
+        public TStatusResult SetUserPhoto(string login, string photoContents)
 		{
-            return CallApiMethod(() => _api.setUserPhotoByLogin(login, photo_contents));
+            return CallApiMethod(() => _api.setUserPhotoByLogin(login, photoContents));
 		}
 
         public TSubscriptionResult GetSubscription(int subscriptionId)
@@ -51,14 +51,14 @@ namespace Elratix.APSCommon.OpenAPI
 			return CallApiMethod(() => _api.getAdUserInfo(userId));
 		}
 
-		public TAddUserBindingResult AddUserBinding(string login, string windowsDomain, string serviceName, int? subscriptionId = new int?())
+		public TAddUserBindingResult AddUserBinding(string login, string windowsDomain, string serviceName, int? subscriptionId = null)
 		{
             return (subscriptionId == null || !IsSubscriptionIdSupportedInBinding())
 				? CallApiMethod(() => _api.addUserBinding(login, windowsDomain, serviceName))
 				: CallApiMethod(() => _api.addUserBinding(login, windowsDomain, serviceName, subscriptionId.Value));
 		}
 
-        public TAddUserBindingResult AddUserBinding(int userId, string windowsDomain, string serviceName, int? subscriptionId = new int?())
+        public TAddUserBindingResult AddUserBinding(int userId, string windowsDomain, string serviceName, int? subscriptionId = null)
 		{
             return (subscriptionId == null || !IsSubscriptionIdSupportedInBinding())
 				? CallApiMethod(() => _api.addUserBinding(userId, windowsDomain, serviceName))
@@ -143,10 +143,10 @@ namespace Elratix.APSCommon.OpenAPI
 		public string GetPOAVersion()
 		{
             var statistics = CallApiMethod(() => _api.getStatisticsReport(new [] { new TNameValueProperty("poaVersion", "") }));
-			foreach (TNameValueProperty t in statistics.result)
+			foreach (TNameValueProperty property in statistics.result)
 			{
-				if (t.name == "poaVersion")
-					return t.value;
+				if (property.name == "poaVersion")
+					return property.value;
 			}
 			throw new ApplicationException("poaVersion property not found");
 		}
