@@ -162,7 +162,7 @@ namespace Elratix.APSCommon.PowerShellUtils
 
         private void Import(string[] modules, string[] psSnapIns)
         {
-            InitialSessionState issp = InitialSessionState.CreateDefault();
+            InitialSessionState initialSessionState = InitialSessionState.CreateDefault();
 
             // import modules
             if (modules != null)
@@ -170,7 +170,7 @@ namespace Elratix.APSCommon.PowerShellUtils
                 _logger.Info("Importing modules...");
                 foreach (string module in modules)
                     _logger.Info(module);
-                issp.ImportPSModule(modules);
+                initialSessionState.ImportPSModule(modules);
             }
 
             // import pssnapins
@@ -179,7 +179,7 @@ namespace Elratix.APSCommon.PowerShellUtils
                 {
                     _logger.Info("Importing PsSnapIn '{0}'...", psSnapInName);
                     PSSnapInException exception;
-                    issp.ImportPSSnapIn(psSnapInName, out exception);
+                    initialSessionState.ImportPSSnapIn(psSnapInName, out exception);
                     if (exception != null)
                         _logger.Info("Warning: {0}", exception.Message);
                     _logger.Info("PsSnapIn '{0}' is imported.", psSnapInName);
@@ -187,7 +187,7 @@ namespace Elratix.APSCommon.PowerShellUtils
 
             // create runspace instance
             _runspace.Dispose();
-            _runspace = RunspaceFactory.CreateRunspace(issp);
+            _runspace = RunspaceFactory.CreateRunspace(initialSessionState);
             _runspace.Open();
             _runspace.SessionStateProxy.SetVariable("ErrorActionPreference", "Stop");
 
