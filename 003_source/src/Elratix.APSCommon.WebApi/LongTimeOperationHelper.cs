@@ -92,9 +92,9 @@ namespace Elratix.APSCommon.WebApi
         {
             var operationTask = GetOperationTask(resourceId, operationName, operation);
 
-            var timeoutTaks = Task.Delay(timeout);
+            var timeoutTask = Task.Delay(timeout);
 
-            var result = await Task.WhenAny(operationTask, timeoutTaks);
+            var result = await Task.WhenAny(operationTask, timeoutTask);
 
             if (result == operationTask)
             {

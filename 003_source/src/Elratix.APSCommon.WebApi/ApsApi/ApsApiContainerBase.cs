@@ -28,9 +28,9 @@ namespace Elratix.APSCommon.WebApi.ApsApi
 
         #region Common methods
 
-        protected T Set<T>(string href, T resouce, bool create)
+        protected T Set<T>(string href, T resource, bool create)
         {
-            HttpWebRequest request = CreateSetRequest(href, resouce, create);
+            HttpWebRequest request = CreateSetRequest(href, resource, create);
 
             return GetResponse<T>(request);
         }
@@ -63,21 +63,21 @@ namespace Elratix.APSCommon.WebApi.ApsApi
             return RemoveAsync(resourceHref);
         }
 
-        protected Task<T> SetAsync<T>(string href, T resouce, bool create)
+        protected Task<T> SetAsync<T>(string href, T resource, bool create)
         {
-            HttpWebRequest request = CreateSetRequest(href, resouce, create);
+            HttpWebRequest request = CreateSetRequest(href, resource, create);
 
             return GetResponseAsync<T>(request);
         }
 
-        protected HttpWebRequest CreateSetRequest<T>(string href, T resouce, bool create)
+        protected HttpWebRequest CreateSetRequest<T>(string href, T resource, bool create)
         {
             var settings = new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore
             };
 
-            var request = Context.CreateRequest(href, create ? "POST" : "PUT", JsonConvert.SerializeObject(resouce, settings));
+            var request = Context.CreateRequest(href, create ? "POST" : "PUT", JsonConvert.SerializeObject(resource, settings));
             return request;
         }
 

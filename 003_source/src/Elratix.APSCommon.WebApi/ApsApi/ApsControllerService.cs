@@ -176,16 +176,16 @@ namespace Elratix.APSCommon.WebApi.ApsApi
 					.Where(resource => GetApsTypeWithoutVersion(resource.ApsType) == normalizedApsType)
 					.ToLookup(resource => resource.ApsId);
 
-			foreach (T aspResource in getResourcesTask.Result)
+			foreach (T apsResource in getResourcesTask.Result)
 			{
-				List<APSSubscriptionResource> referenceUsageAndLimits = subscriptionResourcesLookup[aspResource.APS.Id].ToList();
+				List<APSSubscriptionResource> referenceUsageAndLimits = subscriptionResourcesLookup[apsResource.APS.Id].ToList();
 				
 				switch (referenceUsageAndLimits.Count)
 				{
 					case 0:
 						continue;
 					case 1:
-						yield return new APSSubscriptionResourceData<T>(aspResource, referenceUsageAndLimits[0]);
+						yield return new APSSubscriptionResourceData<T>(apsResource, referenceUsageAndLimits[0]);
 						break;
 					default:
 						// just union. may be merging rules will be more complicated.
@@ -205,7 +205,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
 								}
 							}
 						}
-						yield return new APSSubscriptionResourceData<T>(aspResource, merged);
+						yield return new APSSubscriptionResourceData<T>(apsResource, merged);
 						break;
 				}
 			}
