@@ -270,18 +270,17 @@ namespace Elratix.APSCommon.WebApi.ApsApi
                 });
         }
 
-        private static T DeserializeResponse<T>(string str)
+        private static T DeserializeResponse<T>(string responseBody)
         {
             var settings = new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Include
             };
 
-            var trimmed = str.Trim().TrimStart('[');
-            var trimmed2 = trimmed.TrimEnd(']');
-            if (!string.IsNullOrWhiteSpace(trimmed2))
+            var trimmed = responseBody.Trim().TrimStart('[').TrimEnd(']');
+            if (!string.IsNullOrWhiteSpace(trimmed))
             {
-                return JsonConvert.DeserializeObject<T>(str, settings);
+                return JsonConvert.DeserializeObject<T>(responseBody, settings);
             }
 
             return default(T);

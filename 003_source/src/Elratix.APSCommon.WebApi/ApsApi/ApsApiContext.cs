@@ -190,7 +190,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
                 httpMethod, href, json));
 
 
-            ServicePointManager.ServerCertificateValidationCallback = (param0, param1, param2, param3) => true;
+            ServicePointManager.ServerCertificateValidationCallback = (sender, serverCertificate, chain, sslPolicyErrors) => true;
             ServicePointManager.Expect100Continue = false;
 
             var request = (HttpWebRequest) WebRequest.Create(new Uri(apsControllerUri, href));

@@ -120,7 +120,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
 				.ListAsync();
 
 			var applicationUsers = (
-					from un in applicationUsersContainer.List() select GetAppUserTask( un )
+					from applicationUser in applicationUsersContainer.List() select GetAppUserTask( applicationUser )
 				).ToArray();
 
 			var applicationUsersDict = applicationUsers.ToDictionary(
