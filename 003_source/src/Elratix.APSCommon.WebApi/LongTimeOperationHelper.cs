@@ -136,7 +136,7 @@ namespace Elratix.APSCommon.WebApi
 
         private static Func<Task<TResult>> GetCallbackBasedOperation(string resourceId, string operationName)
         {
-            var operation = new Func<Task<TResult>>(
+            return new Func<Task<TResult>>(
                 () =>
                     {
                         CallbackResult syncObject;
@@ -164,8 +164,6 @@ namespace Elratix.APSCommon.WebApi
                                 return task.Result;
                             });
                     });
-            
-            return operation;
         }
 
         public static TResult WaitCallbackBasedOperationResult(

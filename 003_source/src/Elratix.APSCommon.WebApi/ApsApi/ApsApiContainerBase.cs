@@ -77,8 +77,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
                 NullValueHandling = NullValueHandling.Ignore
             };
 
-            var request = Context.CreateRequest(href, create ? "POST" : "PUT", JsonConvert.SerializeObject(resource, settings));
-            return request;
+            return Context.CreateRequest(href, create ? "POST" : "PUT", JsonConvert.SerializeObject(resource, settings));
         }
 
         protected T Get<T>(string href, ApsResourceFilter filter = null)

@@ -156,7 +156,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
                 throw new ApplicationException("Thumbprint of Aps controller certificate is null");
             }
 
-            var apsThumbprints = new HashSet<string>(apsCertificate.Thumbprint.Replace(" ", "").Split(new char[] { ',', ';' }),
+            var apsThumbprints = new HashSet<string>(apsCertificate.Thumbprint.Replace(" ", "").Split(',', ';'),
                StringComparer.OrdinalIgnoreCase);
             
             if (chain.ChainElements.Count <= 0)
