@@ -114,7 +114,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
             {
                 resources = Get<List<T>>(href, rangedFilter.GetNext()) ?? new List<T>();
                 result.AddRange(resources);
-            } while (resources.Count == 1000);
+            } while (resources.Count == ApsResourceRangedFilter.PageSize);
 
             return result;
         }
@@ -133,7 +133,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
                 var currentResources = task.Result ?? new List<T>();
                 var result = currentResources;
 
-                while (currentResources.Count == 1000)
+                while (currentResources.Count == ApsResourceRangedFilter.PageSize)
                 {
                     currentResources = Get<List<T>>(href, rangedFilter.GetNext()) ?? new List<T>();
                     result.AddRange(currentResources);

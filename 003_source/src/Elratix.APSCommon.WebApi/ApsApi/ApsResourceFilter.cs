@@ -179,7 +179,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
     /// </summary>
     public class ApsResourceRangedFilter
     {
-        private const int PageSize = 1000;
+        internal const int PageSize = 1000;
 
         private readonly ApsResourceFilter _filter;
         private int _offset;
