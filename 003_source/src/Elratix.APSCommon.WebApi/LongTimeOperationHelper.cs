@@ -92,9 +92,9 @@ namespace Elratix.APSCommon.WebApi
         {
             var operationTask = GetOperationTask(resourceId, operationName, operation);
 
-            var timeoutTaks = Task.Delay(timeout);
+            var timeoutTask = Task.Delay(timeout);
 
-            var result = await Task.WhenAny(operationTask, timeoutTaks);
+            var result = await Task.WhenAny(operationTask, timeoutTask);
 
             if (result == operationTask)
             {
@@ -136,7 +136,7 @@ namespace Elratix.APSCommon.WebApi
 
         private static Func<Task<TResult>> GetCallbackBasedOperation(string resourceId, string operationName)
         {
-            var operation = new Func<Task<TResult>>(
+            return new Func<Task<TResult>>(
                 () =>
                     {
                         CallbackResult syncObject;
@@ -164,8 +164,6 @@ namespace Elratix.APSCommon.WebApi
                                 return task.Result;
                             });
                     });
-            
-            return operation;
         }
 
         public static TResult WaitCallbackBasedOperationResult(

@@ -28,9 +28,9 @@ namespace Elratix.APSCommon.WebApi.ApsApi
 
         #region Common methods
 
-        protected T Set<T>(string href, T resouce, bool create)
+        protected T Set<T>(string href, T resource, bool create)
         {
-            HttpWebRequest request = CreateSetRequest(href, resouce, create);
+            HttpWebRequest request = CreateSetRequest(href, resource, create);
 
             return GetResponse<T>(request);
         }
@@ -63,22 +63,21 @@ namespace Elratix.APSCommon.WebApi.ApsApi
             return RemoveAsync(resourceHref);
         }
 
-        protected Task<T> SetAsync<T>(string href, T resouce, bool create)
+        protected Task<T> SetAsync<T>(string href, T resource, bool create)
         {
-            HttpWebRequest request = CreateSetRequest(href, resouce, create);
+            HttpWebRequest request = CreateSetRequest(href, resource, create);
 
             return GetResponseAsync<T>(request);
         }
 
-        protected HttpWebRequest CreateSetRequest<T>(string href, T resouce, bool create)
+        protected HttpWebRequest CreateSetRequest<T>(string href, T resource, bool create)
         {
             var settings = new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore
             };
 
-            var request = Context.CreateRequest(href, create ? "POST" : "PUT", JsonConvert.SerializeObject(resouce, settings));
-            return request;
+            return Context.CreateRequest(href, create ? "POST" : "PUT", JsonConvert.SerializeObject(resource, settings));
         }
 
         protected T Get<T>(string href, ApsResourceFilter filter = null)
@@ -115,7 +114,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
             {
                 resources = Get<List<T>>(href, rangedFilter.GetNext()) ?? new List<T>();
                 result.AddRange(resources);
-            } while (resources.Count == 1000);
+            } while (resources.Count == ApsResourceRangedFilter.PageSize);
 
             return result;
         }
@@ -134,7 +133,7 @@ namespace Elratix.APSCommon.WebApi.ApsApi
                 var currentResources = task.Result ?? new List<T>();
                 var result = currentResources;
 
-                while (currentResources.Count == 1000)
+                while (currentResources.Count == ApsResourceRangedFilter.PageSize)
                 {
                     currentResources = Get<List<T>>(href, rangedFilter.GetNext()) ?? new List<T>();
                     result.AddRange(currentResources);
@@ -270,18 +269,17 @@ namespace Elratix.APSCommon.WebApi.ApsApi
                 });
         }
 
-        private static T DeserializeResponse<T>(string str)
+        private static T DeserializeResponse<T>(string responseBody)
         {
             var settings = new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Include
             };
 
-            var trimmed = str.Trim().TrimStart('[');
-            var trimmed2 = trimmed.TrimEnd(']');
-            if (!string.IsNullOrWhiteSpace(trimmed2))
+            var trimmed = responseBody.Trim().TrimStart('[').TrimEnd(']');
+            if (!string.IsNullOrWhiteSpace(trimmed))
             {
-                return JsonConvert.DeserializeObject<T>(str, settings);
+                return JsonConvert.DeserializeObject<T>(responseBody, settings);
             }
 
             return default(T);
