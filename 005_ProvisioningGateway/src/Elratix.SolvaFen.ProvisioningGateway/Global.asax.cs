@@ -162,7 +162,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway
         private ReaderWriterLock _applicationInitializationLock = new ReaderWriterLock();
         private TimeSpan _applicationInitializationLockTimeout = TimeSpan.FromMinutes(1);
 
-        protected abstract Task IncommingMessageAsync(string requestInfo, string headersInfo, byte[] message);
+        protected abstract Task IncomingMessageAsync(string requestInfo, string headersInfo, byte[] message);
         protected abstract Task OutgoingMessageAsync(string requestInfo, byte[] message);
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,
@@ -173,7 +173,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway
             var requestInfo = $"{request.Method} {request.RequestUri}";
 
             var requestMessage = await request.Content.ReadAsByteArrayAsync();
-            await IncommingMessageAsync(requestInfo, string.Join("\n", request.Headers.Select(pair => $"{pair.Key}: {string.Join(", ", pair.Value)}")), requestMessage);
+            await IncomingMessageAsync(requestInfo, string.Join("\n", request.Headers.Select(pair => $"{pair.Key}: {string.Join(", ", pair.Value)}")), requestMessage);
 
             HttpResponseMessage response;
             if (!ValidateCertificate(request))
@@ -207,8 +207,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway
                 var instanceId = ApsApiContext.GetInstanceId(request);
                 if (!string.IsNullOrEmpty(instanceId))
                 {
-                    bool result;
-                    if (!_initializedApplications.TryGetValue(instanceId, out result) || !result)
+                    bool initialized;
+                    if (!_initializedApplications.TryGetValue(instanceId, out initialized) || !initialized)
                     {
                         var lockCookie = _applicationInitializationLock.UpgradeToWriterLock(_applicationInitializationLockTimeout);
                         try

@@ -9,7 +9,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway
 {
     public class MessageLoggingHandler: MessageHandler
     {
-        protected override async Task IncommingMessageAsync(string requestInfo, string headersInfo, byte[] message)
+        protected override async Task IncomingMessageAsync(string requestInfo, string headersInfo, byte[] message)
         {
             await Task.Run(() =>
             {
