@@ -7,7 +7,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
     {
         private const string PhoneNumberPattern = "tel:+{0}";
         private readonly PhoneNumber _phoneNumber;
-        static readonly Regex DigitsOnly = new Regex(@"[^\d]");
+        static readonly Regex NotDigitPattern = new Regex(@"[^\d]");
 
         public LyncPhoneNumber(PhoneNumber phoneNumber)
         {
@@ -28,7 +28,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
         {
             get
             {
-                return IsNotEmpty ? GetRowNumber(Number) : null;
+                return IsNotEmpty ? GetRawNumber(Number) : null;
             }
         }
 
@@ -37,11 +37,11 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
             get { return _phoneNumber != null && !string.IsNullOrEmpty(_phoneNumber.Number); }
         }
 
-        public static string GetRowNumber(string number)
+        public static string GetRawNumber(string number)
         {
             if (!string.IsNullOrEmpty(number))
             {
-                return DigitsOnly.Replace(number, string.Empty);
+                return NotDigitPattern.Replace(number, string.Empty);
             }
             else
             {
