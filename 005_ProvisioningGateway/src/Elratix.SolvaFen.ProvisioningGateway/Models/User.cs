@@ -34,7 +34,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
 			get
 			{
 				if (!_userProfile.ConferencingEnabled)
-					return "POA Disabled Conferencing Policy";
+					return ConferencingPolicy.DisabledPolicyName;
 				return _userProfile.ConferencingPolicyName;
 			}
 		}
@@ -77,13 +77,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
 			const char atSign = '@';
 			if (!string.IsNullOrEmpty(userName))
 			{
-				string[] array = userName.Split(new char[]
+				string[] parts = userName.Split(new char[]
 				{
 					atSign
 				}, 2);
-				if (array.Length > 1)
+				if (parts.Length > 1)
 				{
-					return array[1];
+					return parts[1];
 				}
 			}
 			return string.Empty;
