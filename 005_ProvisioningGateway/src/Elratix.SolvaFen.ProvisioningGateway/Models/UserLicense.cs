@@ -9,8 +9,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
 
 		public UserLicense()
 		{
-			base.APS = new APSResourceInfo();
-			base.APS.Type = UserLicense.ApsType;
+			this.APS = new APSResourceInfo();
+			this.APS.Type = ApsType;
 		}
 
 		public UserLicense(APSServiceUser serviceUser)
