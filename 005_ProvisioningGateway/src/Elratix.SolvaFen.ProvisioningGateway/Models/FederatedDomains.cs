@@ -40,7 +40,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
 
         public void Validate()
         {
-            var checkDomainFunc = new Func<string, bool>(domain => string.IsNullOrWhiteSpace(domain) || domain.Length > 255 || !DomainPattern.IsMatch(domain));
+            var isInvalidDomain = new Func<string, bool>(domain => string.IsNullOrWhiteSpace(domain) || domain.Length > 255 || !DomainPattern.IsMatch(domain));
 
             if (ActiveDomainList == FederatedDomainList.AllowDomains)
             {
@@ -60,7 +60,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
 
             if (AllowedDomains != null)
             {
-                var invalidAllowedDomains = AllowedDomains.Where(checkDomainFunc).ToArray();
+                var invalidAllowedDomains = AllowedDomains.Where(isInvalidDomain).ToArray();
                 if (invalidAllowedDomains.Length > 0)
                 {
                     throw new ParametrizedException(
@@ -74,7 +74,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Models
 
             if (BlockedDomains != null)
             {
-                var invalidBlockedDomains = BlockedDomains.Where(checkDomainFunc).ToArray();
+                var invalidBlockedDomains = BlockedDomains.Where(isInvalidDomain).ToArray();
                 if (invalidBlockedDomains.Length > 0)
                 {
                     throw new ParametrizedException(
