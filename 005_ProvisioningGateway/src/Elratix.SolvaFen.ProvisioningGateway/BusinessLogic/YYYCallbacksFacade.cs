@@ -101,8 +101,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
       {
          ApsApiContext context = apsContext.GetResourceContext(blockGuid);
          var controllerService = new ApsControllerService(context);
-         var container = controllerService.GetApplicationResources("phoneNumbers");
-         return container;
+         return controllerService.GetApplicationResources("phoneNumbers");
       }
 
 
@@ -143,8 +142,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
       {
          var controllerService = new ApsControllerService(context.ApplicationContext);
          var blockType = controllerService.Resources[blockTypeId].Get<Models.PhoneNumberBlockType>();
-         var provider = controllerService.Resources[blockType.Provider.APS.Id].Get<Models.PhoneNumberProvider>();
-         return provider;
+         return controllerService.Resources[blockType.Provider.APS.Id].Get<Models.PhoneNumberProvider>();
       }
 
 

@@ -125,14 +125,12 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Tools
                 }
                 return null;
             }
-            ApsTypedResourceRelationContainer<DnsRecord> records = hostedDomainContainer[domainResource.APS.Id].GetRelation<DnsRecord>("records");
-            return records;
+            return hostedDomainContainer[domainResource.APS.Id].GetRelation<DnsRecord>("records");
         }
 
         private bool IsExistDnsRecord(IApsTypedResourcesContainer<DnsRecord> domainRecordsContainer, DnsRecord record)
         {
-            DnsRecord existRecord = GetExistDnsRecord(domainRecordsContainer, record);
-            return existRecord != null;
+            return GetExistDnsRecord(domainRecordsContainer, record) != null;
         }
 
         private DnsRecord GetExistDnsRecord(IApsTypedResourcesContainer<DnsRecord> domainRecordsContainer, DnsRecord record)
