@@ -75,8 +75,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
         private T Get<T>(ApsControllerService apsService, String fieldName, String fieldValue, String type)
             where T : APSResource
         {
-            var blockResources = apsService.GetResources<T>(type);
-            var resource = blockResources.Filter(
+            var resources = apsService.GetResources<T>(type);
+            var resource = resources.Filter(
                     new ApsResourceFilter(new[] {
                         ApsResourceFilter.ByValue(fieldName, fieldValue, ApsResourceFilterConditionRelationalOperation.Equal)
                     }))
@@ -194,7 +194,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
             OrganizationBySubscriptionSearchResult info = GetOrganization(subscriptionId);
             var apsService = new ApsControllerService(info.OrganizationContext);
             
-            var APSServiceUser = new APSServiceUser
+            var serviceUser = new APSServiceUser
                 {
                     Login = login,
                     Password = password,
@@ -202,7 +202,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
                     SubscriptionId =  subscriptionId
                 };
 
-            var createdUser = apsService.Resources.Create(APSServiceUser);
+            var createdUser = apsService.Resources.Create(serviceUser);
             return createdUser.APS.Id;            
         }
         
@@ -292,9 +292,9 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
                 PhoneNumber number = GetPhoneNumber(apsService, blockId, phoneNumber, info.Subscription);
                 license.PhoneNumber = new APSRelation(number.APS.Id);
 
-                var gSettings = apsService.Resources[organizationId].GetRelation<LyncIntegration>("lyncIntegration")
+                var lyncIntegration = apsService.Resources[organizationId].GetRelation<LyncIntegration>("lyncIntegration")
                 .List().First();
-                GlobalSettings globalSettings = GlobalSettings.GetInstance(gSettings);
+                GlobalSettings globalSettings = GlobalSettings.GetInstance(lyncIntegration);
 
 
                 if (globalSettings.EnableExtensionsConfiguration)
@@ -308,9 +308,9 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
                                                             info.InitialExtension);
 
 
-                            var createAndAssignExtentionLicense = apsService.Resources[organizationId].GetRelation("userLicenses").Create(license);
+                            var createAndAssignExtensionLicense = apsService.Resources[organizationId].GetRelation("userLicenses").Create(license);
 
-                            return createAndAssignExtentionLicense.APS.Id;
+                            return createAndAssignExtensionLicense.APS.Id;
                         }
                     }
                 }
@@ -461,9 +461,9 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
 
             var numberRelation = apsService.Resources[licenseId].GetRelation<PhoneNumber>("phoneNumber");
             numberRelation.Create(number);
-			var gSettings = apsService.Resources[organizationId].GetRelation<LyncIntegration>("lyncIntegration")
+			var lyncIntegration = apsService.Resources[organizationId].GetRelation<LyncIntegration>("lyncIntegration")
 				.List().First();
-			GlobalSettings globalSettings = GlobalSettings.GetInstance(gSettings);
+			GlobalSettings globalSettings = GlobalSettings.GetInstance(lyncIntegration);
 
 			if (globalSettings.EnableExtensionsConfiguration && !license.Extension.HasValue)
 			{
@@ -489,7 +489,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
             Int32? maxAssignedExtension = GetLastAssignedExtension(apsService, organizationId, initialExtension);
 
             Int32? extension = ExtensionRange.GetNextExtension(globalSettings, maxAssignedExtension);
-            if (!(extension.HasValue))
+            if (!extension.HasValue)
                 throw new YYYRequestValidationException("Failed to allocate extension for user");
 
             return extension.Value;
