@@ -143,15 +143,15 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
             throw new ArgumentNullException("applicationResourceId");
          }
 
-         var instancesId = GetInstanceIds();
-         if (instancesId.Length == 1)
+         var instanceIds = GetInstanceIds();
+         if (instanceIds.Length == 1)
          {
-            return new ApsApiContext(this, instancesId[0], applicationResourceId, transactionId);
+            return new ApsApiContext(this, instanceIds[0], applicationResourceId, transactionId);
          }
 
-         var founded = instancesId
+         var foundContext = instanceIds
             .Select(instanceId => new ApsApiContext(this, instanceId, applicationResourceId, transactionId))
-            .ToDictionary(instanceContex => instanceContex, resourceContext =>
+            .ToDictionary(instanceContext => instanceContext, resourceContext =>
             {
                var controller = new ApsControllerService(resourceContext.NonTransactionalContext.ApplicationContext);
                return controller.Resources[applicationResourceId].GetAsync<ApsModels.APSResource>();
@@ -164,12 +164,12 @@ namespace Elratix.SolvaFen.ProvisioningGateway.BusinessLogic
             .Select(item => item.Key)
             .FirstOrDefault();
 
-         if (founded == null)
+         if (foundContext == null)
          {
             throw new ApplicationException(LocalizableMessages.ApplicationInstanceNotFound);
          }
 
-         return founded;
+         return foundContext;
       }
 
       public class ApplicationInstanceBySubscriptionSearchResult
