@@ -42,7 +42,7 @@ namespace Elratix.Lync.Common
           var innerException = ex.InnerException as PoaOpenAPIException;
           if (innerException != null)
           {
-            if (innerException.ErrorCode == 1000 || innerException.ErrorCode == 2006)
+            if (innerException.ErrorCode == (int)POAOpenAPIErrorCodes.UserDoesNotExist || innerException.ErrorCode == (int)POAOpenAPIErrorCodes.SubscriptionDoesNotExist)
             {
               return result;
             }
@@ -93,7 +93,7 @@ namespace Elratix.Lync.Common
       {
         Logger.Instance.Error("OpenApi: AddUserBinding error:", ex);
         var innerException = ex.InnerException as PoaOpenAPIException;
-        if (innerException != null && innerException.ErrorCode == 2006)
+        if (innerException != null && innerException.ErrorCode == (int)POAOpenAPIErrorCodes.SubscriptionDoesNotExist)
         {
           return false;
         }
@@ -120,7 +120,7 @@ namespace Elratix.Lync.Common
       catch (ApplicationException ex)
       {
         var innerException = ex.InnerException as PoaOpenAPIException;
-        if (innerException != null && innerException.ErrorCode == 1000)
+        if (innerException != null && innerException.ErrorCode == (int)POAOpenAPIErrorCodes.UserDoesNotExist)
         {
           return true;
         }
@@ -162,7 +162,7 @@ namespace Elratix.Lync.Common
       catch (ApplicationException ex)
       {
         var innerException = ex.InnerException as PoaOpenAPIException;
-        if (innerException != null && innerException.ErrorCode == 1000)
+        if (innerException != null && innerException.ErrorCode == (int)POAOpenAPIErrorCodes.UserDoesNotExist)
         {
           return new string[] { };
         }
