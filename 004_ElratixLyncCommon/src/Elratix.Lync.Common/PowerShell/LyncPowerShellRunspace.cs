@@ -78,7 +78,7 @@ namespace Elratix.Lync.Common.PowerShell
 
         public void ExecuteScript(IScript script)
         {
-            Logger.Instance.Info("\"<<<<<<<  Starting script {0}     >>>>>\"", new object[] { script.ScriptName });
+            Logger.Instance.Info("\"<<<<<<<  Starting script {0}     >>>>>\"", script.ScriptName);
 
             // append obligatory modules
             if (ObligatoryModules != null)
@@ -104,8 +104,8 @@ namespace Elratix.Lync.Common.PowerShell
 
             // Create the logger object
             PSObject logger = new PSObject();
-            var loggeInfoMethod = new PSScriptMethod("Info", ScriptBlock.Create("$scriptLog.Add(\"[\" + [System.DateTime]::Now.ToString('MM\\/dd\\/yyyy hh:mm:ss.fff') + \"]$Args\") > $null"));
-            logger.Methods.Add(loggeInfoMethod);
+            var loggerInfoMethod = new PSScriptMethod("Info", ScriptBlock.Create("$scriptLog.Add(\"[\" + [System.DateTime]::Now.ToString('MM\\/dd\\/yyyy hh:mm:ss.fff') + \"]$Args\") > $null"));
+            logger.Methods.Add(loggerInfoMethod);
             script.RunspaceInput.Add(PSParamNames.Logger, logger);
 
             PSObject output = new PSObject();
@@ -115,7 +115,7 @@ namespace Elratix.Lync.Common.PowerShell
 
             psRunspace.SetVariable(PSParamNames.ScriptResult, new ArrayList());
             psRunspace.SetVariable(PSParamNames.ScriptLog, new StringCollection());
-            psRunspace.SetVariable(PSParamNames.ExecData, new Hashtable(script.RunspaceInput as IDictionary, StringComparer.InvariantCultureIgnoreCase));
+            psRunspace.SetVariable(PSParamNames.ExecData, new Hashtable(script.RunspaceInput, StringComparer.InvariantCultureIgnoreCase));
 
             string psScript = LyncPowerShellRunspace.ReadScriptContent(script.ScriptName);
 
@@ -136,7 +136,7 @@ namespace Elratix.Lync.Common.PowerShell
 
                 if (psResult is ArrayList)
                 {
-                    Logger.Instance.Info("\"<<<<<<< Script {0} has been finished >>>>\"", new object[] { script.ScriptName });
+                    Logger.Instance.Info("\"<<<<<<< Script {0} has been finished >>>>\"", script.ScriptName);
                     script.Result = (ArrayList)psResult;
                 }
                 else
@@ -153,13 +153,13 @@ namespace Elratix.Lync.Common.PowerShell
 
                 if (scriptLog != null && scriptLog.Count > 0)
                 {
-                    Logger.Instance.Info("Script {0} Log:", new object[] { script.ScriptName });
+                    Logger.Instance.Info("Script {0} Log:", script.ScriptName);
 
                     foreach (string line in scriptLog)
-                        Logger.Instance.Info("\t:" + line, new object[0]);
+                        Logger.Instance.Info("\t:" + line);
                 }
                 else
-                    Logger.Instance.Info("Log of script {0} is empty.", new object[] { script.ScriptName });
+                    Logger.Instance.Info("Log of script {0} is empty.", script.ScriptName);
             }
         }
 
@@ -197,7 +197,7 @@ namespace Elratix.Lync.Common.PowerShell
 
         public void CloseSession()
         {
-            Logger.Instance.Info("Closing lync session...", new object[] { });
+            Logger.Instance.Info("Closing lync session...");
             psRunspace.ExecuteScript(string.Format("if (${0}) {{ ${0}.Disconnect() }}", PSParamNames.Session));
         }
 
