@@ -49,11 +49,11 @@ namespace Elratix.Lync.Common.PowerShell
             if (String.IsNullOrEmpty(modulePath))
                 modulePath = ModuleFileDefaultDirectory;
 
-            lock (LyncPowerShellRunspace.SyncRoot)
+            lock (SyncRoot)
             {
                 EnsureModuleDirectoryExist(modulePath);
 
-                foreach (string moduleName in LyncPowerShellRunspace.AllLyncUtilModules)
+                foreach (string moduleName in AllLyncUtilModules)
                 {
                     string moduleFileName = GetModuleFileName(modulePath, moduleName);
                     File.WriteAllText(moduleFileName, ReadModuleContent(moduleName));
@@ -69,7 +69,7 @@ namespace Elratix.Lync.Common.PowerShell
             var script = new Script(scriptName, input);
             script.ImportModules.AddRange(importModules);
 
-            using (var runspace = new LyncPowerShellRunspace(connectionInfo, LyncPowerShellRunspace.ModuleFileDefaultDirectory))
+            using (var runspace = new LyncPowerShellRunspace(connectionInfo, ModuleFileDefaultDirectory))
             {
                 runspace.ExecuteScript(script);
                 return script.Result;
@@ -94,12 +94,12 @@ namespace Elratix.Lync.Common.PowerShell
 
             foreach (string moduleName in script.ImportModules)
             {
-                string moduleFileName = this.GetModuleFileName(moduleName);
+                string moduleFileName = GetModuleFileName(moduleName);
 
                 moduleFileNames.Add(moduleFileName);
 
                 if (!File.Exists(moduleFileName))
-                    UpdateModules(this.moduleFileDirectory);
+                    UpdateModules(moduleFileDirectory);
             }
 
             // Create the logger object
@@ -117,7 +117,7 @@ namespace Elratix.Lync.Common.PowerShell
             psRunspace.SetVariable(PSParamNames.ScriptLog, new StringCollection());
             psRunspace.SetVariable(PSParamNames.ExecData, new Hashtable(script.RunspaceInput, StringComparer.InvariantCultureIgnoreCase));
 
-            string psScript = LyncPowerShellRunspace.ReadScriptContent(script.ScriptName);
+            string psScript = ReadScriptContent(script.ScriptName);
 
             // add import-module addmitional lines in the script
             if (moduleFileNames.Count > 0)
@@ -238,7 +238,7 @@ namespace Elratix.Lync.Common.PowerShell
 
         private string GetModuleFileName(string moduleName)
         {
-            return GetModuleFileName(this.moduleFileDirectory, moduleName);
+            return GetModuleFileName(moduleFileDirectory, moduleName);
         }
 
         private static void EnsureModuleDirectoryExist(string modulePath)
@@ -257,13 +257,13 @@ namespace Elratix.Lync.Common.PowerShell
 
         private void Dispose(bool disposing)
         {
-            if (!this.disposed)
+            if (!disposed)
             {
                 if (disposing)
                 {
                     try
                     {
-                        this.CloseSession();
+                        CloseSession();
                     }
                     finally
                     {
