@@ -32,13 +32,12 @@ namespace Elratix.Lync.Common.PowerShell
       if (globalSettings == null)
         throw new ArgumentNullException("globalSettings");
 
-      var result = new LyncPowerShellConnectionInfo()
+      return new LyncPowerShellConnectionInfo()
       {
         Server = globalSettings.PoolFqdn,
         Login = globalSettings.LyncSystemAdministratorUserName,
         Password = globalSettings.LyncSystemAdministratorPassword
       };
-      return result;
     }
   }
 }
