@@ -25,7 +25,7 @@ namespace Elratix.Lync.Common.Actions
       if (!_checkOnlyBaseMeetDomain)
       {
         ValidatePoolFqdn(runspace, collectedResult);
-        ValidatePrefferedDc(runspace, collectedResult);
+        ValidatePreferredDc(runspace, collectedResult);
       }
 
       ValidateBaseMeetUrl(runspace, collectedResult);
@@ -52,7 +52,7 @@ namespace Elratix.Lync.Common.Actions
       script.ValidateResult(collectedResult);
     }
 
-    private void ValidatePrefferedDc(IPowerShellRunspace runspace, CollectedValidationResult collectedResult)
+    private void ValidatePreferredDc(IPowerShellRunspace runspace, CollectedValidationResult collectedResult)
     {
       BoolScript script = new BoolScript(PSScriptNames.ValidateDcName)
       {
