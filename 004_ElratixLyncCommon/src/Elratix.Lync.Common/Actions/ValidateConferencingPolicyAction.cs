@@ -59,7 +59,7 @@ namespace Elratix.Lync.Common.Actions
                 return;
             }
 
-            var action = new BoolScript(PSScriptNames.IsConferencingPolicyExists)
+            var script = new BoolScript(PSScriptNames.IsConferencingPolicyExists)
                              {
                                  ErrorId = "LYNC_ERROR_COMMON_CONFPOLICYISNOTREGISTERED",
                                  SettingName = PSParamNames.ConferencingPolicy,
@@ -67,11 +67,11 @@ namespace Elratix.Lync.Common.Actions
                                      "Specified conferencing policy \"{0}\" is not registered in the system.  Contact your provider for details."
                              };
 
-            action.RunspaceInput.Add(PSParamNames.ConferencingPolicy, this._policyName);
-            action.ErrorContext.Add(this._policyName);
+            script.RunspaceInput.Add(PSParamNames.ConferencingPolicy, this._policyName);
+            script.ErrorContext.Add(this._policyName);
             
-            runspace.ExecuteScript(action);
-            action.ValidateResult(collectedResult);
+            runspace.ExecuteScript(script);
+            script.ValidateResult(collectedResult);
         }
 
         /// <summary>
