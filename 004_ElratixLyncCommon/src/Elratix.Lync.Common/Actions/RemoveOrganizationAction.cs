@@ -18,12 +18,12 @@ namespace Elratix.Lync.Common.Actions
 
         public void Execute(IPowerShellRunspace runspace, IOpenApiTools openApiTools)
         {
-            var dic = new Dictionary<string, object>()
+            var parameters = new Dictionary<string, object>()
             {
                 {PSParamNames.Identity, _organization.Id},
             };
 
-            Script script = new Script(PSScriptNames.RemoveOrganization, dic);
+            Script script = new Script(PSScriptNames.RemoveOrganization, parameters);
             script.ImportModules.Add(PSModuleNames.LyncUtils);
 
             runspace.ExecuteScript(script);

@@ -20,12 +20,12 @@ namespace Elratix.Lync.Common.Actions
 
         public void Execute(IPowerShellRunspace runspace, IOpenApiTools openApiTools)
         {
-            var dic = new Dictionary<string, object>()
+            var parameters = new Dictionary<string, object>()
             {
                 {PSParamNames.Identity, string.Format("{0}/{1}", _organization.Id, _user.Id)},
             };
 
-            Script script = new Script(PSScriptNames.RemoveExtension, dic);
+            Script script = new Script(PSScriptNames.RemoveExtension, parameters);
             script.ImportModules.Add(PSModuleNames.LyncUtils);
 
             runspace.ExecuteScript(script);
