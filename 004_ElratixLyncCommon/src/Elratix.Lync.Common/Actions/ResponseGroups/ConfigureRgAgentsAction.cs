@@ -52,7 +52,7 @@ namespace Elratix.Lync.Common.Actions.ResponseGroups
                 throw new System.ArgumentNullException("runspace", "The powershell runspace is not specified.");
             }
 
-            Script script = new Script((_configurationType == ConfiguationType.RemoveAgents ? PSScriptNames.RemoveAgents : PSScriptNames.AddAgents));
+            Script script = new Script(_configurationType == ConfiguationType.RemoveAgents ? PSScriptNames.RemoveAgents : PSScriptNames.AddAgents);
 
             script.RunspaceInput.Add(PSParamNames.Identity, _agentGroupId);
             script.RunspaceInput.Add(PSParamNames.RgsAgents, _agents);
