@@ -49,11 +49,11 @@ namespace Elratix.Lync.Common.PowerShell
             if (String.IsNullOrEmpty(modulePath))
                 modulePath = ModuleFileDefaultDirectory;
 
-            lock (LyncPowerShellRunspace.SyncRoot)
+            lock (SyncRoot)
             {
                 EnsureModuleDirectoryExist(modulePath);
 
-                foreach (string moduleName in LyncPowerShellRunspace.AllLyncUtilModules)
+                foreach (string moduleName in AllLyncUtilModules)
                 {
                     string moduleFileName = GetModuleFileName(modulePath, moduleName);
                     File.WriteAllText(moduleFileName, ReadModuleContent(moduleName));
@@ -69,7 +69,7 @@ namespace Elratix.Lync.Common.PowerShell
             var script = new Script(scriptName, input);
             script.ImportModules.AddRange(importModules);
 
-            using (var runspace = new LyncPowerShellRunspace(connectionInfo, LyncPowerShellRunspace.ModuleFileDefaultDirectory))
+            using (var runspace = new LyncPowerShellRunspace(connectionInfo, ModuleFileDefaultDirectory))
             {
                 runspace.ExecuteScript(script);
                 return script.Result;
@@ -78,7 +78,7 @@ namespace Elratix.Lync.Common.PowerShell
 
         public void ExecuteScript(IScript script)
         {
-            Logger.Instance.Info("\"<<<<<<<  Starting script {0}     >>>>>\"", new object[] { script.ScriptName });
+            Logger.Instance.Info("\"<<<<<<<  Starting script {0}     >>>>>\"", script.ScriptName);
 
             // append obligatory modules
             if (ObligatoryModules != null)
@@ -94,18 +94,18 @@ namespace Elratix.Lync.Common.PowerShell
 
             foreach (string moduleName in script.ImportModules)
             {
-                string moduleFileName = this.GetModuleFileName(moduleName);
+                string moduleFileName = GetModuleFileName(moduleName);
 
                 moduleFileNames.Add(moduleFileName);
 
                 if (!File.Exists(moduleFileName))
-                    UpdateModules(this.moduleFileDirectory);
+                    UpdateModules(moduleFileDirectory);
             }
 
             // Create the logger object
             PSObject logger = new PSObject();
-            var loggeInfoMethod = new PSScriptMethod("Info", ScriptBlock.Create("$scriptLog.Add(\"[\" + [System.DateTime]::Now.ToString('MM\\/dd\\/yyyy hh:mm:ss.fff') + \"]$Args\") > $null"));
-            logger.Methods.Add(loggeInfoMethod);
+            var loggerInfoMethod = new PSScriptMethod("Info", ScriptBlock.Create("$scriptLog.Add(\"[\" + [System.DateTime]::Now.ToString('MM\\/dd\\/yyyy hh:mm:ss.fff') + \"]$Args\") > $null"));
+            logger.Methods.Add(loggerInfoMethod);
             script.RunspaceInput.Add(PSParamNames.Logger, logger);
 
             PSObject output = new PSObject();
@@ -115,9 +115,9 @@ namespace Elratix.Lync.Common.PowerShell
 
             psRunspace.SetVariable(PSParamNames.ScriptResult, new ArrayList());
             psRunspace.SetVariable(PSParamNames.ScriptLog, new StringCollection());
-            psRunspace.SetVariable(PSParamNames.ExecData, new Hashtable(script.RunspaceInput as IDictionary, StringComparer.InvariantCultureIgnoreCase));
+            psRunspace.SetVariable(PSParamNames.ExecData, new Hashtable(script.RunspaceInput, StringComparer.InvariantCultureIgnoreCase));
 
-            string psScript = LyncPowerShellRunspace.ReadScriptContent(script.ScriptName);
+            string psScript = ReadScriptContent(script.ScriptName);
 
             // add import-module addmitional lines in the script
             if (moduleFileNames.Count > 0)
@@ -136,7 +136,7 @@ namespace Elratix.Lync.Common.PowerShell
 
                 if (psResult is ArrayList)
                 {
-                    Logger.Instance.Info("\"<<<<<<< Script {0} has been finished >>>>\"", new object[] { script.ScriptName });
+                    Logger.Instance.Info("\"<<<<<<< Script {0} has been finished >>>>\"", script.ScriptName);
                     script.Result = (ArrayList)psResult;
                 }
                 else
@@ -153,13 +153,13 @@ namespace Elratix.Lync.Common.PowerShell
 
                 if (scriptLog != null && scriptLog.Count > 0)
                 {
-                    Logger.Instance.Info("Script {0} Log:", new object[] { script.ScriptName });
+                    Logger.Instance.Info("Script {0} Log:", script.ScriptName);
 
                     foreach (string line in scriptLog)
-                        Logger.Instance.Info("\t:" + line, new object[0]);
+                        Logger.Instance.Info("\t:" + line);
                 }
                 else
-                    Logger.Instance.Info("Log of script {0} is empty.", new object[] { script.ScriptName });
+                    Logger.Instance.Info("Log of script {0} is empty.", script.ScriptName);
             }
         }
 
@@ -197,7 +197,7 @@ namespace Elratix.Lync.Common.PowerShell
 
         public void CloseSession()
         {
-            Logger.Instance.Info("Closing lync session...", new object[] { });
+            Logger.Instance.Info("Closing lync session...");
             psRunspace.ExecuteScript(string.Format("if (${0}) {{ ${0}.Disconnect() }}", PSParamNames.Session));
         }
 
@@ -238,7 +238,7 @@ namespace Elratix.Lync.Common.PowerShell
 
         private string GetModuleFileName(string moduleName)
         {
-            return GetModuleFileName(this.moduleFileDirectory, moduleName);
+            return GetModuleFileName(moduleFileDirectory, moduleName);
         }
 
         private static void EnsureModuleDirectoryExist(string modulePath)
@@ -257,13 +257,13 @@ namespace Elratix.Lync.Common.PowerShell
 
         private void Dispose(bool disposing)
         {
-            if (!this.disposed)
+            if (!disposed)
             {
                 if (disposing)
                 {
                     try
                     {
-                        this.CloseSession();
+                        CloseSession();
                     }
                     finally
                     {
