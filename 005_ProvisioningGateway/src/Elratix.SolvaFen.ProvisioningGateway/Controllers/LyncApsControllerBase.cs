@@ -85,10 +85,10 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
             protected override bool UseHttpContextRequestHost
             {
-                  get { return UseHttpContextRequestHostInernal; }
+                  get { return UseHttpContextRequestHostInternal; }
             }
 
-            protected static bool UseHttpContextRequestHostInernal
+            protected static bool UseHttpContextRequestHostInternal
             {
                   get
                   {

@@ -694,7 +694,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 			if (ApsApiContext.IsValid(httpRequest))
 			{
 				var store = GetStore();
-				var apsContext = new ApsApiContext(store, httpRequest, LyncApsControllerBase.UseHttpContextRequestHostInernal).NonTransactionalContext;
+				var apsContext = new ApsApiContext(store, httpRequest, LyncApsControllerBase.UseHttpContextRequestHostInternal).NonTransactionalContext;
 	            var applicationApsController = new ApsControllerService(apsContext);
 
 				// Do initialization asynchronously to avoid deadlocks
