@@ -30,7 +30,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
         #region Constants
 
         internal const string ServiceName = "organizations";
-        internal const string UserLicenseChangedEvenName = "onUserLicenseChanged";
+        internal const string UserLicenseChangedEventName = "onUserLicenseChanged";
 
         #endregion
 
@@ -629,7 +629,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 		}
 
 		//---------------------------------------------------------------------
-		[ActionName(UserLicenseChangedEvenName)]
+		[ActionName(UserLicenseChangedEventName)]
 		public HttpResponseMessage OnUserLicenseChanged(string id, EventNotification notification)
 		{
 			return ExecuteControllerAction("OrganizationsController.OnUserLicenseChanged", () =>

@@ -21,7 +21,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             #region Controller Methods
 
             internal const string ServiceName = "userADBindings";
-            internal const string UserLicenseRemovedEvenName = "onUserLicenseRemoved";
+            internal const string UserLicenseRemovedEventName = "onUserLicenseRemoved";
             private static readonly LockHelper<string> DeleteLockHelper = new LockHelper<string>();
 
             // GET api/UserADBindings/5
@@ -51,7 +51,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                                                                                          Organization = new APSRelation(organization.APS.Id),
                                                                                    });
 
-                  apsController.Resources[createdUserADBinding.APS.Id].Subscribe(new ResourceRemovedEvent(userLicense.APS.Id, UserLicenseRemovedEvenName));
+                  apsController.Resources[createdUserADBinding.APS.Id].Subscribe(new ResourceRemovedEvent(userLicense.APS.Id, UserLicenseRemovedEventName));
             }
 
             // POST api/UserADBindings
