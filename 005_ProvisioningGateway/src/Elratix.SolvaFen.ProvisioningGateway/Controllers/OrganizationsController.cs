@@ -133,7 +133,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 			            try
 			            {
 				            organizationController = new ApsControllerService(targetContext.GetResourceContext(id));
-				            ChangeFederationSeetings(organization, lyncIntegration, organizationController);
+				            ChangeFederationSettings(organization, lyncIntegration, organizationController);
 				            organization.LyncStatus = new ExtendedLyncStatus { Status = LyncConfigurationStatus.LyncReady };
 			            }
 			            catch (Exception exc)
@@ -148,7 +148,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
 			            // It may happen that Lync Server won't process properly bulk federation settings update because some concurrency problems.
 			            // To avoid exception while setting federationEnabled to true, within this exception handler do several retries with some period
-			            var @try = 5;
+			            var retryDelaySeconds = 5;
 			            var retryCount = 10;
 			            for (var i = 0; i < retryCount; i++)
 			            {
@@ -160,8 +160,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				            {
 					            if (i < retryCount - 1)
 					            {
-						            Thread.Sleep(TimeSpan.FromSeconds(@try));
-						            @try *= 2;
+						            Thread.Sleep(TimeSpan.FromSeconds(retryDelaySeconds));
+						            retryDelaySeconds *= 2;
 						            continue;
 					            }
 					            throw;
@@ -185,7 +185,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
 				if (organization.EnableFederation && organization.FederatedDomains.CheckOnChanges(@old.FederatedDomains))
 				{
-					ChangeFederationSeetings(organization, lyncIntegration, ApsController);
+					ChangeFederationSettings(organization, lyncIntegration, ApsController);
 				}
 
 	            return new ControllerActionResult
@@ -829,7 +829,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 		}
 
 		//---------------------------------------------------------------------
-		private static void ChangeFederationSeetings(
+		private static void ChangeFederationSettings(
 			Organization organization,
 			LyncIntegration lyncIntegration,
 			ApsControllerService apsController)
