@@ -49,7 +49,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             {
             	var lyncIntegration = GetLyncIntegration(organization.LyncIntegration.APS.Href);
 
-                organization.OrganizationVersion = 248;
+                organization.OrganizationVersion = Organization.Version;
 
 				if (!organization.InitialExtension.HasValue)
 				{
