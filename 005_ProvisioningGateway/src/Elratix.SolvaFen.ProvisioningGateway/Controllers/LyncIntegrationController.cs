@@ -116,13 +116,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
             if (!IsDemoMode)
             {
-                var GlobalSettings = Models.GlobalSettings.Get(lyncIntegration, null);
+                var globalSettings = Models.GlobalSettings.Get(lyncIntegration, null);
 
-                var lyncActionProcessor = new LyncActionProcessor(GlobalSettings);
+                var lyncActionProcessor = new LyncActionProcessor(globalSettings);
                 lyncActionProcessor.Add(new ValidateLocalLyncModulesAction());
                 lyncActionProcessor.Add(new ValidateOpenApiConnectionAction());
-                lyncActionProcessor.Add(new ValidateGlobalSettingsAction(GlobalSettings, false));
-                lyncActionProcessor.Add(new InitializeDefaultPolicies(GlobalSettings.BaseMeetDomain));
+                lyncActionProcessor.Add(new ValidateGlobalSettingsAction(globalSettings, false));
+                lyncActionProcessor.Add(new InitializeDefaultPolicies(globalSettings.BaseMeetDomain));
                 lyncActionProcessor.Add(new ConfigureConferencingPolicyAction(ConferencingPolicy.DefaultPolicies));
                 lyncActionProcessor.Execute();
             }
@@ -276,11 +276,11 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         .List();
                     foreach (var userLicense in userLicenses)
                     {
-                        var tempouserLicense = ApsController.Resources[userLicense.APS.Id].Get<UserLicense>();
+                        var fullUserLicense = ApsController.Resources[userLicense.APS.Id].Get<UserLicense>();
                         NonTransactionalApsController.GetApplicationResources("userLicenses")[userLicense.APS.Id]
                             .Put(new
                             {
-                                serviceUserId = tempouserLicense.ServiceUser.APS.Id
+                                serviceUserId = fullUserLicense.ServiceUser.APS.Id
                             });
                     }
 
@@ -289,12 +289,12 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                             ApsResourceFilter.ByValue("conferencingPolicyName", "")))
                         .Filter(notSuspendedFilter)
                         .List();
-                    var globalSettings = ApsController.GetApplicationResources("userProfiles");
+                    var userProfileResources = ApsController.GetApplicationResources("userProfiles");
                     foreach (var userProfile in userProfiles)
                     {
                         if (userProfile.TrySetDisabledPolicies())
                         {
-                            globalSettings[userProfile.APS.Id].Put(userProfile);
+                            userProfileResources[userProfile.APS.Id].Put(userProfile);
                         }
                     }
 
@@ -534,7 +534,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 .ContinueWith(task => task.Result.ToDictionary(profile => profile.APS.Id));
 
             var syncObject = new object();
-            var countUserLisenseStatuses = ApsController
+            var countUserLicenseStatuses = ApsController
                     .Resources[lyncIntegration.APS.Id]
                     .GetRelation<Organization>("organizations")
                     .List()
@@ -561,7 +561,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     .Select(task => task.Result)
                     .SelectMany(task => task)
                     .Count();
-            LogHelper.Info(String.Format("Enterprise Voice status updated for: {0} users.", countUserLisenseStatuses));
+            LogHelper.Info(String.Format("Enterprise Voice status updated for: {0} users.", countUserLicenseStatuses));
         }
 
         private void CreateUserADBindings(LyncIntegration lyncIntegration, int orgVersion)
