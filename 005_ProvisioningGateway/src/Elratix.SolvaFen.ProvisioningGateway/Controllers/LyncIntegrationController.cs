@@ -26,16 +26,16 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
         
         public HttpResponseMessage Post(LyncIntegration lyncIntegration)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Post", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Post", () =>
             {
                 ValidateExtensionRanges(lyncIntegration);
                 return Install(lyncIntegration);
-            }), lyncIntegration);
+            }, lyncIntegration);
         }
 
         public HttpResponseMessage Put(string id, LyncIntegration lyncIntegration)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Put", (Func<HttpStatusCode>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Put", () =>
             {
                 if (lyncIntegration.APS.X509 != null)
                 {
@@ -50,32 +50,32 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 }
                 ValidateExtensionRanges(lyncIntegration);
                 return Configure(lyncIntegration);
-            }), id, lyncIntegration);
+            }, id, lyncIntegration);
         }
         
         public HttpResponseMessage Delete(string id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Delete", (Func<HttpStatusCode>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Delete", () =>
             {
                 return Uninstall();
-            }), id);
+            }, id);
         }
 
         public HttpResponseMessage Post(string id, string relation)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Post", (Func<HttpStatusCode>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Post", () =>
             {
                 return HttpStatusCode.OK;
-            }),
+            },
             id, relation);
         }
 
         public HttpResponseMessage Delete(string id, string relation, string linked_id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Delete", (Func<HttpStatusCode>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Delete", () =>
             {
                 return HttpStatusCode.OK;
-            }),
+            },
             id, relation, linked_id);
         }
 
@@ -135,7 +135,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
         {
             if (!IsDemoMode)
             {
-                return ExecuteControllerAction("LyncIntegrationController.ValidateRgsIdentity", (Func<ControllerActionResult>)(() =>
+                return ExecuteControllerAction("LyncIntegrationController.ValidateRgsIdentity", () =>
                 {
                     var apsController = new ApsControllerService(ApsContext);
                     var lyncIntegration = apsController.Resources[id].Get<LyncIntegration>();
@@ -149,25 +149,25 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         Code = HttpStatusCode.OK,
                         ResponseContent = (validateRgsIdentityAction.IsValid ?? false),
                     };
-                }), rgsIdentity);
+                }, rgsIdentity);
             }
             else
             {
-                return ExecuteControllerAction("LyncIntegrationController.ValidateRgsIdentity", (Func<ControllerActionResult>)(() =>
+                return ExecuteControllerAction("LyncIntegrationController.ValidateRgsIdentity", () =>
                 {
                     return new ControllerActionResult
                     {
                         Code = HttpStatusCode.OK,
                         ResponseContent = true,
                     };
-                }), rgsIdentity);
+                }, rgsIdentity);
             }
         }
 
         [ActionName("full")]
         public HttpResponseMessage GetFullData(string id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.GetFullData", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.GetFullData", () =>
             {
                 var apsController = new ApsControllerService(ApsContext);
                 var lyncIntegration = apsController.Resources[id].Get<LyncIntegration>();
@@ -177,13 +177,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     Code = HttpStatusCode.OK,
                     ResponseContent = lyncIntegration
                 };
-            }));
+            });
         }
 
         [ActionName("conferencingPolicies")]
         public HttpResponseMessage GetConferencingPolicies(string id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.GetConferencingPolicies", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.GetConferencingPolicies", () =>
             {
                 if (IsDemoMode)
                 {
@@ -207,13 +207,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                             policy => policy != "POA Disabled Conferencing Policy"),
                     };
                 }
-            }));
+            });
         }
 
         [ActionName("voicePolicies")]
         public HttpResponseMessage GetVoicePolicies(string id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.GetVoicePolicies", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.GetVoicePolicies", () =>
             {
                 if (IsDemoMode)
                 {
@@ -237,13 +237,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                             policy => policy != "POA Voice Greeting Default Policy"),
                     };
                 }
-            }));
+            });
         }
 
         [ActionName("upgrade")]
         public HttpResponseMessage PostUpgrade(string id, LyncIntegration lyncIntegration)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Upgrade", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Upgrade", () =>
             {
                 LyncActionProcessor.UpdateLyncUtilModules();
 
@@ -363,7 +363,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     Code = HttpStatusCode.OK,
                     ResponseContent = lyncIntegration,
                 };
-            }), id, lyncIntegration);
+            }, id, lyncIntegration);
         }
 
         private HttpStatusCode Uninstall()
