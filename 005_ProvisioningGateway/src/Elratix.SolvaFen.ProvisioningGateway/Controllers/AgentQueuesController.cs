@@ -23,12 +23,12 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
         public HttpResponseMessage Post(AgentQueue agentQueue)
         {
-            return ExecuteControllerAction("AgentQueuesController.Post", () => this.Configure(agentQueue, true), agentQueue);
+            return ExecuteControllerAction("AgentQueuesController.Post", () => Configure(agentQueue, true), agentQueue);
         }
 
         public HttpResponseMessage Put(string id, AgentQueue agentQueue)
         {
-            return ExecuteControllerAction("AgentQueuesController.Put", () => this.Configure(agentQueue), id, agentQueue);
+            return ExecuteControllerAction("AgentQueuesController.Put", () => Configure(agentQueue), id, agentQueue);
         }
 
         public HttpResponseMessage Delete(string id)
@@ -147,7 +147,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             };
         }
 
-        private void UpdateAgents(string agentQueueId, string agentId, ConfigureRgAgentsAction.ConfiguationType configuationType)
+        private void UpdateAgents(string agentQueueId, string agentId, ConfigureRgAgentsAction.ConfiguationType configurationType)
         {
             if (IsDemoMode)
             {
@@ -163,7 +163,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             LogHelper.Debug("Global settings are received.");
 
             var lyncActionProcessor = new LyncActionProcessor(globalSettings);
-            lyncActionProcessor.Add(new ConfigureRgAgentsAction(agentGroup.AgentGroupId, new[] {"sip:" + agent.Login}, configuationType));
+            lyncActionProcessor.Add(new ConfigureRgAgentsAction(agentGroup.AgentGroupId, new[] {"sip:" + agent.Login}, configurationType));
             lyncActionProcessor.Execute();
            
         }
