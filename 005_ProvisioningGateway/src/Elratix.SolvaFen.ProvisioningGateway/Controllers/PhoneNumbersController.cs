@@ -37,9 +37,9 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 		{
 			var toLock = phoneNumbers.OrderBy(number => number.Number).Select(number => ValidationLockHelper.GetLockObject(number.Number)).ToArray();
 
-			foreach (var obj in toLock)
+			foreach (var lockObject in toLock)
 			{
-				Monitor.Enter(obj);
+				Monitor.Enter(lockObject);
 			}
 			try
 			{
@@ -64,10 +64,10 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 			}
 			finally
 			{
-				foreach (var obj in toLock)
+				foreach (var lockObject in toLock)
 				{
-					Monitor.Exit(obj);
-					obj.Dispose();
+					Monitor.Exit(lockObject);
+					lockObject.Dispose();
 				}
 			}
 		}
@@ -94,12 +94,12 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				switch (relation)
 				{
 					case "voiceGreeting":
-						var responseTask1 = ApsController.Resources[resource.APS.Id].GetAsync<VoiceGreeting>();
-						return AssignTo(id, responseTask1.ContinueWith(task => task.Result.Name), responseTask1.ContinueWith(task => task.Result.Workflow.PrimaryUri), "greeting");
+						var voiceGreetingTask = ApsController.Resources[resource.APS.Id].GetAsync<VoiceGreeting>();
+						return AssignTo(id, voiceGreetingTask.ContinueWith(task => task.Result.Name), voiceGreetingTask.ContinueWith(task => task.Result.Workflow.PrimaryUri), "greeting");
 					case "userLicense":
 
-						var responseTask2 = ApsController.Resources[resource.APS.Id].GetAsync<UserLicense>();
-						return AssignTo(id, responseTask2.ContinueWith(task => task.Result.DisplayName), responseTask2.ContinueWith(task => "sip:" + task.Result.Login), "license", responseTask2);
+						var userLicenseTask = ApsController.Resources[resource.APS.Id].GetAsync<UserLicense>();
+						return AssignTo(id, userLicenseTask.ContinueWith(task => task.Result.DisplayName), userLicenseTask.ContinueWith(task => "sip:" + task.Result.Login), "license", userLicenseTask);
 				}
 				return HttpStatusCode.OK;
 			}, id, relation);
@@ -143,10 +143,10 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 		private HttpStatusCode AssignTo(string id, Task<string> assignedTo, Task<string> ownerSip, string ownerType, Task<UserLicense> userLicenseTask = null)
 		{
 			var container = NonTransactionalApsController.Resources[id];
-			var task = container.GetAsync<PhoneNumber>();
-			var resultTask = task.ContinueWith(task1 =>
+			var phoneNumberTask = container.GetAsync<PhoneNumber>();
+			var resultTask = phoneNumberTask.ContinueWith(task =>
 			{
-				var phoneNumber = task1.Result;
+				var phoneNumber = task.Result;
 				phoneNumber.AssignedTo = assignedTo.Result;
 				phoneNumber.OwnerSip = ownerSip.Result;
 				phoneNumber.OwnerType = ownerType;
@@ -158,7 +158,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 			{
 				var lyncObjectManager = new LyncPhonesManagementFacade();
 
-				lyncObjectManager.AssignNumber(ApsContext.NonTransactionalContext, userLicenseTask, task.Result.Block.APS.Id, task.Result.Number);
+				lyncObjectManager.AssignNumber(ApsContext.NonTransactionalContext, userLicenseTask, phoneNumberTask.Result.Block.APS.Id, phoneNumberTask.Result.Number);
 			}
 			resultTask.Wait();
 
