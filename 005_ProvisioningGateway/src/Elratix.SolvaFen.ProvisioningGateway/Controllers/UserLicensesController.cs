@@ -38,14 +38,14 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
         private IDisposable TakeOrganizationLock(string orgId)
         {
-            var disposable = OrganizationLockHelper.GetLockObject(orgId);
-            var locked = Monitor.TryEnter(disposable);
+            var lockObject = OrganizationLockHelper.GetLockObject(orgId);
+            var locked = Monitor.TryEnter(lockObject);
             if (!locked)
             {
-                Monitor.Enter(disposable);
+                Monitor.Enter(lockObject);
                 Thread.Sleep(TransactionWaitPeriod);
             }
-            return disposable;
+            return lockObject;
         }
 
         #endregion
@@ -513,14 +513,14 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
         static void ValidateUserHasNoLicenseAssigned(UserLicense userLicense, ApsControllerService apsServiceInApplicationContext)
         {
             var userId = userLicense.ServiceUser.APS.Id;
-            var organizationId = userLicense.APS.Id;
-            var alreadyAssignedPhoneNumbers = apsServiceInApplicationContext.Resources[userLicense.Organization.APS.Id].GetRelation<UserLicense>(ServiceName)
+            var userLicenseId = userLicense.APS.Id;
+            var otherUserLicenses = apsServiceInApplicationContext.Resources[userLicense.Organization.APS.Id].GetRelation<UserLicense>(ServiceName)
                 .Filter(new ApsResourceFilter(
                             ApsResourceFilter.ByAnyCondition(
                                                              ApsResourceFilter.ByValue("serviceUserId", userId), ApsResourceFilter.ByIsNullValue("serviceUserId")),
-                            ApsResourceFilter.ByValue("aps.id",organizationId, ApsResourceFilterConditionRelationalOperation.NotEqual)))
+                            ApsResourceFilter.ByValue("aps.id",userLicenseId, ApsResourceFilterConditionRelationalOperation.NotEqual)))
                                 .List();
-            foreach (var item in alreadyAssignedPhoneNumbers)
+            foreach (var item in otherUserLicenses)
             {
                 bool thisUser;
                 if (string.IsNullOrEmpty(item.ServiceUserId)) {
@@ -704,9 +704,9 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             return ExecuteControllerAction("UserLicensesController.GetActualLyncIntegrationSettings",
                 () =>
                 {
-                    var actsualOrganizationIdTask = ApsController.Resources[id].GetAsync<UserLicense>().ContinueWith(task => task.Result.Organization.APS.Id);
-                    var organizationIdTask = String.IsNullOrEmpty(organizationId) ? actsualOrganizationIdTask : Task.FromResult(organizationId);
-                    var responceContentTask = organizationIdTask.ContinueWith(task =>
+                    var actualOrganizationIdTask = ApsController.Resources[id].GetAsync<UserLicense>().ContinueWith(task => task.Result.Organization.APS.Id);
+                    var organizationIdTask = String.IsNullOrEmpty(organizationId) ? actualOrganizationIdTask : Task.FromResult(organizationId);
+                    var responseContentTask = organizationIdTask.ContinueWith(task =>
                     {
                         var lyncIntegrationTask = NonTransactionalApsController.Resources[task.Result].GetRelation("lyncIntegration").ListAsync<LyncIntegration>();
                         var organizationProfileTask =
@@ -715,7 +715,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         return new PublicGlobalSettings(lyncIntegrationTask.Result.First(), organizationProfileTask.Result.FirstOrDefault());
                     });
 
-                    if (!String.IsNullOrEmpty(organizationId) && actsualOrganizationIdTask.Result != organizationId)
+                    if (!String.IsNullOrEmpty(organizationId) && actualOrganizationIdTask.Result != organizationId)
                         return new ControllerActionResult
                                {
                                    Code = HttpStatusCode.BadRequest,
@@ -725,7 +725,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     return new ControllerActionResult
                            {
                                Code = HttpStatusCode.OK,
-                               ResponseContent = responceContentTask.Result
+                               ResponseContent = responseContentTask.Result
                            };
                 }, id);
         }
