@@ -93,8 +93,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         case "outOfHoursUser":
                             {
                                 this.ConfigureOutOfHoursUser(
-                                    (VoiceGreeting)this.ApsController.Resources[id].Get<VoiceGreeting>(),
-                                    (UserLicense)this.ApsController.Resources[resource.APS.Id].Get<UserLicense>(), true);
+                                    this.ApsController.Resources[id].Get<VoiceGreeting>(),
+                                    this.ApsController.Resources[resource.APS.Id].Get<UserLicense>(), true);
                                 this.ApsController.Resources[id].Subscribe(new ResourceChangedEvent(resource.APS.Id, UserLicenseChangedEventName));
                                 return HttpStatusCode.OK;
                             }
