@@ -373,8 +373,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             if (!IsDemoMode)
             {
                 var actionProcessor = new LyncActionProcessor(baseGlobalSettings);
-                var cneAction = new ConfigureRgNameAndPhoneNumberAction(voiceGreeting, lyncPhoneNumber);
-                actionProcessor.Add(cneAction);
+                var configureAction = new ConfigureRgNameAndPhoneNumberAction(voiceGreeting, lyncPhoneNumber);
+                actionProcessor.Add(configureAction);
                 actionProcessor.Execute();
             }
 
@@ -415,8 +415,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 LogHelper.Debug("Global settings are received.");
 
                 LogHelper.Debug("retrieving phone number assigned to voice greeting.");
-                var phoneNumbers = voiceGreeting.PhoneNumber == null ? null : controllerService.GetResourceByHref<PhoneNumber>(voiceGreeting.PhoneNumber.APS.Href);
-                var voiceGreetingPhoneNumber = phoneNumbers == null ? null : phoneNumbers.Get();
+                var phoneNumberResource = voiceGreeting.PhoneNumber == null ? null : controllerService.GetResourceByHref<PhoneNumber>(voiceGreeting.PhoneNumber.APS.Href);
+                var voiceGreetingPhoneNumber = phoneNumberResource == null ? null : phoneNumberResource.Get();
                 if (voiceGreetingPhoneNumber == null)
                 {
                     throw new ApplicationException(LocalizableMessages.CallGroupAbsentPhone);
@@ -492,7 +492,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     if (voiceGreetingPhoneNumber.OwnerSip != voiceGreeting.Workflow.PrimaryUri)
                     {
                         voiceGreetingPhoneNumber.OwnerSip = voiceGreeting.Workflow.PrimaryUri;
-                        phoneNumbers.Put(voiceGreetingPhoneNumber);
+                        phoneNumberResource.Put(voiceGreetingPhoneNumber);
                     }
                 }
 
@@ -529,26 +529,26 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         }
                     }
 
-                    var workaroundAction = createNew
+                    var workflowAction = createNew
                                            ? new ConfigureRgWorkflowAction(voiceGreeting, lyncPhoneNumber, voiceGreetingService.Identity)
                                            : new ConfigureRgWorkflowAction(voiceGreeting, lyncPhoneNumber, false);
-                    mainActionProcessor.Add(workaroundAction);
+                    mainActionProcessor.Add(workflowAction);
                     mainActionProcessor.Add(new GrantRgVoicePolicyAction(voiceGreetingService.DefaultVoicePolicyName, voiceGreeting.Workflow.PrimaryUri, baseGlobalSettings));
                     mainActionProcessor.Execute();
 
                     if (createNew)
                     {
-                        if (workaroundAction.Result == null || string.IsNullOrEmpty(workaroundAction.Result.WorkflowIdentity))
+                        if (workflowAction.Result == null || string.IsNullOrEmpty(workflowAction.Result.WorkflowIdentity))
                         {
                             throw new ApplicationException(LocalizableMessages.CallGroupUnknownWorkflow);
                         }
 
-                        voiceGreeting.Workflow.Identity = workaroundAction.Result.WorkflowIdentity;
+                        voiceGreeting.Workflow.Identity = workflowAction.Result.WorkflowIdentity;
                     }
 
-                    if (workaroundAction.Result.AudioFileIdMap != null && workaroundAction.Result.AudioFileIdMap.Count > 0)
+                    if (workflowAction.Result.AudioFileIdMap != null && workflowAction.Result.AudioFileIdMap.Count > 0)
                     {
-                        voiceGreeting.UpdateAudioFileIds(workaroundAction.Result.AudioFileIdMap);
+                        voiceGreeting.UpdateAudioFileIds(workflowAction.Result.AudioFileIdMap);
                     }
                 }
 
