@@ -122,12 +122,12 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     actionProcessor = new LyncActionProcessor(GlobalSettings.Get(lyncIntegration));
                 }
 
-                var validateUserAction = new ValidateRgsIdentityAction(voiceGreetingService.Identity);
-                actionProcessor.Add(validateUserAction);
+                var validateRgsIdentityAction = new ValidateRgsIdentityAction(voiceGreetingService.Identity);
+                actionProcessor.Add(validateRgsIdentityAction);
 
                 actionProcessor.Execute();
 
-                if (validateUserAction.IsValid.HasValue && validateUserAction.IsValid.Value)
+                if (validateRgsIdentityAction.IsValid.HasValue && validateRgsIdentityAction.IsValid.Value)
                 {
                     return HttpStatusCode.OK;
                 }
