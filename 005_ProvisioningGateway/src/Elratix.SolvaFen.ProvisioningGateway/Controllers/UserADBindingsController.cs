@@ -135,7 +135,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                   if (!isDemoMode || !string.IsNullOrEmpty(globalSettings.PreferredDomainController))
                   {
                         var count =
-                              ((ApsFilteredTypedResourcesContainer<UserADBinding>)apsController.GetResources<UserADBinding>(UserADBinding.ApsType)).Filter(
+                              apsController.GetResources<UserADBinding>(UserADBinding.ApsType).Filter(
                                     new ApsResourceFilter(new[]
                                     {
                                           ApsResourceFilter.ByValue("serviceUserId", serviceUserId,
