@@ -26,16 +26,16 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
         
         public HttpResponseMessage Post(LyncIntegration lyncIntegration)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Post", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Post", () =>
             {
                 ValidateExtensionRanges(lyncIntegration);
                 return Install(lyncIntegration);
-            }), lyncIntegration);
+            }, lyncIntegration);
         }
 
         public HttpResponseMessage Put(string id, LyncIntegration lyncIntegration)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Put", (Func<HttpStatusCode>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Put", () =>
             {
                 if (lyncIntegration.APS.X509 != null)
                 {
@@ -50,32 +50,32 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 }
                 ValidateExtensionRanges(lyncIntegration);
                 return Configure(lyncIntegration);
-            }), id, lyncIntegration);
+            }, id, lyncIntegration);
         }
         
         public HttpResponseMessage Delete(string id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Delete", (Func<HttpStatusCode>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Delete", () =>
             {
                 return Uninstall();
-            }), id);
+            }, id);
         }
 
         public HttpResponseMessage Post(string id, string relation)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Post", (Func<HttpStatusCode>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Post", () =>
             {
                 return HttpStatusCode.OK;
-            }),
+            },
             id, relation);
         }
 
         public HttpResponseMessage Delete(string id, string relation, string linked_id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Delete", (Func<HttpStatusCode>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Delete", () =>
             {
                 return HttpStatusCode.OK;
-            }),
+            },
             id, relation, linked_id);
         }
 
@@ -116,13 +116,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
             if (!IsDemoMode)
             {
-                var GlobalSettings = Models.GlobalSettings.Get(lyncIntegration, null);
+                var globalSettings = Models.GlobalSettings.Get(lyncIntegration, null);
 
-                var lyncActionProcessor = new LyncActionProcessor(GlobalSettings);
+                var lyncActionProcessor = new LyncActionProcessor(globalSettings);
                 lyncActionProcessor.Add(new ValidateLocalLyncModulesAction());
                 lyncActionProcessor.Add(new ValidateOpenApiConnectionAction());
-                lyncActionProcessor.Add(new ValidateGlobalSettingsAction(GlobalSettings, false));
-                lyncActionProcessor.Add(new InitializeDefaultPolicies(GlobalSettings.BaseMeetDomain));
+                lyncActionProcessor.Add(new ValidateGlobalSettingsAction(globalSettings, false));
+                lyncActionProcessor.Add(new InitializeDefaultPolicies(globalSettings.BaseMeetDomain));
                 lyncActionProcessor.Add(new ConfigureConferencingPolicyAction(ConferencingPolicy.DefaultPolicies));
                 lyncActionProcessor.Execute();
             }
@@ -135,7 +135,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
         {
             if (!IsDemoMode)
             {
-                return ExecuteControllerAction("LyncIntegrationController.ValidateRgsIdentity", (Func<ControllerActionResult>)(() =>
+                return ExecuteControllerAction("LyncIntegrationController.ValidateRgsIdentity", () =>
                 {
                     var apsController = new ApsControllerService(ApsContext);
                     var lyncIntegration = apsController.Resources[id].Get<LyncIntegration>();
@@ -149,25 +149,25 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         Code = HttpStatusCode.OK,
                         ResponseContent = (validateRgsIdentityAction.IsValid ?? false),
                     };
-                }), rgsIdentity);
+                }, rgsIdentity);
             }
             else
             {
-                return ExecuteControllerAction("LyncIntegrationController.ValidateRgsIdentity", (Func<ControllerActionResult>)(() =>
+                return ExecuteControllerAction("LyncIntegrationController.ValidateRgsIdentity", () =>
                 {
                     return new ControllerActionResult
                     {
                         Code = HttpStatusCode.OK,
                         ResponseContent = true,
                     };
-                }), rgsIdentity);
+                }, rgsIdentity);
             }
         }
 
         [ActionName("full")]
         public HttpResponseMessage GetFullData(string id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.GetFullData", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.GetFullData", () =>
             {
                 var apsController = new ApsControllerService(ApsContext);
                 var lyncIntegration = apsController.Resources[id].Get<LyncIntegration>();
@@ -177,13 +177,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     Code = HttpStatusCode.OK,
                     ResponseContent = lyncIntegration
                 };
-            }));
+            });
         }
 
         [ActionName("conferencingPolicies")]
         public HttpResponseMessage GetConferencingPolicies(string id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.GetConferencingPolicies", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.GetConferencingPolicies", () =>
             {
                 if (IsDemoMode)
                 {
@@ -207,13 +207,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                             policy => policy != "POA Disabled Conferencing Policy"),
                     };
                 }
-            }));
+            });
         }
 
         [ActionName("voicePolicies")]
         public HttpResponseMessage GetVoicePolicies(string id)
         {
-            return ExecuteControllerAction("LyncIntegrationController.GetVoicePolicies", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.GetVoicePolicies", () =>
             {
                 if (IsDemoMode)
                 {
@@ -237,13 +237,13 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                             policy => policy != "POA Voice Greeting Default Policy"),
                     };
                 }
-            }));
+            });
         }
 
         [ActionName("upgrade")]
         public HttpResponseMessage PostUpgrade(string id, LyncIntegration lyncIntegration)
         {
-            return ExecuteControllerAction("LyncIntegrationController.Upgrade", (Func<ControllerActionResult>)(() =>
+            return ExecuteControllerAction("LyncIntegrationController.Upgrade", () =>
             {
                 LyncActionProcessor.UpdateLyncUtilModules();
 
@@ -276,11 +276,11 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                         .List();
                     foreach (var userLicense in userLicenses)
                     {
-                        var tempouserLicense = ApsController.Resources[userLicense.APS.Id].Get<UserLicense>();
+                        var fullUserLicense = ApsController.Resources[userLicense.APS.Id].Get<UserLicense>();
                         NonTransactionalApsController.GetApplicationResources("userLicenses")[userLicense.APS.Id]
                             .Put(new
                             {
-                                serviceUserId = tempouserLicense.ServiceUser.APS.Id
+                                serviceUserId = fullUserLicense.ServiceUser.APS.Id
                             });
                     }
 
@@ -289,12 +289,12 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                             ApsResourceFilter.ByValue("conferencingPolicyName", "")))
                         .Filter(notSuspendedFilter)
                         .List();
-                    var globalSettings = ApsController.GetApplicationResources("userProfiles");
+                    var userProfileResources = ApsController.GetApplicationResources("userProfiles");
                     foreach (var userProfile in userProfiles)
                     {
                         if (userProfile.TrySetDisabledPolicies())
                         {
-                            globalSettings[userProfile.APS.Id].Put(userProfile);
+                            userProfileResources[userProfile.APS.Id].Put(userProfile);
                         }
                     }
 
@@ -363,7 +363,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     Code = HttpStatusCode.OK,
                     ResponseContent = lyncIntegration,
                 };
-            }), id, lyncIntegration);
+            }, id, lyncIntegration);
         }
 
         private HttpStatusCode Uninstall()
@@ -534,7 +534,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                 .ContinueWith(task => task.Result.ToDictionary(profile => profile.APS.Id));
 
             var syncObject = new object();
-            var countUserLisenseStatuses = ApsController
+            var countUserLicenseStatuses = ApsController
                     .Resources[lyncIntegration.APS.Id]
                     .GetRelation<Organization>("organizations")
                     .List()
@@ -561,7 +561,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     .Select(task => task.Result)
                     .SelectMany(task => task)
                     .Count();
-            LogHelper.Info(String.Format("Enterprise Voice status updated for: {0} users.", countUserLisenseStatuses));
+            LogHelper.Info(String.Format("Enterprise Voice status updated for: {0} users.", countUserLicenseStatuses));
         }
 
         private void CreateUserADBindings(LyncIntegration lyncIntegration, int orgVersion)

@@ -30,7 +30,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
         #region Constants
 
         internal const string ServiceName = "organizations";
-        internal const string UserLicenseChangedEvenName = "onUserLicenseChanged";
+        internal const string UserLicenseChangedEventName = "onUserLicenseChanged";
 
         #endregion
 
@@ -49,7 +49,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
             {
             	var lyncIntegration = GetLyncIntegration(organization.LyncIntegration.APS.Href);
 
-                organization.OrganizationVersion = 248;
+                organization.OrganizationVersion = Organization.Version;
 
 				if (!organization.InitialExtension.HasValue)
 				{
@@ -133,7 +133,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 			            try
 			            {
 				            organizationController = new ApsControllerService(targetContext.GetResourceContext(id));
-				            ChangeFederationSeetings(organization, lyncIntegration, organizationController);
+				            ChangeFederationSettings(organization, lyncIntegration, organizationController);
 				            organization.LyncStatus = new ExtendedLyncStatus { Status = LyncConfigurationStatus.LyncReady };
 			            }
 			            catch (Exception exc)
@@ -148,7 +148,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
 			            // It may happen that Lync Server won't process properly bulk federation settings update because some concurrency problems.
 			            // To avoid exception while setting federationEnabled to true, within this exception handler do several retries with some period
-			            var @try = 5;
+			            var retryDelaySeconds = 5;
 			            var retryCount = 10;
 			            for (var i = 0; i < retryCount; i++)
 			            {
@@ -160,8 +160,8 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 				            {
 					            if (i < retryCount - 1)
 					            {
-						            Thread.Sleep(TimeSpan.FromSeconds(@try));
-						            @try *= 2;
+						            Thread.Sleep(TimeSpan.FromSeconds(retryDelaySeconds));
+						            retryDelaySeconds *= 2;
 						            continue;
 					            }
 					            throw;
@@ -185,7 +185,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 
 				if (organization.EnableFederation && organization.FederatedDomains.CheckOnChanges(@old.FederatedDomains))
 				{
-					ChangeFederationSeetings(organization, lyncIntegration, ApsController);
+					ChangeFederationSettings(organization, lyncIntegration, ApsController);
 				}
 
 	            return new ControllerActionResult
@@ -629,7 +629,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 		}
 
 		//---------------------------------------------------------------------
-		[ActionName(UserLicenseChangedEvenName)]
+		[ActionName(UserLicenseChangedEventName)]
 		public HttpResponseMessage OnUserLicenseChanged(string id, EventNotification notification)
 		{
 			return ExecuteControllerAction("OrganizationsController.OnUserLicenseChanged", () =>
@@ -694,7 +694,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 			if (ApsApiContext.IsValid(httpRequest))
 			{
 				var store = GetStore();
-				var apsContext = new ApsApiContext(store, httpRequest, LyncApsControllerBase.UseHttpContextRequestHostInernal).NonTransactionalContext;
+				var apsContext = new ApsApiContext(store, httpRequest, LyncApsControllerBase.UseHttpContextRequestHostInternal).NonTransactionalContext;
 	            var applicationApsController = new ApsControllerService(apsContext);
 
 				// Do initialization asynchronously to avoid deadlocks
@@ -829,7 +829,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
 		}
 
 		//---------------------------------------------------------------------
-		private static void ChangeFederationSeetings(
+		private static void ChangeFederationSettings(
 			Organization organization,
 			LyncIntegration lyncIntegration,
 			ApsControllerService apsController)
