@@ -204,7 +204,7 @@ namespace Elratix.SolvaFen.ProvisioningGateway.Controllers
                     {
                         Code = HttpStatusCode.OK,
                         ResponseContent = listConferencingPoliciesAction.Result.Where(
-                            policy => policy != "POA Disabled Conferencing Policy"),
+                            policy => policy != ConferencingPolicy.DisabledPolicyName),
                     };
                 }
             });
